@@ -1,0 +1,401 @@
+using System.ComponentModel.DataAnnotations;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace JasmineLocalAPI.DTOs;
+
+public class DeliverectStoreStatusRequest
+{
+    /// <summary>
+    /// All three scope IDs are optional here, unlike in the settings and diagnostics types where
+    /// they are non-nullable.
+    /// </summary>
+    public long? Customer_ID { get; set; }
+    public long? Restaurant_ID { get; set; }
+    public long? Outlet_ID { get; set; }
+
+    // --- STORE STATUS CONFIGURATION FIELDS ---
+    public bool? IsActive { get; set; }
+    public int? PreparationTimeDelay { get; set; }
+    public List<string>? ChannelLinks { get; set; }
+    
+    /// <summary>
+    /// Kept as a raw string; no date format is enforced at binding time.
+    /// </summary>
+    public string? DisableAt { get; set; }
+}
+
+public class DeliverectStoreStatusResponse
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public bool? IsActive { get; set; }
+    public int? PreparationTimeDelay { get; set; }
+    /// <summary>
+    /// Set when the object is constructed, so it records the moment the response was built, in UTC,
+    /// unless the handler overwrites it.
+    /// </summary>
+    public DateTime Executed_At { get; set; } = DateTime.UtcNow;
+}
+
+public class DeliverectOrderPrepDelayRequest
+{
+    public long? Customer_ID { get; set; }
+    public long? Restaurant_ID { get; set; }
+    public long? Outlet_ID { get; set; }
+
+    [Required]
+    public string Deliverect_Order_ID { get; set; } = string.Empty;
+    
+    /// <summary>
+    /// ASP.NET Core model validation rejects values outside 1 to 120 inclusive before the action
+    /// runs, so a zero or negative delay never reaches the handler.
+    /// </summary>
+    [Required]
+    [Range(1, 120)]
+    public int Minutes { get; set; }
+}
+
+public class DeliverectOrderPrepDelayResponse
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public string Deliverect_Order_ID { get; set; } = string.Empty;
+    public int MinutesAdded { get; set; }
+    public DateTime Executed_At { get; set; } = DateTime.UtcNow;
+}
+
+public class DeliverectOrderStatusUpdateRequest
+{
+    public long? Customer_ID { get; set; }
+    public long? Restaurant_ID { get; set; }
+    public long? Outlet_ID { get; set; }
+
+    [Required]
+    public string Deliverect_Order_ID { get; set; } = string.Empty;
+    
+    /// <summary>
+    /// On a non-nullable int, [Required] never fails because a missing JSON field binds as 0; a
+    /// status of 0 therefore cannot be told apart from an omitted one.
+    /// </summary>
+    [Required]
+    public int Status { get; set; }
+    
+    public string? ReceiptId { get; set; }
+    public string? Reason { get; set; }      // Optional reason
+}
+
+public class DeliverectOrderStatusUpdateResponse
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public string Deliverect_Order_ID { get; set; } = string.Empty;
+    
+    public int Status { get; set; }
+    
+    public string? ReceiptId { get; set; }
+    public DateTime Updated_At { get; set; } = DateTime.UtcNow;
+}
+
+public class DeliverectItemSnoozeRequest
+{
+    [Required]
+    public string Plu { get; set; } = string.Empty;
+    
+    public bool IsAvailable { get; set; }
+    /// <summary>
+    /// Both a minute count and an end time can be supplied; this type does not say which takes
+    /// precedence when both are set.
+    /// </summary>
+    public int? SnoozeMinutes { get; set; }
+    public DateTime? SnoozeEnd { get; set; }
+}
+
+public class DeliverectSnoozedProductDto
+{
+    public string Plu { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public string? Channel { get; set; }
+    /// <summary>
+    /// Times are kept as strings exactly as received; no date parsing happens on this type.
+    /// </summary>
+    public string? SnoozeStart { get; set; }
+    public string? SnoozeEnd { get; set; }
+    public bool IsIndefinite { get; set; }
+}
+
+// --- Request / Response DTOs for specific actions ---
+
+public class DeliverectPosRegistrationResponse
+{
+    /// <summary>
+    /// These camelCase names are the wire contract; renaming the C# properties is safe, but
+    /// changing the attribute strings changes the JSON keys.
+    /// </summary>
+    [JsonPropertyName("ordersWebhookURL")]
+    public string OrdersWebhookURL { get; set; } = string.Empty;
+
+    [JsonPropertyName("syncProductsURL")]
+    public string SyncProductsURL { get; set; } = string.Empty;
+
+    [JsonPropertyName("syncFloorsURL")]
+    public string SyncFloorsURL { get; set; } = string.Empty;
+
+    [JsonPropertyName("syncTablesURL")]
+    public string SyncTablesURL { get; set; } = string.Empty;
+
+    [JsonPropertyName("operationsWebhookURL")]
+    public string OperationsWebhookURL { get; set; } = string.Empty;
+
+    [JsonPropertyName("storeStatusWebhookURL")]
+    public string StoreStatusWebhookURL { get; set; } = string.Empty;
+
+    [JsonPropertyName("taxCalculationWebhookURL")]
+    public string TaxCalculationWebhookURL { get; set; } = string.Empty;
+}
+
+public class SystemDiagnosticsDto
+{
+    /// <summary>
+    /// Reports "Staging" unless the caller sets another value.
+    /// </summary>
+    public string Environment { get; set; } = "Staging";
+    public long Customer_ID { get; set; }
+    public long Restaurant_ID { get; set; }
+    public long Outlet_ID { get; set; }
+    public string Deliverect_Location_ID { get; set; } = string.Empty;
+    public string Jasmine_Location_ID { get; set; } = string.Empty;
+    public string Deliverect_Account_ID { get; set; } = string.Empty;
+    public string Deliverect_Client_ID { get; set; } = string.Empty;
+    
+    public string PublicWebhookUrl { get; set; } = string.Empty;
+    public bool Auto_Accept { get; set; }
+    public bool Auto_Print { get; set; }
+    public bool EnableHmacValidation { get; set; }
+    
+    public string DatabaseServer { get; set; } = string.Empty;
+    public string DatabaseName { get; set; } = string.Empty;
+    /// <summary>
+    /// These defaults report a healthy, connected database unless the caller overwrites them, so a
+    /// failed check must set both fields explicitly.
+    /// </summary>
+    public string DatabaseStatus { get; set; } = "Connected";
+    public bool IsDatabaseHealthy { get; set; } = true;
+    
+    public string MachineName { get; set; } = string.Empty;
+    public string ServerLocalTime { get; set; } = string.Empty;
+    public string ServerUtcTime { get; set; } = string.Empty;
+    public string TimeZoneName { get; set; } = string.Empty;
+    public string ApiHost { get; set; } = string.Empty;
+}
+
+public class DeliverectOpeningHourDto
+{
+    /// <summary>
+    /// Holds whatever number the client sends, with no range check here; the day numbering is not
+    /// fixed by this type.
+    /// </summary>
+    [JsonPropertyName("dayOfWeek")]
+    public int DayOfWeek { get; set; }
+
+    /// <summary>
+    /// Defaults of "00:00" to "23:59" make an entry that omits times cover the whole day, one
+    /// minute short of midnight.
+    /// </summary>
+    [JsonPropertyName("startTime")]
+    public string StartTime { get; set; } = "00:00";
+
+    [JsonPropertyName("endTime")]
+    public string EndTime { get; set; } = "23:59";
+}
+
+public class DeliverectUpdateOpeningHoursPayload
+{
+    [JsonPropertyName("locations")]
+    public List<DeliverectLocationOpeningHoursItem> Locations { get; set; } = new();
+}
+
+public class DeliverectUpdateOpeningHoursRequest
+{
+    public string? LocationId { get; set; }
+    /// <summary>
+    /// Defaults to true, so a request that omits the flag still asks for the update to be applied.
+    /// </summary>
+    public bool TriggerUpdate { get; set; } = true;
+    /// <summary>
+    /// Starts as an empty list rather than null, so callers can enumerate it without a null check
+    /// even when the JSON omits the field.
+    /// </summary>
+    public List<DeliverectOpeningHourDto> OpeningHours { get; set; } = new();
+}
+
+public class DeliverectHolidayDto
+{
+    [JsonPropertyName("startTime")]
+    public string StartTime { get; set; } = string.Empty;
+
+    [JsonPropertyName("endTime")]
+    public string EndTime { get; set; } = string.Empty;
+}
+
+public class DeliverectHolidaysResponseDto
+{
+    [JsonPropertyName("holidays")]
+    public List<DeliverectHolidayDto> Holidays { get; set; } = new();
+}
+
+public class DeliverectUpdateHolidaysRequest
+{
+    public string? LocationId { get; set; }
+    public List<DeliverectHolidayDto> Holidays { get; set; } = new();
+}
+
+public class DeliverectSyncFloorsResponseDto
+{
+    [JsonPropertyName("floors")]
+    public List<DeliverectFloorDto> Floors { get; set; } = new();
+}
+
+public class DeliverectSyncTablesResponseDto
+{
+    [JsonPropertyName("tables")]
+    public List<DeliverectTableDto> Tables { get; set; } = new();
+}
+
+public class AssignDriverRequestDto
+{
+    [Required]
+    [JsonPropertyName("driverName")]
+    public string DriverName { get; set; } = string.Empty;
+
+    [JsonPropertyName("driverId")]
+    public long? DriverId { get; set; }
+}
+
+public class SettlementAccountDto
+{
+    [JsonPropertyName("accountId")]
+    public long AccountId { get; set; }
+
+    [JsonPropertyName("accountName")]
+    public string AccountName { get; set; } = string.Empty;
+
+    [JsonPropertyName("accountNamePL")]
+    public string? AccountNamePL { get; set; }
+
+    [JsonPropertyName("accountNameSL")]
+    public string? AccountNameSL { get; set; }
+
+    [JsonPropertyName("balance")]
+    public decimal? Balance { get; set; }
+}
+
+public class PaymentTenderDto
+{
+    /// <summary>
+    /// [Required] on non-nullable value types never fails, since a missing field binds as 0; only
+    /// PaymentKind is truly checked.
+    /// </summary>
+    [Required]
+    [JsonPropertyName("accountId")]
+    public long AccountId { get; set; }
+
+    [Required]
+    [JsonPropertyName("paymentKind")]
+    public string PaymentKind { get; set; } = string.Empty;
+
+    [Required]
+    [JsonPropertyName("amount")]
+    public decimal Amount { get; set; }
+
+    [JsonPropertyName("remarks")]
+    public string? Remarks { get; set; }
+
+    [JsonPropertyName("accountName")]
+    public string AccountName { get; set; } = string.Empty;
+}
+
+public sealed class RegisterOrderTipRequestDto
+{
+    /// <summary>
+    /// The property is nullable so that [Required] can fire when "orderTips" is absent or null; on
+    /// a plain decimal a missing value would silently become 0.
+    /// </summary>
+    [Required]
+    [JsonPropertyName("orderTips")]
+    public decimal? OrderTips { get; set; }
+}
+
+/// <summary>
+/// Positional record, so JSON names come from the property-targeted attributes; without "property:"
+/// they would land on the constructor parameters and be ignored by the serializer.
+/// </summary>
+public sealed record RegisterOrderTipResponseDto(
+    [property: JsonPropertyName("orderTips")] decimal Order_Tips,
+    [property: JsonPropertyName("valueWithTips")] decimal Value_With_Tips
+);
+
+public class CloseOrderRequestDto
+{
+    [JsonPropertyName("companyId")]
+    public long? CompanyId { get; set; }
+
+    [Required]
+    [JsonPropertyName("payments")]
+    public List<PaymentTenderDto> Payments { get; set; } = new();
+    
+    [JsonPropertyName("customerCash")]
+    public decimal CustomerCash { get; set; }
+    
+    /// <summary>
+    /// Defaults to "Single Payment" when the client omits the field.
+    /// </summary>
+    [JsonPropertyName("paymentOption")]
+    public string PaymentOption { get; set; } = "Single Payment";
+    
+    [JsonPropertyName("customerChange")]
+    public decimal CustomerChange { get; set; }
+    
+    [JsonPropertyName("orderTips")]
+    public decimal OrderTips { get; set; }
+    
+    /// <summary>
+    /// Defaults to "Operator" when no cashier is named.
+    /// </summary>
+    [JsonPropertyName("cashierName")]
+    public string CashierName { get; set; } = "Operator";
+}
+
+public class DeliverectStoreStatusWebhookPayload
+{
+    [JsonPropertyName("storeStatusSyncUpdates")]
+    public List<DeliverectStoreStatusSyncUpdateItem>? StoreStatusSyncUpdates { get; set; }
+}
+
+public class DeliverectSettingsDto
+{
+    public long Customer_ID { get; set; }
+    public long Restaurant_ID { get; set; }
+    public long Outlet_ID { get; set; }
+    public string Client_ID { get; set; } = string.Empty;
+    /// <summary>
+    /// This type carries the client secret and webhook secret, so any response or log that
+    /// serializes it exposes them.
+    /// </summary>
+    public string Client_Secret { get; set; } = string.Empty;
+    public string Account_ID { get; set; } = string.Empty;
+    public string Location_ID { get; set; } = string.Empty;
+    public string Jasmine_Location_ID { get; set; } = string.Empty;
+    public bool IsEnabled { get; set; }
+    public bool UseProductionAPI { get; set; }
+    public string? PublicWebhookLocalUrl { get; set; }
+    public bool EnableHmacValidation { get; set; }
+    public string? WebhookSecret { get; set; }
+    public bool Auto_Accept { get; set; }
+    public bool Auto_Print { get; set; }
+    public int Heartbeat_Interval_Sec { get; set; }
+    public int Default_Prep_Minutes { get; set; }
+    public DateTime Created_DateTime { get; set; }
+    public DateTime? Updated_DateTime { get; set; }
+    public string? Updated_By { get; set; }
+}

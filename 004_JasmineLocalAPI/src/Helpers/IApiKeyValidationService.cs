@@ -1,0 +1,9 @@
+using JasmineLocalAPI.Models;
+using Microsoft.Extensions.Options;
+
+namespace JasmineLocalAPI.Helpers;
+
+public interface IApiKeyValidationService
+{
+    ApiKeyValidationResult Validate(string providedKey);
+}
