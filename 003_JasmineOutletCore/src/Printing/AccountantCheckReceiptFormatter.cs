@@ -129,7 +129,7 @@ public static class AccountantCheckReceiptFormatter
         var wrappedLines = WrapText(detailLine, maxCharsPerLine: 44);
         foreach (var wl in wrappedLines)
         {
-            renderer.AddText(wl, ReceiptAlign.Left, 1.0f);
+            renderer.AddText(wl, ReceiptAlign.Start, 1.0f);
         }
         renderer.AddBlank(8);
 
@@ -140,14 +140,14 @@ public static class AccountantCheckReceiptFormatter
         {
             var (firstLine, extraLines) = ReceiptLineText.SplitName(line.Item_Name_PL);
             renderer.AddEnglishItemRow(
-                itemName: firstLine,
+                name: firstLine,
                 qty: line.Quantity.ToString(),
-                amount: line.Amount.ToString("0.00#", System.Globalization.CultureInfo.InvariantCulture),
-                extraLines: extraLines,
-                itemIdLine: null,
-                fallbackRatio1: DefaultCol1Ratio,
-                fallbackRatio2: DefaultCol2Ratio,
-                fallbackRatio3: DefaultCol3Ratio);
+                price: line.Amount.ToString("0.00#", System.Globalization.CultureInfo.InvariantCulture),
+                modifiers: extraLines,
+                remarks: null,
+                col1Ratio: DefaultCol1Ratio,
+                col2Ratio: DefaultCol2Ratio,
+                col3Ratio: DefaultCol3Ratio);
         }
 
         renderer.AddDivider(false, true);
@@ -171,7 +171,7 @@ public static class AccountantCheckReceiptFormatter
                 renderer.AddPair(
                     $"  • {feeName}:",
                     line.AmountIncludingVat.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture),
-                    fontSize: 0.90f);
+                    sizeMultiplier: 0.90f);
             }
         }
 
@@ -200,7 +200,7 @@ public static class AccountantCheckReceiptFormatter
         }
 
         renderer.AddBlank(8);
-        renderer.AddText("Payments", ReceiptAlign.Left, 1.15f, bold: true);
+        renderer.AddText("Payments", ReceiptAlign.Start, 1.15f, bold: true);
         renderer.AddBlank(4);
         renderer.AddPair("Payment Method", "Amount", 1.0f, bold: true);
         renderer.AddDivider(false, false);
@@ -224,7 +224,7 @@ public static class AccountantCheckReceiptFormatter
         }
         else if (options.IsReprint || options.ValueWithTips.HasValue)
         {
-            renderer.AddText("No recorded payment entries", ReceiptAlign.Left, 1.0f);
+            renderer.AddText("No recorded payment entries", ReceiptAlign.Start, 1.0f);
         }
         else
         {

@@ -45,7 +45,7 @@ public static class CustomerCheckReceiptFormatter
         renderer.AddHeader(restName, branchName);
         renderer.AddBlank(12);
 
-        if (options.ReceiptMode == CustomerReceiptMode.ProFormaCheck)
+        if (options.ReceiptMode == CustomerReceiptMode.ProForma)
         {
             // The longer "not a tax invoice" wording is kept for 80mm; 58mm gets the short title
             // to fit the width.
@@ -107,17 +107,17 @@ public static class CustomerCheckReceiptFormatter
                 var namePrefix = $"{item.Quantity:0.##}x ";
 
                 renderer.AddBilingualItemRow(
-                    itemName: namePrefix + firstLineEn,
-                    arabicItemName: firstLineAr,
+                    namePl: namePrefix + firstLineEn,
+                    nameSl: firstLineAr,
                     qty: string.Empty, // no qty column
-                    amount: item.Amount.ToString("0.00#"),
-                    itemIdLine: null,
-                    extraLinesEn: extraLinesEn,
-                    extraLinesArabic: extraLinesAr,
-                    fallbackRatio1: 0.72f,
-                    fallbackRatio2: 0.00f,
-                    fallbackRatio3: 0.28f,
-                    drawRowDivider: i < items.Count - 1);
+                    price: item.Amount.ToString("0.00#"),
+                    remarks: null,
+                    modifiersPl: extraLinesEn,
+                    modifiersSl: extraLinesAr,
+                    col1Ratio: 0.72f,
+                    col2Ratio: 0.00f,
+                    col3Ratio: 0.28f,
+                    drawSeparator: i < items.Count - 1);
             }
         }
         else
@@ -133,17 +133,17 @@ public static class CustomerCheckReceiptFormatter
                 var (firstLineAr, extraLinesAr) = ReceiptLineText.SplitName(item.Item_Name_SL);
 
                 renderer.AddBilingualItemRow(
-                    itemName: firstLineEn,
-                    arabicItemName: firstLineAr,
+                    namePl: firstLineEn,
+                    nameSl: firstLineAr,
                     qty: item.Quantity.ToString(),
-                    amount: item.Amount.ToString("0.00#"),
-                    itemIdLine: null,
-                    extraLinesEn: extraLinesEn,
-                    extraLinesArabic: extraLinesAr,
-                    fallbackRatio1: DefaultCol1Ratio,
-                    fallbackRatio2: DefaultCol2Ratio,
-                    fallbackRatio3: DefaultCol3Ratio,
-                    drawRowDivider: i < items.Count - 1);
+                    price: item.Amount.ToString("0.00#"),
+                    remarks: null,
+                    modifiersPl: extraLinesEn,
+                    modifiersSl: extraLinesAr,
+                    col1Ratio: DefaultCol1Ratio,
+                    col2Ratio: DefaultCol2Ratio,
+                    col3Ratio: DefaultCol3Ratio,
+                    drawSeparator: i < items.Count - 1);
             }
         }
 
@@ -207,13 +207,13 @@ public static class CustomerCheckReceiptFormatter
         var vat = order.Tax_VAT;
         renderer.AddPair("TAX / VAT (الضريبة):", vat.ToString("0.00"), 1.0f);
 
-        if (options.ReceiptMode == CustomerReceiptMode.ProFormaCheck && !string.IsNullOrWhiteSpace(options.ProFormaPaymentNote))
+        if (options.ReceiptMode == CustomerReceiptMode.ProForma && !string.IsNullOrWhiteSpace(options.ProFormaPaymentNote))
         {
             renderer.AddDivider(false, false);
             renderer.AddPair("Payment / الدفع:", options.ProFormaPaymentNote, 1.0f, bold: true);
         }
 
-        if (options.ReceiptMode != CustomerReceiptMode.ProFormaCheck && !string.IsNullOrWhiteSpace(options.PaymentMethod))
+        if (options.ReceiptMode != CustomerReceiptMode.ProForma && !string.IsNullOrWhiteSpace(options.PaymentMethod))
         {
             renderer.AddDivider(false, false);
             renderer.AddPair("Payment / طريقة الدفع:", options.PaymentMethod, 1.0f);
