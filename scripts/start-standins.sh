@@ -12,7 +12,7 @@ su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\"" >/dev/null
 
 start() { # name port project [args...]
   local name=$1 port=$2 proj=$3; shift 3
-  [ -f "$proj" ] || return 0
+  [ -f "$(dirname "$proj")/Program.cs" ] || return 0
   if (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then return 0; fi
   dotnet build -v q -nologo "$proj" >/dev/null
   nohup dotnet run --no-build --project "$proj" -- "$@" >".run/$name.log" 2>&1 &
