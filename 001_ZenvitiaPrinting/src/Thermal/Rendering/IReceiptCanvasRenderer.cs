@@ -47,13 +47,12 @@ public interface IReceiptCanvasRenderer
 }
 
 /// <summary>
-/// No implementation exists on this platform; Create always throws, so callers must catch
-/// PlatformNotSupportedException.
+/// Create returns a new, empty SkiaSharp ReceiptCanvasRenderer on every call.
 /// </summary>
 public static class ReceiptCanvasRendererFactory
 {
     public static IReceiptCanvasRenderer Create()
     {
-        throw new PlatformNotSupportedException("ReceiptCanvasRenderer is only supported on Windows and Android.");
+        return new ReceiptCanvasRenderer();
     }
 }
