@@ -359,6 +359,12 @@ public class ReceiptCanvasRenderer : IReceiptCanvasRenderer
             var lines = new List<string>();
             foreach (var line in SplitLines(text))
             {
+                if (Measure(line, multiplier, bold) <= width)
+                {
+                    // A line that fits is kept as given, leading spaces included.
+                    lines.Add(line);
+                    continue;
+                }
                 var current = string.Empty;
                 foreach (var word in line.Split(' '))
                 {
