@@ -30,6 +30,15 @@ public class DeliverectUpdateOpeningHoursRequest
 }
 
 /// <summary>
+/// A location's weekly opening hours as the API's opening-hours read returns them.
+/// </summary>
+public class DeliverectOpeningHoursResponseDto
+{
+    [JsonPropertyName("openingHours")]
+    public List<DeliverectOpeningHourDto> OpeningHours { get; set; } = new();
+}
+
+/// <summary>
 /// Both times default to empty; callers must set them to describe a real holiday period.
 /// </summary>
 public class DeliverectHolidayDto
@@ -38,6 +47,12 @@ public class DeliverectHolidayDto
     public string StartTime { get; set; } = string.Empty;
     [JsonPropertyName("endTime")]
     public string EndTime { get; set; } = string.Empty;
+}
+
+public class DeliverectUpdateHolidaysRequest
+{
+    public string? LocationId { get; set; }
+    public List<DeliverectHolidayDto> Holidays { get; set; } = new();
 }
 
 public class DeliverectItemSnoozeRequest
@@ -53,6 +68,79 @@ public class DeliverectItemSnoozeRequest
     public int? SnoozeMinutes { get; set; }
     [JsonPropertyName("snoozeEnd")]
     public DateTime? SnoozeEnd { get; set; }
+}
+
+/// <summary>
+/// Result of a snooze or un-snooze. Success and Message are nullable: a reply without them is read
+/// as success with the caller's default text.
+/// </summary>
+public class DeliverectItemSnoozeResponse
+{
+    public bool? Success { get; set; }
+    public string? Message { get; set; }
+    public string Plu { get; set; } = string.Empty;
+    public bool IsAvailable { get; set; }
+}
+
+public class DeliverectSnoozedProductDto
+{
+    public string Plu { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public string? Channel { get; set; }
+    /// <summary>
+    /// Times are kept as strings exactly as received; no date parsing happens on this type.
+    /// </summary>
+    public string? SnoozeStart { get; set; }
+    public string? SnoozeEnd { get; set; }
+    public bool IsIndefinite { get; set; }
+}
+
+/// <summary>
+/// Envelope of the snoozed-items read; the Local API sends the list as "products".
+/// </summary>
+public class DeliverectSnoozedListResponse
+{
+    [JsonPropertyName("products")]
+    public List<DeliverectSnoozedProductDto>? Items { get; set; }
+}
+
+public class DeliverectStoreStatusResponse
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public bool? IsActive { get; set; }
+    public int? PreparationTimeDelay { get; set; }
+    /// <summary>
+    /// Set when the object is constructed, so it records the moment the response was built, in UTC,
+    /// unless the handler overwrites it.
+    /// </summary>
+    public DateTime Executed_At { get; set; } = DateTime.UtcNow;
+}
+
+/// <summary>
+/// Outcome of an on-demand menu push; the Local API answers 200 with Success false when the push
+/// failed, so the flag, not the status code, tells the outcome.
+/// </summary>
+public class DeliverectMenuSyncResultDto
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+}
+
+public class DeliverectFloorsSyncResultDto
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
+}
+
+public class DeliverectTablesSyncResultDto
+{
+    [JsonPropertyName("success")]
+    public bool Success { get; set; }
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = string.Empty;
 }
 
 /// <summary>

@@ -124,7 +124,7 @@ public class DeliveryCompanyDto
 /// <summary>
 /// Order_Tips is the tip amount recorded; Value_With_Tips is the order value after adding it.
 /// </summary>
-public sealed record RegisterOrderTipResponseDto(decimal Order_Tips, decimal Value_With_Tips);
+public sealed record RegisterOrderTipResponseDto([property: JsonPropertyName("orderTips")] decimal Order_Tips, [property: JsonPropertyName("valueWithTips")] decimal Value_With_Tips);
 
 /// <summary>
 /// Defaults describe a single-tender close by an unnamed operator; callers override them as needed.

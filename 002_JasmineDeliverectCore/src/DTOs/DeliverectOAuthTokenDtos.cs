@@ -58,7 +58,7 @@ public sealed class DeliverectOAuthTokenResponse
 /// <summary>
 /// Normalized token result consumed by gateway code.
 /// </summary>
-/// <param name="Code">Result code where zero means success.</param>
+/// <param name="Code">Result code; "Success" means a usable token, anything else names the failure.</param>
 /// <param name="Desc">Human-readable result text.</param>
 /// <param name="AccessToken">Best-effort token value on success.</param>
 /// <param name="AccountId">Deliverect account identifier.</param>

@@ -8,40 +8,40 @@ namespace Jasmine.Deliverect.Core.DTOs;
 /// </summary>
 public class DeliverectOperationEventDto
 {
-    [JsonPropertyName("tracker_ID")]
+    [JsonPropertyName("trackerId")]
     public long Tracker_ID { get; set; }
 
-    [JsonPropertyName("location_ID")]
+    [JsonPropertyName("locationId")]
     public string? Location_ID { get; set; }
 
-    [JsonPropertyName("channel_Link_ID")]
+    [JsonPropertyName("channelLinkId")]
     public string? Channel_Link_ID { get; set; }
 
-    [JsonPropertyName("channel_ID")]
+    [JsonPropertyName("channelId")]
     public int? Channel_ID { get; set; }
 
-    [JsonPropertyName("channel_Name")]
+    [JsonPropertyName("channelName")]
     public string? Channel_Name { get; set; }
 
-    [JsonPropertyName("webhook_Type")]
+    [JsonPropertyName("webhookType")]
     public string? Webhook_Type { get; set; }
 
-    [JsonPropertyName("operation_Type")]
+    [JsonPropertyName("operationType")]
     public string? Operation_Type { get; set; }
 
     [JsonPropertyName("status")]
     public string? Status { get; set; }
 
-    [JsonPropertyName("is_Active")]
+    [JsonPropertyName("isActive")]
     public bool? Is_Active { get; set; }
 
-    [JsonPropertyName("prep_Time_Delay")]
+    [JsonPropertyName("prepTimeDelay")]
     public int? Prep_Time_Delay { get; set; }
 
-    [JsonPropertyName("action_Source")]
+    [JsonPropertyName("actionSource")]
     public string? Action_Source { get; set; }
 
-    [JsonPropertyName("action_By")]
+    [JsonPropertyName("actionBy")]
     public string? Action_By { get; set; }
 
     [JsonPropertyName("reason")]
@@ -50,15 +50,24 @@ public class DeliverectOperationEventDto
     /// <summary>
     /// Holds the received payload as text, unparsed.
     /// </summary>
-    [JsonPropertyName("raw_Payload")]
+    [JsonPropertyName("rawPayload")]
     public string? Raw_Payload { get; set; }
 
     /// <summary>
     /// Nullable because the event may carry no time of its own; Created_At is always set.
     /// </summary>
-    [JsonPropertyName("event_DateTime")]
+    [JsonPropertyName("eventDateTime")]
     public DateTime? Event_DateTime { get; set; }
 
-    [JsonPropertyName("created_At")]
+    [JsonPropertyName("createdAt")]
     public DateTime Created_At { get; set; }
+}
+
+/// <summary>
+/// Envelope of the recent-operations read; the Local API sends the rows as "operations".
+/// </summary>
+public class DeliverectOperationsListResponse
+{
+    [JsonPropertyName("operations")]
+    public List<DeliverectOperationEventDto>? Operations { get; set; }
 }

@@ -583,7 +583,7 @@ public static class DeliverectApiClientExtensions
         {
             // The anonymous object serialises with DefaultJsonOptions, so property naming follows
             // those options. A null menuId is sent as null unless those options skip nulls.
-            var reqBody = new { menuId, syncPromo };
+            var reqBody = new { Menu_ID = menuId, SyncPromotionalPrices = syncPromo };
             using var req = client.CreateRequest(HttpMethod.Post, "DeliverectMenu/sync-menu");
             req.Content = JsonContent.Create(reqBody, options: JasmineLocalApiClient.DefaultJsonOptions);
             using var resp = await client.HttpClient.SendAsync(req);

@@ -8,9 +8,9 @@ public enum DeliverectHmacFailureReason
 {
     None = 0,
 
-    MissingHeader = 1,
+    MissingSignatureHeader = 1,
 
-    MalformedHex = 2,
+    MalformedSignatureHeader = 2,
 
     SignatureMismatch = 3,
 }

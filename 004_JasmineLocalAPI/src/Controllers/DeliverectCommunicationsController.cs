@@ -1,3 +1,4 @@
+using Jasmine.Deliverect.Core.DTOs;
 using JasmineLocalAPI.DTOs;
 using JasmineLocalAPI.Helpers;
 using JasmineLocalAPI.Helpers.Deliverect;

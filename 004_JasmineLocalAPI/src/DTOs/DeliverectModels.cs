@@ -25,19 +25,6 @@ public class DeliverectStoreStatusRequest
     public string? DisableAt { get; set; }
 }
 
-public class DeliverectStoreStatusResponse
-{
-    public bool Success { get; set; }
-    public string Message { get; set; } = string.Empty;
-    public bool? IsActive { get; set; }
-    public int? PreparationTimeDelay { get; set; }
-    /// <summary>
-    /// Set when the object is constructed, so it records the moment the response was built, in UTC,
-    /// unless the handler overwrites it.
-    /// </summary>
-    public DateTime Executed_At { get; set; } = DateTime.UtcNow;
-}
-
 public class DeliverectOrderPrepDelayRequest
 {
     public long? Customer_ID { get; set; }
@@ -109,19 +96,6 @@ public class DeliverectItemSnoozeRequest
     /// </summary>
     public int? SnoozeMinutes { get; set; }
     public DateTime? SnoozeEnd { get; set; }
-}
-
-public class DeliverectSnoozedProductDto
-{
-    public string Plu { get; set; } = string.Empty;
-    public string? Name { get; set; }
-    public string? Channel { get; set; }
-    /// <summary>
-    /// Times are kept as strings exactly as received; no date parsing happens on this type.
-    /// </summary>
-    public string? SnoozeStart { get; set; }
-    public string? SnoozeEnd { get; set; }
-    public bool IsIndefinite { get; set; }
 }
 
 // --- Request / Response DTOs for specific actions ---
@@ -241,12 +215,6 @@ public class DeliverectHolidayDto
 public class DeliverectHolidaysResponseDto
 {
     [JsonPropertyName("holidays")]
-    public List<DeliverectHolidayDto> Holidays { get; set; } = new();
-}
-
-public class DeliverectUpdateHolidaysRequest
-{
-    public string? LocationId { get; set; }
     public List<DeliverectHolidayDto> Holidays { get; set; } = new();
 }
 

@@ -747,7 +747,7 @@ public static class DeliverectApiClient
                 new
                 {
                     locationId = locationId,
-                    holidays = updateRequest.Holidays ?? new List<JasmineLocalAPI.DTOs.DeliverectHolidayDto>()
+                    holidays = updateRequest.Holidays ?? new List<Jasmine.Deliverect.Core.DTOs.DeliverectHolidayDto>()
                 }
             }
         };
