@@ -129,17 +129,13 @@ public class DeliverectMenuSyncResultDto
 
 public class DeliverectFloorsSyncResultDto
 {
-    [JsonPropertyName("success")]
     public bool Success { get; set; }
-    [JsonPropertyName("message")]
     public string Message { get; set; } = string.Empty;
 }
 
 public class DeliverectTablesSyncResultDto
 {
-    [JsonPropertyName("success")]
     public bool Success { get; set; }
-    [JsonPropertyName("message")]
     public string Message { get; set; } = string.Empty;
 }
 

@@ -68,6 +68,5 @@ public class DeliverectOperationEventDto
 /// </summary>
 public class DeliverectOperationsListResponse
 {
-    [JsonPropertyName("operations")]
     public List<DeliverectOperationEventDto>? Operations { get; set; }
 }
