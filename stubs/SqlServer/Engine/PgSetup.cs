@@ -83,6 +83,21 @@ DO $$ BEGIN
   END IF;
 END $$;
 
+-- SQL Server converts character data to the number it is compared with or stored in
+DO $$ BEGIN
+  IF NOT EXISTS (SELECT 1 FROM pg_cast WHERE castsource = 'text'::regtype AND casttarget = 'bigint'::regtype) THEN
+    CREATE CAST (text AS bigint) WITH INOUT AS IMPLICIT;
+    CREATE CAST (text AS numeric) WITH INOUT AS IMPLICIT;
+    CREATE CAST (varchar AS bigint) WITH INOUT AS IMPLICIT;
+    CREATE CAST (varchar AS numeric) WITH INOUT AS IMPLICIT;
+    CREATE CAST (text AS integer) WITH INOUT AS ASSIGNMENT;
+    CREATE CAST (text AS smallint) WITH INOUT AS ASSIGNMENT;
+    CREATE CAST (text AS timestamp) WITH INOUT AS ASSIGNMENT;
+    CREATE CAST (text AS date) WITH INOUT AS ASSIGNMENT;
+    CREATE CAST (text AS uuid) WITH INOUT AS ASSIGNMENT;
+  END IF;
+END $$;
+
 -- bit is kept as smallint 0/1
 CREATE OR REPLACE FUNCTION tsql_bit(v numeric) RETURNS smallint LANGUAGE sql IMMUTABLE AS
 $$ SELECT CASE WHEN v IS NULL THEN NULL WHEN v <> 0 THEN 1 ELSE 0 END::smallint $$;
@@ -142,6 +157,8 @@ CREATE OR REPLACE FUNCTION tsum_int2(s integer, v smallint) RETURNS integer LANG
 $$ SELECT CASE WHEN v IS NULL THEN s WHEN s IS NULL THEN v ELSE s + v END $$;
 CREATE OR REPLACE FUNCTION tavg_acc(s numeric[], v numeric) RETURNS numeric[] LANGUAGE sql IMMUTABLE AS
 $$ SELECT CASE WHEN v IS NULL THEN s ELSE ARRAY[s[1] + v, s[2] + 1] END $$;
+CREATE OR REPLACE FUNCTION tavg_acc(s numeric[], v integer) RETURNS numeric[] LANGUAGE sql IMMUTABLE AS $$ SELECT tavg_acc(s, v::numeric) $$;
+CREATE OR REPLACE FUNCTION tavg_acc(s numeric[], v bigint) RETURNS numeric[] LANGUAGE sql IMMUTABLE AS $$ SELECT tavg_acc(s, v::numeric) $$;
 CREATE OR REPLACE FUNCTION tavg_int(s numeric[]) RETURNS integer LANGUAGE sql IMMUTABLE AS
 $$ SELECT CASE WHEN s[2] = 0 THEN NULL ELSE trunc(s[1] / s[2])::integer END $$;
 CREATE OR REPLACE FUNCTION tavg_bigint(s numeric[]) RETURNS bigint LANGUAGE sql IMMUTABLE AS

@@ -18,7 +18,7 @@ public sealed class PgSqlEngine : ISqlEngine
 
     public PgSqlEngine(string pgConnString)
     {
-        _csb = new NpgsqlConnectionStringBuilder(pgConnString);
+        _csb = new NpgsqlConnectionStringBuilder(pgConnString) { IncludeErrorDetail = true };
         // GETDATE() answers in this machine's time zone, as SQL Server answers in its host's.
         if (string.IsNullOrEmpty(_csb.Timezone) && TimeZoneInfo.Local.HasIanaId) _csb.Timezone = TimeZoneInfo.Local.Id;
         _ds = new Lazy<NpgsqlDataSource>(() => NpgsqlDataSource.Create(_csb.ConnectionString));

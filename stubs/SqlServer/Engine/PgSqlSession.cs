@@ -281,7 +281,9 @@ public sealed class PgSqlSession : ISqlSession
         var (specs, names) = await ResolveColumns(r, ps.Hints, b, ct);
         var sb = new StringBuilder($"COMMENT ON VIEW {view} IS {PgTranslator.Lit(ps.ViewName!)};");
         for (int i = 0; i < specs.Count; i++)
-            sb.Append($"COMMENT ON COLUMN {view}.\"{r.Cols[i].Name.Replace("\"", "\"\"")}\" IS {PgTranslator.Lit(specs[i].Decl + "|" + names[i])};");
+            // a numeric with no declared scale stays untyped: each query then takes the scale its values have
+            if (!(r.Cols[i].TypeName == "numeric" && specs[i].Precision == 38))
+                sb.Append($"COMMENT ON COLUMN {view}.\"{r.Cols[i].Name.Replace("\"", "\"\"")}\" IS {PgTranslator.Lit(specs[i].Decl + "|" + names[i])};");
         await RunPg(sb.ToString(), Array.Empty<string>(), b, ct);
     }
 
@@ -355,8 +357,11 @@ public sealed class PgSqlSession : ISqlSession
 
     // ---------------------------------------------------------------- PostgreSQL and results
 
+    static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1";
+
     async Task<PgResult> RunPg(string sql, IReadOnlyList<string> vars, Batch b, CancellationToken ct)
     {
+        if (Trace) Console.Error.WriteLine("[pg] " + sql);
         await using var cmd = new NpgsqlCommand(sql, _conn, _tx);
         foreach (var name in vars)
         {
