@@ -1,7 +1,9 @@
 #!/usr/bin/env bash
 # Starts PostgreSQL and the stand-ins in stubs/ on 127.0.0.1 (see README); safe to run again.
-# Ports: SQL Server stand-in 14330, outside services 5080, receipt printer 9110.
+# Ports: SQL Server stand-in 14330, outside services 5080, receipt printer 9110 (SQL_PORT,
+# OUTSIDE_PORT, PRINTER_PORT and PG_DB override them for a second set beside the first).
 set -euo pipefail
+SQL_PORT=${SQL_PORT:-14330} OUTSIDE_PORT=${OUTSIDE_PORT:-5080} PRINTER_PORT=${PRINTER_PORT:-9110} PG_DB=${PG_DB:-jasmine_pos}
 cd "$(dirname "$0")/.."
 mkdir -p .run
 
@@ -23,8 +25,8 @@ start() { # name port project [args...]
   echo "$name did not start; see .run/$name.log" >&2; cat ".run/$name.log" >&2; return 1
 }
 
-start sqlserver 14330 stubs/SqlServer/SqlServerStandIn.csproj \
-  --port 14330 --pg "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=jasmine_pos" \
+start sqlserver "$SQL_PORT" stubs/SqlServer/SqlServerStandIn.csproj \
+  --port "$SQL_PORT" --pg "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=$PG_DB" \
   --init 004_JasmineLocalAPI/Database/schema.sql
-start outside 5080 stubs/OutsideServices/OutsideServicesStandIn.csproj --port 5080
-start printer 9110 stubs/Printer/PrinterStandIn.csproj --port 9110 --out .run/printer
+start outside "$OUTSIDE_PORT" stubs/OutsideServices/OutsideServicesStandIn.csproj --port "$OUTSIDE_PORT"
+start printer "$PRINTER_PORT" stubs/Printer/PrinterStandIn.csproj --port "$PRINTER_PORT" --out .run/printer
