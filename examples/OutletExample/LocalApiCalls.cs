@@ -4,7 +4,7 @@ using Jasmine.Outlet.Core.Services;
 namespace OutletExample;
 
 /// <summary>
-/// The LocalAPI routes the client library has no method for (menu, WaiterPad, receipts), called
+/// The LocalAPI routes the client library has no method for (WaiterPad, receipts), called
 /// through the same client, so they share its address, API key and JSON options.
 /// </summary>
 public static class LocalApiCalls

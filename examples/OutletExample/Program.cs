@@ -39,37 +39,24 @@ if (update.IsDirectInstaller)
     Console.WriteLine(downloaded ? $"Installer saved: {installerPath}" : $"Installer download failed: {downloadError}");
 }
 
-// WaiterPad: two kitchen items from the menu, ordered and sent to the kitchen.
-var menu = await api.GetAsync<List<MenuItemCatalogDto>>("MenuManagement/GetListOfMenuItems");
-var picked = menu.Where(m => m.IsActive && m.Station_ID > 0).Take(2).ToList();
+// WaiterPad: two items for the kitchen station, ordered and sent to the kitchen.
+settings.StationId = 1;
+settings.StationNamePL = "Hot Kitchen";
+settings.StationNameSL = "المطبخ الساخن";
 var orderRequest = new CreateOrderWithDetailsRequest
 {
     Waiter_Name = "Example Waiter",
     Order_Upper_Line = "Table 1",
-    Items = picked.Select(m => new OrderItemDto
-    {
-        Menu_Category_Kind = m.Category_Kind,
-        Menu_Item_ID = m.Item_ID,
-        Menu_Item_Name_PL = m.Item_Name_PL,
-        Menu_Item_Name_SL = m.Item_Name_SL,
-        Ordered_Item_Qty = 2,
-        Ordered_Item_Cost = m.Cost,
-        Ordered_Item_Price = m.Price,
-        Ordered_Item_TaxedPrice = m.Taxed_Price,
-        Revenue_Account = m.Revenue_Account,
-        Cost_Account = m.Cost_Account,
-        Station_ID = m.Station_ID,
-    }).ToList(),
+    Items =
+    [
+        new OrderItemDto { Menu_Item_ID = 101, Menu_Item_Name_PL = "Chicken Shawarma", Menu_Item_Name_SL = "شاورما دجاج", Ordered_Item_Qty = 2, Ordered_Item_Price = 18m, Ordered_Item_TaxedPrice = 18.9m, Station_ID = settings.StationId },
+        new OrderItemDto { Menu_Item_ID = 102, Menu_Item_Name_PL = "Lentil Soup", Menu_Item_Name_SL = "شوربة عدس", Ordered_Item_Qty = 1, Ordered_Item_Price = 12m, Ordered_Item_TaxedPrice = 12.6m, Station_ID = settings.StationId },
+    ],
 };
 var created = await api.PostAsync<OrderOperationResultDto>("WaiterPad/CreateOrderWithDetails", orderRequest);
 Console.WriteLine($"Order created: #{created.Master_ID} seq {created.Order_Seq}, {created.TotalItemsQty} items, {created.Value_Net:0.00}");
 
-// KDS: the board of the station the first item goes to.
-var stations = await api.GetAsync<List<KitchenStationDto>>("KDS/GetKitchenStations");
-var station = stations.First(s => s.Station_ID == picked[0].Station_ID);
-settings.StationId = station.Station_ID;
-settings.StationNamePL = station.Station_Name_PL;
-settings.StationNameSL = station.Station_Name_SL;
+// KDS: the board of this screen's station.
 var kds = new KdsWorkspaceService(api) { GridColumns = settings.KdsGridColumns, GridRows = settings.KdsGridRows };
 var (boardOk, boardError, slots) = await kds.RefreshKdsBoardAsync(settings.StationId, resetToFirstPage: true);
 Console.WriteLine($"KDS board '{settings.GetActiveStationDisplayName()}': {(boardOk ? $"{kds.DisplayedOrdersCount} orders, page 1 of {kds.TotalPages}" : boardError)}");
