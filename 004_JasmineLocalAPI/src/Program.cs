@@ -1,5 +1,4 @@
 using JasmineLocalAPI.Helpers;
-using JasmineLocalAPI.Helpers.Signing;
 using JasmineLocalAPI.Middleware;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.HttpOverrides;
@@ -33,6 +32,7 @@ namespace JasmineLocalAPI
             // Initialize configuration and debug helpers
             StaticConfig.Initialize(builder.Configuration);
             DebugHelper.Configure(builder.Configuration);
+            Jasmine.Deliverect.Core.Services.DeliverectApiGateway.BaseUrlOverride = builder.Configuration["Deliverect:ApiBaseUrl"];
 
             // Add API controllers only (no MVC views or Razor pages)
             builder.Services.AddControllers()

@@ -1,4 +1,3 @@
-using JasmineLocalAPI.Models;
 using Microsoft.Extensions.Options;
 
 namespace JasmineLocalAPI.Helpers;

@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using System;
 using System.Linq;
 using System.Text.Json;
-using JasmineLocalAPI.Models.General;
 using JasmineLocalAPI.Helpers.Deliverect;
 using JasmineLocalAPI.Helpers;
 

@@ -1,0 +1,362 @@
+using System.Data;
+using System.Text;
+using JasmineLocalAPI.DTOs;
+using Microsoft.Data.SqlClient;
+
+namespace JasmineLocalAPI.Helpers
+{
+    /// <summary>
+    /// Read side of orders: masters (OrdersMasterView) and details (OrdersDetails) by filter
+    /// criteria, the KDS counts, and the receipt lines. Scope ids left null take the outlet's own
+    /// (AppConfig). A detail belongs to a station when its item is in MenusItemsInStations for
+    /// that station; it waits on a board while it is sent, not served and not voided.
+    /// </summary>
+    public static class OrdersFetcherHelper
+    {
+        private const string WaitingDetail = "d.isSent = 1 AND d.isServed = 0 AND d.isVoided = 0";
+
+        private const string StationItem = @"d.Item_ID IN (
+                SELECT s.Item_ID FROM MenusItemsInStations s
+                WHERE s.Customer_ID = d.Customer_ID AND s.Restaurant_ID = d.Restaurant_ID AND s.Station_ID = @Station_ID)";
+
+        private const string MasterColumns = @"
+                om.Master_ID, om.Order_Seq, om.Open_DateTime, om.Close_DateTime, om.Order_Kind,
+                om.Cashier_Name, om.Order_Upper_Line, om.Order_Downer_Line, om.Master_Remarks,
+                om.Order_ItemsQty, om.Value_Grand, om.Value_Net, om.Value_With_Tips,
+                om.Payments_Count, om.Payments_Value, om.DT_ID, om.Order_Origin, om.Waiter_Name,
+                om.Kitchen_Status, om.Working_Date, om.Financial_Status, om.Payments_Status,
+                om.Order_PayOption, om.Discount, om.Discount_Remarks, om.Value_After_Discount,
+                om.Value_With_Delivery_Charges, om.Delivery_Charges, om.Tax_VAT, om.Order_Selective_TAX,
+                om.Order_Tips, om.Customer_Cash, om.Customer_Change, om.Tentative_Cost,
+                om.Value_ExtraFees, om.Extra_Fees_Json, om.Driver_Name,
+                om.DC_Customer_Name, om.DC_Customer_Mobile, om.DC_Customer_Email,
+                om.Integrator_Name, om.Integrator_Order_ID, om.Platform_Channel_ID,
+                om.Channel_Order_ID, om.Channel_Order_Display_ID";
+
+        // ─── Masters ─────────────────────────────────────────────────────────
+
+        /// <summary>
+        /// Masters matching every criterion that is set, oldest first. Station_ID keeps masters with
+        /// a detail waiting at that station; OnlyWithUnservedItems keeps masters with any waiting detail.
+        /// </summary>
+        public static async Task<List<OrderMasterDto>> FetchOrdersMastersAsync(OrderMasterFilterCriteria criteria)
+        {
+            var masters = new List<OrderMasterDto>();
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync();
+
+            using var cmd = new SqlCommand { Connection = connection };
+            var sql = new StringBuilder("SELECT" + MasterColumns + @"
+                FROM OrdersMasterView om
+                WHERE om.Customer_ID = @Customer_ID AND om.Restaurant_ID = @Restaurant_ID AND om.Outlet_ID = @Outlet_ID");
+            AddScope(cmd, criteria.Customer_ID, criteria.Restaurant_ID, criteria.Outlet_ID);
+            AppendMasterFilters(cmd, sql, criteria);
+            sql.Append(" ORDER BY om.Open_DateTime ASC, om.Master_ID ASC;");
+            cmd.CommandText = sql.ToString();
+
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                masters.Add(ReadMaster(reader));
+            }
+            return masters;
+        }
+
+        /// <summary>
+        /// Number of masters with a detail waiting at the station (what the station board lists).
+        /// </summary>
+        public static Task<int> GetOrdersCountForStationAsync(long stationId, long? customerId, long? restaurantId, long? outletId)
+            => CountMastersAsync(new OrderMasterFilterCriteria
+            {
+                Customer_ID = customerId,
+                Restaurant_ID = restaurantId,
+                Outlet_ID = outletId,
+                Station_ID = stationId
+            });
+
+        /// <summary>
+        /// Number of masters with any detail waiting (what the packaging board lists).
+        /// </summary>
+        public static Task<int> GetOrdersCountForPackagingAsync(long? customerId, long? restaurantId, long? outletId)
+            => CountMastersAsync(new OrderMasterFilterCriteria
+            {
+                Customer_ID = customerId,
+                Restaurant_ID = restaurantId,
+                Outlet_ID = outletId,
+                OnlyWithUnservedItems = true
+            });
+
+        private static async Task<int> CountMastersAsync(OrderMasterFilterCriteria criteria)
+        {
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync();
+
+            using var cmd = new SqlCommand { Connection = connection };
+            var sql = new StringBuilder(@"SELECT COUNT(1) FROM OrdersMasterView om
+                WHERE om.Customer_ID = @Customer_ID AND om.Restaurant_ID = @Restaurant_ID AND om.Outlet_ID = @Outlet_ID");
+            AddScope(cmd, criteria.Customer_ID, criteria.Restaurant_ID, criteria.Outlet_ID);
+            AppendMasterFilters(cmd, sql, criteria);
+            cmd.CommandText = sql.ToString();
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync());
+        }
+
+        private static void AppendMasterFilters(SqlCommand cmd, StringBuilder sql, OrderMasterFilterCriteria c)
+        {
+            if (c.Master_ID.HasValue)
+            {
+                sql.Append(" AND om.Master_ID = @Master_ID");
+                cmd.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = c.Master_ID.Value;
+            }
+            if (!string.IsNullOrWhiteSpace(c.Waiter_Name))
+            {
+                sql.Append(" AND om.Waiter_Name = @Waiter_Name");
+                cmd.Parameters.Add("@Waiter_Name", SqlDbType.NVarChar, 100).Value = c.Waiter_Name.Trim();
+            }
+            if (!string.IsNullOrWhiteSpace(c.DT_ID))
+            {
+                sql.Append(" AND CAST(om.DT_ID AS NVARCHAR(50)) = @DT_ID");
+                cmd.Parameters.Add("@DT_ID", SqlDbType.NVarChar, 50).Value = c.DT_ID.Trim();
+            }
+            if (c.Order_Kind.HasValue)
+            {
+                sql.Append(" AND om.Order_Kind = @Order_Kind");
+                cmd.Parameters.Add("@Order_Kind", SqlDbType.BigInt).Value = c.Order_Kind.Value;
+            }
+            if (!string.IsNullOrWhiteSpace(c.Financial_Status))
+            {
+                sql.Append(" AND om.Financial_Status = @Financial_Status");
+                cmd.Parameters.Add("@Financial_Status", SqlDbType.NVarChar, 50).Value = c.Financial_Status.Trim();
+            }
+            if (!string.IsNullOrWhiteSpace(c.Kitchen_Status))
+            {
+                sql.Append(" AND om.Kitchen_Status = @Kitchen_Status");
+                cmd.Parameters.Add("@Kitchen_Status", SqlDbType.NVarChar, 50).Value = c.Kitchen_Status.Trim();
+            }
+            if (!string.IsNullOrWhiteSpace(c.Working_Date) && DateTime.TryParse(c.Working_Date, out var workingDate))
+            {
+                sql.Append(" AND om.Working_Date = @Working_Date");
+                cmd.Parameters.Add("@Working_Date", SqlDbType.Date).Value = workingDate.Date;
+            }
+            if (c.Order_Origin.HasValue)
+            {
+                sql.Append(" AND om.Order_Origin = @Order_Origin");
+                cmd.Parameters.Add("@Order_Origin", SqlDbType.Int).Value = c.Order_Origin.Value;
+            }
+            if (c.Station_ID.HasValue)
+            {
+                sql.Append(@" AND EXISTS (SELECT 1 FROM OrdersDetails d
+                    WHERE d.Customer_ID = om.Customer_ID AND d.Restaurant_ID = om.Restaurant_ID
+                      AND d.Outlet_ID = om.Outlet_ID AND d.Master_ID = om.Master_ID
+                      AND " + WaitingDetail + " AND " + StationItem + ")");
+                cmd.Parameters.Add("@Station_ID", SqlDbType.BigInt).Value = c.Station_ID.Value;
+            }
+            if (c.OnlyWithUnservedItems)
+            {
+                sql.Append(@" AND EXISTS (SELECT 1 FROM OrdersDetails d
+                    WHERE d.Customer_ID = om.Customer_ID AND d.Restaurant_ID = om.Restaurant_ID
+                      AND d.Outlet_ID = om.Outlet_ID AND d.Master_ID = om.Master_ID
+                      AND " + WaitingDetail + ")");
+            }
+        }
+
+        private static OrderMasterDto ReadMaster(SqlDataReader r)
+        {
+            var discount = Dec(r, "Discount");
+            return new OrderMasterDto
+            {
+                Master_ID = Long(r, "Master_ID"),
+                Order_Seq = Long(r, "Order_Seq"),
+                Open_DateTime = Date(r, "Open_DateTime") ?? DateTime.MinValue,
+                Close_DateTime = Date(r, "Close_DateTime"),
+                Order_Kind = Long(r, "Order_Kind"),
+                Cashier_Name = Str(r, "Cashier_Name"),
+                Order_Upper_Line = Str(r, "Order_Upper_Line"),
+                Order_Downer_Line = Str(r, "Order_Downer_Line"),
+                Master_Remarks = Str(r, "Master_Remarks"),
+                Order_ItemsQty = (int)Long(r, "Order_ItemsQty"),
+                Value_Grand = Dec(r, "Value_Grand") ?? 0m,
+                Value_Net = Dec(r, "Value_Net") ?? 0m,
+                Value_With_Tips = Dec(r, "Value_With_Tips") ?? 0m,
+                Payments_Count = (int)Long(r, "Payments_Count"),
+                Payments_Value = Dec(r, "Payments_Value") ?? 0m,
+                DT_ID = Str(r, "DT_ID"),
+                Order_Origin = Str(r, "Order_Origin"),
+                Waiter_Name = Str(r, "Waiter_Name"),
+                Kitchen_Status = Str(r, "Kitchen_Status"),
+                Working_Date = Date(r, "Working_Date")?.ToString("yyyy-MM-dd"),
+                Financial_Status = Str(r, "Financial_Status") ?? string.Empty,
+                Payments_Status = Str(r, "Payments_Status") ?? string.Empty,
+                Order_PayOption = Str(r, "Order_PayOption"),
+                Discount = discount,
+                Discount_Amount = discount,
+                Discount_Remarks = Str(r, "Discount_Remarks"),
+                Value_After_Discount = Dec(r, "Value_After_Discount"),
+                Value_With_Delivery_Charges = Dec(r, "Value_With_Delivery_Charges"),
+                Delivery_Charges = Dec(r, "Delivery_Charges"),
+                Tax_VAT = Dec(r, "Tax_VAT"),
+                Order_Selective_TAX = Dec(r, "Order_Selective_TAX"),
+                Order_Tips = Dec(r, "Order_Tips"),
+                Customer_Cash = Dec(r, "Customer_Cash"),
+                Customer_Change = Dec(r, "Customer_Change"),
+                Tentative_Cost = Dec(r, "Tentative_Cost"),
+                Value_ExtraFees = Dec(r, "Value_ExtraFees"),
+                Extra_Fees_Json = Str(r, "Extra_Fees_Json"),
+                Driver_Name = Str(r, "Driver_Name"),
+                DC_Customer_Name = Str(r, "DC_Customer_Name"),
+                DC_Customer_Mobile = Str(r, "DC_Customer_Mobile"),
+                DC_Customer_Email = Str(r, "DC_Customer_Email"),
+                Integrator_Name = Str(r, "Integrator_Name"),
+                Integrator_Order_ID = Str(r, "Integrator_Order_ID"),
+                Platform_Channel_ID = r.IsDBNull(r.GetOrdinal("Platform_Channel_ID")) ? null : (int)Long(r, "Platform_Channel_ID"),
+                Channel_Order_ID = Str(r, "Channel_Order_ID"),
+                Channel_Order_Display_ID = Str(r, "Channel_Order_Display_ID")
+            };
+        }
+
+        // ─── Details ─────────────────────────────────────────────────────────
+
+        /// <summary>
+        /// Detail rows matching every criterion that is set, in Detail_ID order. OnlyActive (the
+        /// default) leaves voided rows out; Station_ID keeps the station's items; OnlySent and
+        /// OnlyUnserved narrow by the sent and served flags; OnlyMastersWithUnservedItems keeps the
+        /// rows of masters that still have a waiting detail.
+        /// </summary>
+        public static async Task<List<OrderDetailDto>> FetchOrdersDetailsAsync(OrderDetailFilterCriteria criteria)
+        {
+            var details = new List<OrderDetailDto>();
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync();
+
+            using var cmd = new SqlCommand { Connection = connection };
+            var sql = new StringBuilder(@"
+                SELECT d.Added_By, d.Master_ID, d.Detail_ID, d.Item_ID, d.Item_Qty, d.Item_Price, d.Item_TaxedPrice,
+                       d.isServed, d.isSent, d.isVoided, d.Added_DateTime, d.Sent_By, d.Sent_DateTime,
+                       d.AddOns_Names_PL, d.AddOns_Names_SL, d.Remarks, d.Seat_No, d.Integrator_Line_ID, d.Item_PLU,
+                       d.Item_Name_PL, d.Item_Name_SL
+                FROM OrdersDetails d
+                WHERE d.Customer_ID = @Customer_ID AND d.Restaurant_ID = @Restaurant_ID AND d.Outlet_ID = @Outlet_ID");
+            AddScope(cmd, criteria.Customer_ID, criteria.Restaurant_ID, criteria.Outlet_ID);
+
+            if (criteria.Master_ID.HasValue)
+            {
+                sql.Append(" AND d.Master_ID = @Master_ID");
+                cmd.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = criteria.Master_ID.Value;
+            }
+            if (criteria.Master_IDs != null && criteria.Master_IDs.Count > 0)
+            {
+                var names = new List<string>();
+                for (int i = 0; i < criteria.Master_IDs.Count; i++)
+                {
+                    names.Add("@Master_ID_" + i);
+                    cmd.Parameters.Add("@Master_ID_" + i, SqlDbType.BigInt).Value = criteria.Master_IDs[i];
+                }
+                sql.Append(" AND d.Master_ID IN (" + string.Join(", ", names) + ")");
+            }
+            if (criteria.Detail_ID.HasValue)
+            {
+                sql.Append(" AND d.Detail_ID = @Detail_ID");
+                cmd.Parameters.Add("@Detail_ID", SqlDbType.BigInt).Value = criteria.Detail_ID.Value;
+            }
+            if (criteria.OnlyActive == true)
+            {
+                sql.Append(" AND d.isVoided = 0");
+            }
+            if (criteria.Station_ID.HasValue)
+            {
+                sql.Append(" AND " + StationItem);
+                cmd.Parameters.Add("@Station_ID", SqlDbType.BigInt).Value = criteria.Station_ID.Value;
+            }
+            if (criteria.OnlySent == true)
+            {
+                sql.Append(" AND d.isSent = 1");
+            }
+            if (criteria.OnlyUnserved == true)
+            {
+                sql.Append(" AND d.isServed = 0");
+            }
+            if (criteria.OnlyMastersWithUnservedItems)
+            {
+                sql.Append(@" AND EXISTS (SELECT 1 FROM OrdersDetails w
+                    WHERE w.Customer_ID = d.Customer_ID AND w.Restaurant_ID = d.Restaurant_ID
+                      AND w.Outlet_ID = d.Outlet_ID AND w.Master_ID = d.Master_ID
+                      AND w.isSent = 1 AND w.isServed = 0 AND w.isVoided = 0)");
+            }
+            sql.Append(" ORDER BY d.Master_ID ASC, d.Detail_ID ASC;");
+            cmd.CommandText = sql.ToString();
+
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                string namePl = Str(reader, "Item_Name_PL") ?? string.Empty;
+                string nameSl = Str(reader, "Item_Name_SL") ?? string.Empty;
+                details.Add(new OrderDetailDto
+                {
+                    Added_By = Str(reader, "Added_By") ?? string.Empty,
+                    Master_ID = Long(reader, "Master_ID"),
+                    Detail_ID = Long(reader, "Detail_ID"),
+                    Item_ID = Long(reader, "Item_ID"),
+                    Item_Qty = Dec(reader, "Item_Qty") ?? 0m,
+                    Item_Price = Dec(reader, "Item_Price") ?? 0m,
+                    Item_TaxedPrice = Dec(reader, "Item_TaxedPrice") ?? 0m,
+                    isServed = Bool(reader, "isServed"),
+                    isSent = Bool(reader, "isSent"),
+                    isVoided = Bool(reader, "isVoided"),
+                    Added_DateTime = Date(reader, "Added_DateTime") ?? DateTime.MinValue,
+                    Sent_By = Str(reader, "Sent_By"),
+                    Sent_DateTime = Date(reader, "Sent_DateTime"),
+                    AddOns_Names_PL = Str(reader, "AddOns_Names_PL"),
+                    AddOns_Names_SL = Str(reader, "AddOns_Names_SL"),
+                    Remarks = Str(reader, "Remarks"),
+                    Seat_No = Str(reader, "Seat_No"),
+                    Integrator_Line_ID = Str(reader, "Integrator_Line_ID"),
+                    Item_PLU = Str(reader, "Item_PLU"),
+                    Item_Name_PL = namePl,
+                    Item_Name_SL = nameSl,
+                    Displayed_Name_PL = namePl,
+                    Displayed_Name_SL = nameSl
+                });
+            }
+            return details;
+        }
+
+        // ─── Shared ──────────────────────────────────────────────────────────
+
+        private static void AddScope(SqlCommand cmd, long? customerId, long? restaurantId, long? outletId)
+        {
+            cmd.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId ?? AppConfig.Customer_ID;
+            cmd.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId ?? AppConfig.Restaurant_ID;
+            cmd.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId ?? AppConfig.Outlet_ID;
+        }
+
+        // Column readers by name that accept whichever numeric or text type the column has.
+        private static string? Str(SqlDataReader r, string name)
+        {
+            int i = r.GetOrdinal(name);
+            return r.IsDBNull(i) ? null : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static long Long(SqlDataReader r, string name)
+        {
+            int i = r.GetOrdinal(name);
+            return r.IsDBNull(i) ? 0 : Convert.ToInt64(r.GetValue(i));
+        }
+
+        private static decimal? Dec(SqlDataReader r, string name)
+        {
+            int i = r.GetOrdinal(name);
+            return r.IsDBNull(i) ? null : Convert.ToDecimal(r.GetValue(i));
+        }
+
+        private static bool Bool(SqlDataReader r, string name)
+        {
+            int i = r.GetOrdinal(name);
+            return !r.IsDBNull(i) && Convert.ToBoolean(r.GetValue(i));
+        }
+
+        private static DateTime? Date(SqlDataReader r, string name)
+        {
+            int i = r.GetOrdinal(name);
+            return r.IsDBNull(i) ? null : Convert.ToDateTime(r.GetValue(i));
+        }
+    }
+}
