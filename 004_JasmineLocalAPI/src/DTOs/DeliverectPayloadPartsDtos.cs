@@ -332,6 +332,48 @@ namespace JasmineLocalAPI.DTOs
     }
 
     // -----------------------------------------------------------------------
+    // Outbound store-status and snooze payloads (fields left null are not sent)
+    // -----------------------------------------------------------------------
+
+    public class DeliverectStoreStatusPayload
+    {
+        [JsonPropertyName("isActive")]
+        public bool IsActive { get; set; }
+
+        [JsonPropertyName("preparationTimeDelay")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public int? PreparationTimeDelay { get; set; }
+
+        [JsonPropertyName("channelLinks")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public List<string>? ChannelLinks { get; set; }
+
+        [JsonPropertyName("disableAt")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? DisableAt { get; set; }
+    }
+
+    public class DeliverectSnoozePayload
+    {
+        [JsonPropertyName("account")]
+        public string Account { get; set; } = string.Empty;
+
+        [JsonPropertyName("location")]
+        public string Location { get; set; } = string.Empty;
+
+        [JsonPropertyName("plus")]
+        public List<string> Plus { get; set; } = new();
+
+        [JsonPropertyName("snoozeStart")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? SnoozeStart { get; set; }
+
+        [JsonPropertyName("snoozeEnd")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? SnoozeEnd { get; set; }
+    }
+
+    // -----------------------------------------------------------------------
     // Schema provisioning
     // -----------------------------------------------------------------------
 

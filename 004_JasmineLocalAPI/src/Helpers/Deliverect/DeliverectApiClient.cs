@@ -90,7 +90,7 @@ public static class DeliverectApiClient
     /// POST https://api.staging.deliverect.com/updateStoreStatus/{locationId}
     /// </summary>
     public static async Task<(string ErrorCode, string ErrorMessage)> UpdateStoreStatusAsync(
-        DeliverectStoreStatusRequest request,
+        JasmineLocalAPI.DTOs.DeliverectStoreStatusRequest request,
         string? locationIdOverride = null)
     {
         string locationId = !string.IsNullOrWhiteSpace(locationIdOverride) ? locationIdOverride : AppConfig.Deliverect_Location_ID;
@@ -566,19 +566,19 @@ public static class DeliverectApiClient
         // Reuse the exact payload builder the scheduled sync uses
         var menuResult = await DeliverectMenuBuilder.BuildMenuPayloadAsync(menuIdOverride, syncPromotionalPrices);
         // A build failure returns before any credentials are built or any request is sent.
-        if (menuResult.ErrorCode != "Success" || menuResult.Payload == null)
-            return ("BuildFailed", $"Menu assembly failed: {menuResult.ErrorMessage}", string.Empty, string.Empty, 0, 0, 0);
+        if (menuResult.status != "Success" || menuResult.payload == null)
+            return ("BuildFailed", $"Menu assembly failed: {menuResult.message}", string.Empty, string.Empty, 0, 0, 0);
 
         try
         {
             var credentials = DeliverectAuthHelper.BuildCredentials();
-            // The body sent is menuResult.RequestBody, the already serialized text from the menu
+            // The body sent is menuResult.jsonRaw, the already serialized text from the menu
             // builder, not a new serialization of Payload.
-            var response = await SendAsync(credentials, HttpMethod.Post, "/productAndCategories", menuResult.RequestBody);
+            var response = await SendAsync(credentials, HttpMethod.Post, "/productAndCategories", menuResult.jsonRaw);
             if (!response.IsSuccess)
             {
                 DebugHelper.Print("Deliverect Sync Menu Error: {0}", response.ErrorMessage);
-                return (response.ErrorCode!, response.ErrorMessage!, string.Empty, response.Body, menuResult.MenuId, menuResult.ProductCount, menuResult.CategoryCount);
+                return (response.ErrorCode!, response.ErrorMessage!, string.Empty, response.Body, menuResult.menuId, menuResult.productsCount, menuResult.categoriesCount);
             }
 
             // Extract jobId / id from the response if present
@@ -595,16 +595,16 @@ public static class DeliverectApiClient
             }
             catch { /* ignore parse errors of the success response */ }
 
-            string successMsg = $"Menu synchronized successfully. Products: {menuResult.ProductCount}, Categories: {menuResult.CategoryCount}.";
+            string successMsg = $"Menu synchronized successfully. Products: {menuResult.productsCount}, Categories: {menuResult.categoriesCount}.";
             DebugHelper.Print("Deliverect Menu Sync Success for Location {0}. Job ID: {1}", AppConfig.Deliverect_Location_ID, jobId);
-            return ("Success", successMsg, jobId, response.Body, menuResult.MenuId, menuResult.ProductCount, menuResult.CategoryCount);
+            return ("Success", successMsg, jobId, response.Body, menuResult.menuId, menuResult.productsCount, menuResult.categoriesCount);
         }
         catch (Exception ex)
         {
             DebugHelper.Print("Deliverect Menu Sync Exception: {0}", ex);
             // On an exception the menu id is kept, but the product and category counts are
             // reported as 0.
-            return ("Exception", $"Failed to synchronize menu to Deliverect: {ex.Message}", string.Empty, string.Empty, menuResult.MenuId, 0, 0);
+            return ("Exception", $"Failed to synchronize menu to Deliverect: {ex.Message}", string.Empty, string.Empty, menuResult.menuId, 0, 0);
         }
     }
 
@@ -646,7 +646,7 @@ public static class DeliverectApiClient
     /// Updates opening hours for the specified location (triggerUpdate publishes the change).
     /// POST https://api.staging.deliverect.com/locations/openingHours
     /// </summary>
-    public static async Task<(string ErrorCode, string ErrorMessage)> UpdateOpeningHoursAsync(DeliverectUpdateOpeningHoursRequest updateRequest)
+    public static async Task<(string ErrorCode, string ErrorMessage)> UpdateOpeningHoursAsync(JasmineLocalAPI.DTOs.DeliverectUpdateOpeningHoursRequest updateRequest)
     {
         if (updateRequest == null || updateRequest.OpeningHours == null)
             return ("InvalidParameters", "Request or OpeningHours list is null.");

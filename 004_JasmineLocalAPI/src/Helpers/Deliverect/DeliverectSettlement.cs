@@ -73,8 +73,8 @@ ORDER BY Master_ID;
         await DeliverectTrackerHelper.WriteTransitionAsync(
             connection, transaction, customerId, restaurantId, outletId, masterId, orderSeq,
             request.Integrator_Order_ID, 10, "Webhook Inbound", "Deliverect",
-            channelId: intake.ChannelDisplayId, channelName: intake.ChannelName,
-            raw: intake.RawPayload);
+            channelOrderDisplayId: intake.ChannelDisplayId, channelName: intake.ChannelName,
+            rawPayload: intake.RawPayload);
 
         // An order is flagged for staff when it is not auto-accepted or when a prepaid delivery
         // company must be picked by hand. Only the second case stores a reason text.
@@ -170,7 +170,7 @@ WHERE om.Customer_ID = @CustomerId AND om.Restaurant_ID = @RestaurantId AND om.O
             (companyId, companyName, accountId) = await DeliveryCompaniesCloudService
                 .ResolveCompanyFromLocalDbAsync(
                     connection, customerId, restaurantId, channelLink, platformChannelId, channelName,
-                    excludeIntegratorId: null, requireAccountReady: true);
+                    transaction: null, requireMappedAccount: true);
             // Automatic matching by channel link, channel id or name must yield both a company and
             // a ready receivables account. Otherwise the staff's explicit choice is used.
             if (companyId <= 0 || accountId <= 0)
