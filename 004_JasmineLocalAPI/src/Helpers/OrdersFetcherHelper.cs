@@ -319,6 +319,297 @@ namespace JasmineLocalAPI.Helpers
             return details;
         }
 
+        // ─── Receipt lines ───────────────────────────────────────────────────
+
+        /// <summary>
+        /// The order's live lines for a receipt: equal units (same item, add-ons and taxed price)
+        /// are one line with their count and summed amount, in the order first added. Add-on
+        /// names follow the item name on lines of their own.
+        /// </summary>
+        public static async Task<List<ReceiptLineDto>> FetchReceiptLinesAsync(long masterId, CancellationToken cancellationToken = default)
+        {
+            var lines = new List<(long ItemId, string NamePl, string NameSl, decimal Price, int Qty, decimal Amount)>();
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync(cancellationToken);
+
+            using var cmd = new SqlCommand(@"
+                SELECT d.Item_ID, d.Item_Name_PL, d.Item_Name_SL, d.AddOns_Names_PL, d.AddOns_Names_SL, d.Item_TaxedPrice, d.Item_Qty
+                FROM OrdersDetails d
+                WHERE d.Customer_ID = @Customer_ID AND d.Restaurant_ID = @Restaurant_ID AND d.Outlet_ID = @Outlet_ID
+                  AND d.Master_ID = @Master_ID AND d.isVoided = 0
+                ORDER BY d.Detail_ID ASC;", connection);
+            AddScope(cmd, null, null, null);
+            cmd.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
+
+            using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
+            while (await reader.ReadAsync(cancellationToken))
+            {
+                long itemId = Long(reader, "Item_ID");
+                string namePl = WithAddOns(Str(reader, "Item_Name_PL"), Str(reader, "AddOns_Names_PL"));
+                string nameSl = WithAddOns(Str(reader, "Item_Name_SL"), Str(reader, "AddOns_Names_SL"));
+                decimal price = Dec(reader, "Item_TaxedPrice") ?? 0m;
+                int qty = Math.Max(1, (int)(Dec(reader, "Item_Qty") ?? 1m));
+
+                int at = lines.FindIndex(l => l.ItemId == itemId && l.NamePl == namePl && l.NameSl == nameSl && l.Price == price);
+                if (at < 0)
+                    lines.Add((itemId, namePl, nameSl, price, qty, price * qty));
+                else
+                    lines[at] = (itemId, namePl, nameSl, price, lines[at].Qty + qty, lines[at].Amount + price * qty);
+            }
+
+            return lines.Select(l => new ReceiptLineDto(l.NamePl, l.NameSl, l.Qty, l.Amount)).ToList();
+        }
+
+        private static string WithAddOns(string? name, string? addOns)
+        {
+            var parts = (addOns ?? string.Empty).Split('#', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            return parts.Length == 0 ? name ?? string.Empty : (name ?? string.Empty) + "\r\n" + string.Join("\r\n", parts.Select(a => "+ " + a));
+        }
+
+        // ─── Omni-channel (Deliverect) masters ───────────────────────────────
+
+        /// <summary>
+        /// Masters as vw_OmniChannelOrdersOperational shows them (header plus the intake's
+        /// operational fields), by the same criteria as FetchOrdersMastersAsync, oldest first.
+        /// </summary>
+        public static async Task<List<OrderMasterDto>> FetchOmniChannelOrdersMastersAsync(OrderMasterFilterCriteria criteria)
+        {
+            var masters = new List<OrderMasterDto>();
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync();
+
+            using var cmd = new SqlCommand { Connection = connection };
+            var sql = new StringBuilder(OmniSelect);
+            AddScope(cmd, criteria.Customer_ID, criteria.Restaurant_ID, criteria.Outlet_ID);
+            AppendMasterFilters(cmd, sql, criteria);
+            sql.Append(" ORDER BY om.Open_DateTime ASC, om.Master_ID ASC;");
+            cmd.CommandText = sql.ToString();
+
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                masters.Add(ReadOmniMaster(reader));
+            }
+            return masters;
+        }
+
+        /// <summary>
+        /// One omni-channel master, or null; orderOrigin, when given, must match too.
+        /// </summary>
+        public static async Task<OrderMasterDto?> FetchSingleOmniChannelOrderMasterAsync(
+            long masterId, long customerId, long restaurantId, long outletId, int? orderOrigin)
+        {
+            var found = await FetchOmniChannelOrdersMastersAsync(new OrderMasterFilterCriteria
+            {
+                Customer_ID = customerId,
+                Restaurant_ID = restaurantId,
+                Outlet_ID = outletId,
+                Master_ID = masterId,
+                Order_Origin = orderOrigin
+            });
+            return found.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Whether the channel said the order was already paid, read from the intake payload kept
+        /// in the tracker (the operational row is gone once an order is closed); null when unknown.
+        /// </summary>
+        public static async Task<bool?> FetchHistoryIntakePaidFlagAsync(long masterId, CancellationToken cancellationToken = default)
+        {
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync(cancellationToken);
+            using var cmd = new SqlCommand(@"
+                SELECT TOP (1) JSON_VALUE(t.Raw_Payload, '$.orderIsAlreadyPaid')
+                FROM DeliverectOrdersTracker t
+                WHERE t.Customer_ID = @Customer_ID AND t.Restaurant_ID = @Restaurant_ID AND t.Outlet_ID = @Outlet_ID
+                  AND t.Master_ID = @Master_ID AND t.New_Status = 10 AND ISJSON(t.Raw_Payload) = 1
+                ORDER BY t.Tracker_ID ASC;", connection);
+            AddScope(cmd, null, null, null);
+            cmd.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
+
+            var value = await cmd.ExecuteScalarAsync(cancellationToken) as string;
+            return bool.TryParse(value, out var paid) ? paid : null;
+        }
+
+        private const string OmniSelect = @"
+                SELECT om.*,
+                       CAST(CASE WHEN EXISTS (SELECT 1 FROM DeliverectOrdersTracker t
+                            WHERE t.Customer_ID = om.Customer_ID AND t.Restaurant_ID = om.Restaurant_ID
+                              AND t.Outlet_ID = om.Outlet_ID AND t.Master_ID = om.Master_ID
+                              AND t.Notify_After_Utc IS NOT NULL) THEN 1 ELSE 0 END AS BIT) AS Channel_Update_Pending
+                FROM vw_OmniChannelOrdersOperational om
+                WHERE om.Customer_ID = @Customer_ID AND om.Restaurant_ID = @Restaurant_ID AND om.Outlet_ID = @Outlet_ID";
+
+        private static OrderMasterDto ReadOmniMaster(SqlDataReader r)
+        {
+            var m = ReadMaster(r);
+            m.Discount_Amount = Dec(r, "Discount_Amount");
+            m.Pickup_Time = Str(r, "Pickup_Time");
+            m.Delivery_Time = Str(r, "Delivery_Time");
+            m.Delivery_Is_Asap = r.IsDBNull(r.GetOrdinal("Delivery_Is_Asap")) ? null : Bool(r, "Delivery_Is_Asap");
+            m.Courier_Delivery_By = Str(r, "Courier_Delivery_By");
+            m.Courier_Name = Str(r, "Courier_Name");
+            m.Courier_Phone = Str(r, "Courier_Phone");
+            m.Customer_Access_Code = Str(r, "Customer_Access_Code");
+            m.Address_Street = Str(r, "Address_Street");
+            m.Address_Area = Str(r, "Address_Area");
+            m.Address_City = Str(r, "Address_City");
+            m.Address_Notes = Str(r, "Address_Notes");
+            m.Bag_Fee = Dec(r, "Bag_Fee");
+            m.Service_Charge = Dec(r, "Service_Charge");
+            m.Small_Order_Fee = Dec(r, "Small_Order_Fee");
+            m.Delivery_Cost = Dec(r, "Delivery_Cost");
+            m.Customer_Tip = Dec(r, "Customer_Tip");
+            m.Driver_Tip = Dec(r, "Driver_Tip");
+            m.Order_Notes = Str(r, "Order_Notes");
+            m.Order_Is_Already_Paid = r.IsDBNull(r.GetOrdinal("Order_Is_Already_Paid")) ? null : Bool(r, "Order_Is_Already_Paid");
+            m.Payment_Amount = Dec(r, "Payment_Amount");
+            m.Payment_Due = Dec(r, "Payment_Due");
+            m.Payment_Type = (int)Long(r, "Payment_Type");
+            m.Payment_Rebate = Dec(r, "Payment_Rebate");
+            m.Restaurant_Must_Collect = Bool(r, "Restaurant_Must_Collect");
+            m.Collect_Amount = Dec(r, "Collect_Amount") ?? 0m;
+            m.Channel_Update_Pending = Bool(r, "Channel_Update_Pending");
+            return m;
+        }
+
+        // ─── Order history (Deliverect orders) ───────────────────────────────
+
+        private const int HistoryPageSize = 50;
+
+        /// <summary>
+        /// One page (50, newest first) of this outlet's Deliverect orders (Order_Origin 4). Dates:
+        /// "current" is the working date of POSGeneralSettings (today without one), "previous" the day
+        /// before, "custom" From..To; a Reference finds its order on any date (local: Order_Seq,
+        /// sequence: Master_ID, platform: the channel's order id or display id). Outcomes:
+        /// completed = closed and not forced; closed = financially closed; forced = forced closed;
+        /// cancelled = forced closed by the channel's cancellation; rejected = forced closed here;
+        /// awaiting = a cancellation after close waiting for financial review. Settlement: platform =
+        /// closed to a delivery company, cashier = closed without one.
+        /// </summary>
+        public static async Task<OrderHistoryResult> FetchOrderHistoryAsync(OrderHistoryQuery filter, CancellationToken cancellationToken = default)
+        {
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync(cancellationToken);
+
+            using var cmd = new SqlCommand { Connection = connection };
+            AddScope(cmd, null, null, null);
+
+            DateTime? workingDate = null, from = null, to = null;
+            var where = new StringBuilder();
+            if (!string.IsNullOrWhiteSpace(filter.Reference))
+            {
+                string reference = filter.Reference.Trim();
+                if (filter.ReferenceType == "platform")
+                {
+                    where.Append(" AND (om.Channel_Order_Display_ID = @Reference OR om.Channel_Order_ID = @Reference OR om.Integrator_Order_ID = @Reference)");
+                    cmd.Parameters.Add("@Reference", SqlDbType.NVarChar, 100).Value = reference;
+                }
+                else
+                {
+                    where.Append(filter.ReferenceType == "sequence" ? " AND om.Master_ID = @Reference" : " AND om.Order_Seq = @Reference");
+                    cmd.Parameters.Add("@Reference", SqlDbType.BigInt).Value = long.Parse(reference);
+                }
+            }
+            else if (filter.DateMode == "custom")
+            {
+                from = filter.From!.Value.ToDateTime(TimeOnly.MinValue);
+                to = filter.To!.Value.ToDateTime(TimeOnly.MinValue);
+                where.Append(" AND om.Working_Date >= @From AND om.Working_Date < @ToNext");
+                cmd.Parameters.Add("@From", SqlDbType.Date).Value = from.Value;
+                cmd.Parameters.Add("@ToNext", SqlDbType.Date).Value = to.Value.AddDays(1);
+            }
+            else
+            {
+                using (var dateCmd = new SqlCommand(@"
+                    SELECT TOP (1) Working_Date FROM POSGeneralSettings
+                    WHERE Customer_ID = @Customer_ID AND Restaurant_ID = @Restaurant_ID AND Outlet_ID = @Outlet_ID;", connection))
+                {
+                    AddScope(dateCmd, null, null, null);
+                    var o = await dateCmd.ExecuteScalarAsync(cancellationToken);
+                    workingDate = o != null && o != DBNull.Value ? Convert.ToDateTime(o).Date : DateTime.Today;
+                }
+                if (filter.DateMode == "previous") workingDate = workingDate.Value.AddDays(-1);
+                where.Append(" AND om.Working_Date = @Working_Date");
+                cmd.Parameters.Add("@Working_Date", SqlDbType.Date).Value = workingDate.Value;
+            }
+
+            where.Append(filter.Outcome switch
+            {
+                "closed" => " AND om.Financial_Status = 'Closed'",
+                "forced" => " AND om.Kitchen_Status = 'Forced Closed'",
+                "cancelled" => " AND om.Kitchen_Status = 'Forced Closed' AND " + Cancelled,
+                "rejected" => " AND om.Kitchen_Status = 'Forced Closed' AND NOT " + Cancelled,
+                "awaiting" => " AND " + AwaitingReview,
+                _ => " AND om.Financial_Status = 'Closed' AND om.Kitchen_Status <> 'Forced Closed'"
+            });
+            if (filter.Settlement == "platform") where.Append(" AND ISNULL(om.Company_ID, 0) > 0");
+            if (filter.Settlement == "cashier") where.Append(" AND ISNULL(om.Company_ID, 0) = 0");
+            if (filter.Fulfillment.HasValue)
+            {
+                where.Append(" AND om.Order_Kind = @Order_Kind");
+                cmd.Parameters.Add("@Order_Kind", SqlDbType.BigInt).Value = filter.Fulfillment.Value;
+            }
+            if (filter.Platform.HasValue)
+            {
+                where.Append(" AND om.Platform_Channel_ID = @Platform");
+                cmd.Parameters.Add("@Platform", SqlDbType.Int).Value = filter.Platform.Value;
+            }
+
+            cmd.CommandText = @"
+                SELECT om.Master_ID, om.Order_Seq, om.Order_Kind, om.Order_Upper_Line, om.Order_Downer_Line,
+                       om.Working_Date, om.Close_DateTime, om.Value_Net, om.Order_Tips, om.Value_With_Tips,
+                       om.Platform_Channel_ID,
+                       (SELECT TOP (1) t.Channel_Name FROM DeliverectOrdersTracker t
+                        WHERE t.Customer_ID = om.Customer_ID AND t.Restaurant_ID = om.Restaurant_ID AND t.Outlet_ID = om.Outlet_ID
+                          AND t.Master_ID = om.Master_ID AND t.Channel_Name IS NOT NULL ORDER BY t.Tracker_ID) AS Channel_Name,
+                       CASE WHEN " + AwaitingReview + @" THEN 'awaiting'
+                            WHEN om.Kitchen_Status = 'Forced Closed' AND " + Cancelled + @" THEN 'cancelled'
+                            WHEN om.Kitchen_Status = 'Forced Closed' THEN 'rejected'
+                            WHEN om.Financial_Status = 'Closed' THEN 'completed'
+                            ELSE 'open' END AS Outcome
+                FROM OrdersMasterView om
+                WHERE om.Customer_ID = @Customer_ID AND om.Restaurant_ID = @Restaurant_ID AND om.Outlet_ID = @Outlet_ID
+                  AND om.Order_Origin = 4" + where + @"
+                ORDER BY om.Master_ID DESC
+                OFFSET @Skip ROWS FETCH NEXT @Take ROWS ONLY;";
+            cmd.Parameters.Add("@Skip", SqlDbType.Int).Value = (filter.Page - 1) * HistoryPageSize;
+            cmd.Parameters.Add("@Take", SqlDbType.Int).Value = HistoryPageSize + 1;
+
+            var rows = new List<OrderHistoryRow>();
+            var channels = new List<OrderHistoryChannel>();
+            using (var reader = await cmd.ExecuteReaderAsync(cancellationToken))
+            {
+                while (await reader.ReadAsync(cancellationToken))
+                {
+                    rows.Add(new OrderHistoryRow(
+                        Long(reader, "Master_ID"), (int)Long(reader, "Order_Seq"), (int)Long(reader, "Order_Kind"),
+                        Str(reader, "Order_Upper_Line") ?? string.Empty, Str(reader, "Order_Downer_Line") ?? string.Empty,
+                        Date(reader, "Working_Date") ?? DateTime.MinValue, Date(reader, "Close_DateTime"),
+                        Dec(reader, "Value_Net") ?? 0m, Str(reader, "Outcome") ?? string.Empty)
+                    {
+                        Order_Tips = Dec(reader, "Order_Tips") ?? 0m,
+                        Value_With_Tips = Dec(reader, "Value_With_Tips") ?? 0m
+                    });
+                    int channelId = (int)Long(reader, "Platform_Channel_ID");
+                    if (channelId > 0 && rows.Count <= HistoryPageSize && !channels.Any(c => c.Id == channelId))
+                        channels.Add(new OrderHistoryChannel(channelId, Str(reader, "Channel_Name") ?? string.Empty));
+                }
+            }
+
+            bool hasMore = rows.Count > HistoryPageSize;
+            if (hasMore) rows.RemoveAt(HistoryPageSize);
+            return new OrderHistoryResult(workingDate, from, to, rows, channels, hasMore);
+        }
+
+        private const string Cancelled = @"EXISTS (SELECT 1 FROM DeliverectOrdersTracker c
+                    WHERE c.Customer_ID = om.Customer_ID AND c.Restaurant_ID = om.Restaurant_ID AND c.Outlet_ID = om.Outlet_ID
+                      AND c.Master_ID = om.Master_ID AND c.New_Status = 110 AND c.Action_Source = 'Webhook Cancellation')";
+
+        private const string AwaitingReview = @"EXISTS (SELECT 1 FROM DeliverectOrdersTracker a
+                    WHERE a.Customer_ID = om.Customer_ID AND a.Restaurant_ID = om.Restaurant_ID AND a.Outlet_ID = om.Outlet_ID
+                      AND a.Master_ID = om.Master_ID AND a.New_Status = 100 AND a.Action_Source = 'Financial Review')";
+
         // ─── Shared ──────────────────────────────────────────────────────────
 
         private static void AddScope(SqlCommand cmd, long? customerId, long? restaurantId, long? outletId)
