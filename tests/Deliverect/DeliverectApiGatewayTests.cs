@@ -9,8 +9,8 @@ namespace Jasmine.Tests.Deliverect;
 
 /// <summary>
 /// The gateway against a small OAuth + API server on loopback. The gateway keeps its real default
-/// base address; the test's HttpClient sends each request to the loopback port instead, so the
-/// shared static BaseUrlOverride that other tests rely on is never touched.
+/// base address (or the one the started LocalAPI sets); the test's HttpClient sends each request to
+/// the loopback port instead, so the shared static BaseUrlOverride is never touched.
 /// </summary>
 public sealed class DeliverectApiGatewayTests : IDisposable
 {
@@ -72,7 +72,10 @@ public sealed class DeliverectApiGatewayTests : IDisposable
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
-            request.RequestUri = new Uri(loopback + request.RequestUri!.PathAndQuery);
+            // The LocalAPI tests start the program, which sets the base URL (with a path) for the process.
+            var basePath = new Uri(DeliverectApiGateway.GetBaseUrl(false)).AbsolutePath.TrimEnd('/');
+            var path = request.RequestUri!.PathAndQuery;
+            request.RequestUri = new Uri(loopback + (path.StartsWith(basePath + "/") ? path[basePath.Length..] : path));
             return base.SendAsync(request, ct);
         }
     }
