@@ -1617,7 +1617,7 @@ SELECT @CancelledPayments;";
                     ? $"ALARM: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by Customer/Channel AFTER sending to kitchen! Halt preparation immediately."
                     : $"Notice: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by Customer/Channel before kitchen preparation.";
                 string alertTitle = hasKitchenLine ? "Voiding" : "Order Cancellation";
-                _ = Helpers.CloudNotificationService.SendNotificationAsync(alertMessage, alertTitle);
+                Helpers.CloudNotificationService.SendNotificationAsync(alertMessage, alertTitle);
 
                 return "Cancelled";
             }
