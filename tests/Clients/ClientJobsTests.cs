@@ -1,0 +1,88 @@
+using System.Net;
+using Jasmine.Outlet.Core.Services;
+using Jasmine.Tests.LocalApi;
+using OutletExample;
+
+namespace Jasmine.Tests.Clients;
+
+/// <summary>
+/// L4 to L7 and L9: the outlet libraries' jobs through JasmineLocalApiClient, configured from the
+/// example's settings store, against the LocalAPI and the stand-ins.
+/// </summary>
+[Collection(LocalApiCollection.Name)]
+public class ClientJobsTests
+{
+    private readonly LocalApiFixture _api;
+
+    public ClientJobsTests(LocalApiFixture api) => _api = api;
+
+    private InMemoryOutletSettings NewSettings(string? apiKey = null) => new() { ApiKey = apiKey ?? _api.ApiKey };
+
+    private JasmineLocalApiClient NewClient(IOutletClientSettings settings)
+    {
+        var client = new JasmineLocalApiClient(_api.Factory.CreateClient());
+        settings.ConfigureApiClient(client);
+        return client;
+    }
+
+    [Fact]
+    public async Task L4_client_sends_its_key_and_reads_the_refusal_text()
+    {
+        var answer = await NewClient(NewSettings()).CheckApplicationVersionAsync("Jasmine KDS", "3.4.1");
+        Assert.Equal("OK", answer!.Code);
+
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(
+            () => NewClient(NewSettings("not-a-key-of-this-outlet")).CheckApplicationVersionAsync("Jasmine KDS", "3.4.1"));
+        Assert.StartsWith("HTTP 401: ", refused.Message);
+    }
+
+    [Fact]
+    public async Task L5_activation_is_refused_and_the_licence_stays_invalid()
+    {
+        var settings = NewSettings();
+        var licences = new OutletLicenceManager(NewClient(settings), settings);
+        var code = "L5-" + Guid.NewGuid().ToString("N")[..12];
+
+        var (status, message) = await licences.ActivateLicenceAsync(code);
+        Assert.Equal("Refused", status);
+        Assert.Contains(code, message);
+        Assert.True(settings.IsFirstRun);
+        Assert.Equal((0L, ""), (settings.OutletId, settings.LicenceCode));
+
+        // A code kept from before is checked with the licence server, which calls it invalid.
+        settings.LicenceCode = code;
+        settings.LicenceStatus = "Expired";
+        var (legal, _) = await licences.CheckLicenceAsync();
+        Assert.Equal(("Invalid", "Invalid"), (legal, settings.LicenceStatus));
+        Assert.Contains(code, settings.LicenceMessage);
+
+        using var outside = new HttpClient();
+        var received = await outside.GetStringAsync(new Uri(new Uri(_api.Configuration["CloudServices:BaseUrl"]!), "/standin/cloud/licence-requests"));
+        Assert.Contains(settings.DeviceToken, received);
+    }
+
+    [Fact]
+    public async Task L6_an_older_build_is_offered_the_installer_and_downloads_it()
+    {
+        var updates = new AppUpdateService(NewClient(NewSettings()));
+        var check = await updates.CheckForUpdateAsync("Jasmine KDS", "3.0.0");
+        Assert.Equal((AppUpdateStatus.OptionalUpdateAvailable, "3.4.1", true), (check.Status, check.ServerVersion, check.IsDirectInstaller));
+
+        var folder = Path.Combine(Path.GetTempPath(), "l6-" + Guid.NewGuid().ToString("N"));
+        var (ok, path, error) = await updates.DownloadInstallerAsync(check.DownloadUrl!, folder, "setup.exe");
+        Assert.True(ok, error);
+        Assert.Equal("JasmineKDS_Setup_3.4.1.exe", Path.GetFileName(path));
+        Assert.Contains("Jasmine KDS version 3.4.1", File.ReadAllText(path!));
+        Directory.Delete(folder, true);
+    }
+
+    [Theory]
+    [InlineData("Jasmine KDS", "2.9", AppUpdateStatus.MandatoryUpdateAvailable)]
+    [InlineData("Jasmine KDS", "3.4.1", AppUpdateStatus.UpToDate)]
+    [InlineData("No Such App", "1.0", AppUpdateStatus.RecordNotFound)]
+    public async Task L6_the_cloud_answer_sets_the_update_status(string appId, string version, AppUpdateStatus expected)
+    {
+        var check = await new AppUpdateService(NewClient(NewSettings())).CheckForUpdateAsync(appId, version);
+        Assert.Equal(expected, check.Status);
+    }
+}
