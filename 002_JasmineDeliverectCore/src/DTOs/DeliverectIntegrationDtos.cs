@@ -30,12 +30,34 @@ public class DeliverectUpdateOpeningHoursRequest
 }
 
 /// <summary>
-/// A location's weekly opening hours as the API's opening-hours read returns them.
+/// A location's weekly opening hours as the API's opening-hours read returns them, with the
+/// location and its channel links.
 /// </summary>
 public class DeliverectOpeningHoursResponseDto
 {
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+    [JsonPropertyName("locationName")]
+    public string? LocationName { get; set; }
     [JsonPropertyName("openingHours")]
     public List<DeliverectOpeningHourDto> OpeningHours { get; set; } = new();
+    [JsonPropertyName("channels")]
+    public List<DeliverectOpeningHoursChannelDto> Channels { get; set; } = new();
+}
+
+/// <summary>
+/// One channel link of the location. Status is the link's lifecycle status, not whether it trades now.
+/// </summary>
+public class DeliverectOpeningHoursChannelDto
+{
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+    [JsonPropertyName("channelName")]
+    public string? ChannelName { get; set; }
+    [JsonPropertyName("channel")]
+    public int Channel { get; set; }
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
 }
 
 /// <summary>

@@ -217,12 +217,12 @@ namespace JasmineLocalAPI.Controllers
                         channelId: null,
                         channelName: null,
                         operationType: statusVal,
-                        status: result.Code == "Success" ? "Success" : result.Code,
+                        status: result.ErrorCode == "Success" ? "Success" : result.ErrorCode,
                         isActive: request.IsActive,
                         prepTimeDelay: request.PreparationTimeDelay,
                         actionSource: "OmniChannel",
                         actionBy: "Supervisor",
-                        reason: result.Message,
+                        reason: result.ErrorMessage,
                         rawPayload: JsonSerializer.Serialize(request),
                         customerId: AppConfig.Customer_ID,
                         restaurantId: AppConfig.Restaurant_ID,
@@ -235,14 +235,14 @@ namespace JasmineLocalAPI.Controllers
                 }
                 // -----------------------------------------------------
 
-                bool isSuccess = (result.Code == "Success" || result.Code == "SuccessWithWarnings");
+                bool isSuccess = (result.ErrorCode == "Success" || result.ErrorCode == "SuccessWithWarnings");
 
                 if (!isSuccess)
                 {
                     return Ok(new DeliverectStoreStatusResponse
                     {
                         Success = false,
-                        Message = result.Message,
+                        Message = result.ErrorMessage,
                         IsActive = request.IsActive,
                         PreparationTimeDelay = request.PreparationTimeDelay
                     });
@@ -251,7 +251,7 @@ namespace JasmineLocalAPI.Controllers
                 return Ok(new DeliverectStoreStatusResponse
                 {
                     Success = true,
-                    Message = result.Message,
+                    Message = result.ErrorMessage,
                     IsActive = request.IsActive,
                     PreparationTimeDelay = request.PreparationTimeDelay
                 });
@@ -299,12 +299,12 @@ namespace JasmineLocalAPI.Controllers
                         channelId: null,
                         channelName: null,
                         operationType: $"Order Prep Delay (+{request.Minutes}m)",
-                        status: result.Code == "Success" ? "Success" : result.Code,
+                        status: result.ErrorCode == "Success" ? "Success" : result.ErrorCode,
                         isActive: null,
                         prepTimeDelay: request.Minutes,
                         actionSource: "OmniChannel",
                         actionBy: "Supervisor",
-                        reason: $"Order {request.Deliverect_Order_ID} delayed by {request.Minutes}m. {result.Message}",
+                        reason: $"Order {request.Deliverect_Order_ID} delayed by {request.Minutes}m. {result.ErrorMessage}",
                         rawPayload: JsonSerializer.Serialize(request),
                         customerId: AppConfig.Customer_ID,
                         restaurantId: AppConfig.Restaurant_ID,
@@ -317,14 +317,14 @@ namespace JasmineLocalAPI.Controllers
                 }
                 // -----------------------------------------------------
 
-                if (result.Code != "Success")
+                if (result.ErrorCode != "Success")
                 {
                     return Ok(new DeliverectOrderPrepDelayResponse
                     {
                         Success = false,
                         Deliverect_Order_ID = request.Deliverect_Order_ID,
                         MinutesAdded = request.Minutes,
-                        Message = result.Message
+                        Message = result.ErrorMessage
                     });
                 }
 
@@ -333,7 +333,7 @@ namespace JasmineLocalAPI.Controllers
                     Success = true,
                     Deliverect_Order_ID = request.Deliverect_Order_ID,
                     MinutesAdded = request.Minutes,
-                    Message = result.Message
+                    Message = result.ErrorMessage
                 });
             }
             catch (Exception ex)
@@ -371,7 +371,7 @@ namespace JasmineLocalAPI.Controllers
                     request.Reason
                 );
 
-                if (result.Code != "Success")
+                if (result.ErrorCode != "Success")
                 {
                     return Ok(new DeliverectOrderStatusUpdateResponse
                     {
@@ -379,7 +379,7 @@ namespace JasmineLocalAPI.Controllers
                         Deliverect_Order_ID = request.Deliverect_Order_ID,
                         Status = request.Status,
                         ReceiptId = request.ReceiptId,
-                        Message = result.Message
+                        Message = result.ErrorMessage
                     });
                 }
 
@@ -389,7 +389,7 @@ namespace JasmineLocalAPI.Controllers
                     Deliverect_Order_ID = request.Deliverect_Order_ID,
                     Status = request.Status,
                     ReceiptId = request.ReceiptId,
-                    Message = result.Message
+                    Message = result.ErrorMessage
                 });
             }
             catch (Exception ex)
@@ -540,7 +540,7 @@ namespace JasmineLocalAPI.Controllers
 
             try
             {
-                var settings = DeliverectSettingsHelper.GetSettings(forceReload: true);
+                var settings = DeliverectSettingsHelper.GetSettings(forceRefresh: true);
                 string configuredJasmineLocationId = settings.Jasmine_Location_ID?.Trim() ?? string.Empty;
 
                 // 1. Enforce strict Jasmine_Location_ID match verification against externalLocationId

@@ -46,8 +46,8 @@ namespace JasmineLocalAPI.Controllers
                     Success = "Success",
                     Message = description,
                     Effective_Menu_ID = effectiveMenuId,
-                    Products_Count = oc,
-                    Categories_Count = pc,
+                    Products_Count = pc,
+                    Categories_Count = oc,
                     Payload = payload
                 });
             }

@@ -722,10 +722,10 @@ namespace JasmineLocalAPI.Controllers
                 var authResult = await DeliverectAuthHelper.GetValidAccessTokenAsync();
                 return Ok(new DeliverectTestConnectionResponse
                 {
-                    Success = authResult.Status == "Success",
-                    Environment = authResult.IsProduction ? "Production" : "Staging",
+                    Success = authResult.Code == "Success",
+                    Environment = authResult.UseProductionApi ? "Production" : "Staging",
                     Account_ID = authResult.AccountId,
-                    Message = authResult.Status == "Success" ? "Connection verified and access token acquired successfully." : authResult.Message
+                    Message = authResult.Code == "Success" ? "Connection verified and access token acquired successfully." : authResult.Desc
                 });
             }
             catch (Exception ex)

@@ -101,4 +101,15 @@ namespace JasmineLocalAPI.DTOs
         [Required]
         public string Status { get; set; } = "online";
     }
+
+    public class DeliverectPosHeartbeatResponse
+    {
+        public bool Success { get; set; }
+        public string Status { get; set; } = string.Empty;
+        /// <summary>
+        /// True when Deliverect accepted the readiness status.
+        /// </summary>
+        public bool Recorded { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
 }

@@ -1,29 +1,9 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Jasmine.Deliverect.Core.DTOs;
 
 namespace JasmineLocalAPI.DTOs;
-
-public class DeliverectStoreStatusRequest
-{
-    /// <summary>
-    /// All three scope IDs are optional here, unlike in the settings and diagnostics types where
-    /// they are non-nullable.
-    /// </summary>
-    public long? Customer_ID { get; set; }
-    public long? Restaurant_ID { get; set; }
-    public long? Outlet_ID { get; set; }
-
-    // --- STORE STATUS CONFIGURATION FIELDS ---
-    public bool? IsActive { get; set; }
-    public int? PreparationTimeDelay { get; set; }
-    public List<string>? ChannelLinks { get; set; }
-    
-    /// <summary>
-    /// Kept as a raw string; no date format is enforced at binding time.
-    /// </summary>
-    public string? DisableAt { get; set; }
-}
 
 public class DeliverectOrderPrepDelayRequest
 {
@@ -84,21 +64,23 @@ public class DeliverectOrderStatusUpdateResponse
     public DateTime Updated_At { get; set; } = DateTime.UtcNow;
 }
 
-public class DeliverectItemSnoozeRequest
-{
-    [Required]
-    public string Plu { get; set; } = string.Empty;
-    
-    public bool IsAvailable { get; set; }
-    /// <summary>
-    /// Both a minute count and an end time can be supplied; this type does not say which takes
-    /// precedence when both are set.
-    /// </summary>
-    public int? SnoozeMinutes { get; set; }
-    public DateTime? SnoozeEnd { get; set; }
-}
-
 // --- Request / Response DTOs for specific actions ---
+
+/// <summary>
+/// What Deliverect posts when it registers the POS for a location. The account and location come
+/// under either of two names each; ExternalLocationId (or PosLocationId) is the outlet's
+/// Jasmine_Location_ID.
+/// </summary>
+public class DeliverectPosRegistrationRequest
+{
+    public string? AccountId { get; set; }
+    public string? Account { get; set; }
+    public string? LocationId { get; set; }
+    public string? Location { get; set; }
+    public string? ExternalLocationId { get; set; }
+    public string? PosLocationId { get; set; }
+    public string? LocationName { get; set; }
+}
 
 public class DeliverectPosRegistrationResponse
 {
@@ -163,53 +145,10 @@ public class SystemDiagnosticsDto
     public string ApiHost { get; set; } = string.Empty;
 }
 
-public class DeliverectOpeningHourDto
-{
-    /// <summary>
-    /// Holds whatever number the client sends, with no range check here; the day numbering is not
-    /// fixed by this type.
-    /// </summary>
-    [JsonPropertyName("dayOfWeek")]
-    public int DayOfWeek { get; set; }
-
-    /// <summary>
-    /// Defaults of "00:00" to "23:59" make an entry that omits times cover the whole day, one
-    /// minute short of midnight.
-    /// </summary>
-    [JsonPropertyName("startTime")]
-    public string StartTime { get; set; } = "00:00";
-
-    [JsonPropertyName("endTime")]
-    public string EndTime { get; set; } = "23:59";
-}
-
 public class DeliverectUpdateOpeningHoursPayload
 {
     [JsonPropertyName("locations")]
     public List<DeliverectLocationOpeningHoursItem> Locations { get; set; } = new();
-}
-
-public class DeliverectUpdateOpeningHoursRequest
-{
-    public string? LocationId { get; set; }
-    /// <summary>
-    /// Defaults to true, so a request that omits the flag still asks for the update to be applied.
-    /// </summary>
-    public bool TriggerUpdate { get; set; } = true;
-    /// <summary>
-    /// Starts as an empty list rather than null, so callers can enumerate it without a null check
-    /// even when the JSON omits the field.
-    /// </summary>
-    public List<DeliverectOpeningHourDto> OpeningHours { get; set; } = new();
-}
-
-public class DeliverectHolidayDto
-{
-    [JsonPropertyName("startTime")]
-    public string StartTime { get; set; } = string.Empty;
-
-    [JsonPropertyName("endTime")]
-    public string EndTime { get; set; } = string.Empty;
 }
 
 public class DeliverectHolidaysResponseDto

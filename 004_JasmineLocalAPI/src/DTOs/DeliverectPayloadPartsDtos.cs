@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using Jasmine.Deliverect.Core.DTOs;
 
 namespace JasmineLocalAPI.DTOs
 {
@@ -301,7 +302,7 @@ namespace JasmineLocalAPI.DTOs
         public string FloorId { get; set; } = string.Empty;
 
         [JsonPropertyName("seats")]
-        public int Seats { get; set; }
+        public long Seats { get; set; }
     }
 
     public class DeliverectStoreStatusSyncUpdateItem

@@ -90,7 +90,7 @@ public static class DeliverectApiClient
     /// POST https://api.staging.deliverect.com/updateStoreStatus/{locationId}
     /// </summary>
     public static async Task<(string ErrorCode, string ErrorMessage)> UpdateStoreStatusAsync(
-        JasmineLocalAPI.DTOs.DeliverectStoreStatusRequest request,
+        DeliverectStoreStatusRequest request,
         string? locationIdOverride = null)
     {
         string locationId = !string.IsNullOrWhiteSpace(locationIdOverride) ? locationIdOverride : AppConfig.Deliverect_Location_ID;
@@ -646,7 +646,7 @@ public static class DeliverectApiClient
     /// Updates opening hours for the specified location (triggerUpdate publishes the change).
     /// POST https://api.staging.deliverect.com/locations/openingHours
     /// </summary>
-    public static async Task<(string ErrorCode, string ErrorMessage)> UpdateOpeningHoursAsync(JasmineLocalAPI.DTOs.DeliverectUpdateOpeningHoursRequest updateRequest)
+    public static async Task<(string ErrorCode, string ErrorMessage)> UpdateOpeningHoursAsync(DeliverectUpdateOpeningHoursRequest updateRequest)
     {
         if (updateRequest == null || updateRequest.OpeningHours == null)
             return ("InvalidParameters", "Request or OpeningHours list is null.");
@@ -697,7 +697,7 @@ public static class DeliverectApiClient
     /// Retrieves holidays for the specified location.
     /// GET https://api.staging.deliverect.com/location/:locationId/holidays
     /// </summary>
-    public static async Task<(string ErrorCode, string ErrorMessage, List<JasmineLocalAPI.DTOs.DeliverectHolidayDto>? Holidays)> GetHolidaysAsync(string? locationIdOverride = null)
+    public static async Task<(string ErrorCode, string ErrorMessage, List<DeliverectHolidayDto>? Holidays)> GetHolidaysAsync(string? locationIdOverride = null)
     {
         string locationId = !string.IsNullOrWhiteSpace(locationIdOverride) ? locationIdOverride : AppConfig.Deliverect_Location_ID;
         if (string.IsNullOrWhiteSpace(locationId))
@@ -718,7 +718,7 @@ public static class DeliverectApiClient
             var model = JsonSerializer.Deserialize<JasmineLocalAPI.DTOs.DeliverectHolidaysResponseDto>(response.Body, jsonOptions);
             // On success a missing holidays list becomes an empty list. Null is returned only on
             // failure.
-            return ("Success", "Holidays retrieved successfully.", model?.Holidays ?? new List<JasmineLocalAPI.DTOs.DeliverectHolidayDto>());
+            return ("Success", "Holidays retrieved successfully.", model?.Holidays ?? new List<DeliverectHolidayDto>());
         }
         catch (Exception ex)
         {
@@ -747,7 +747,7 @@ public static class DeliverectApiClient
                 new
                 {
                     locationId = locationId,
-                    holidays = updateRequest.Holidays ?? new List<Jasmine.Deliverect.Core.DTOs.DeliverectHolidayDto>()
+                    holidays = updateRequest.Holidays ?? new List<DeliverectHolidayDto>()
                 }
             }
         };
