@@ -444,9 +444,10 @@ public static class DeliverectApiClientExtensions
             if (resp.IsSuccessStatusCode)
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(body);
-                // A missing "count" reads as 0. A non-numeric count makes GetInt32 throw, and the
-                // whole call is reported as failed even though the server answered 2xx.
-                var count = doc.RootElement.TryGetProperty("count", out var c) ? c.GetInt32() : 0;
+                // The server answers the count as "upserted"; a missing one reads as 0. A
+                // non-numeric count makes GetInt32 throw, and the whole call is reported as failed
+                // even though the server answered 2xx.
+                var count = doc.RootElement.TryGetProperty("upserted", out var c) ? c.GetInt32() : 0;
                 // A missing or null message becomes "", so a successful result may carry an empty
                 // message.
                 var message = doc.RootElement.TryGetProperty("message", out var m)
