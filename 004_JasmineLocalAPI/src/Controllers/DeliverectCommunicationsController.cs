@@ -908,8 +908,10 @@ namespace JasmineLocalAPI.Controllers
 
                                 int errorsCount = 0;
                                 int warningsCount = 0;
+                                // The counts sit under "products" in the report schema above.
+                                var counts = root.TryGetProperty("products", out var countsEl) && countsEl.ValueKind == JsonValueKind.Object ? countsEl : root;
 
-                                if (root.TryGetProperty("errors", out var errEl))
+                                if (counts.TryGetProperty("errors", out var errEl))
                                 {
                                     if (errEl.ValueKind == JsonValueKind.Number && errEl.TryGetInt32(out int e))
                                         errorsCount = e;
@@ -917,7 +919,7 @@ namespace JasmineLocalAPI.Controllers
                                         errorsCount = errEl.GetArrayLength();
                                 }
 
-                                if (root.TryGetProperty("warnings", out var warnEl))
+                                if (counts.TryGetProperty("warnings", out var warnEl))
                                 {
                                     if (warnEl.ValueKind == JsonValueKind.Number && warnEl.TryGetInt32(out int w))
                                         warningsCount = w;

@@ -241,7 +241,7 @@ public static class TSqlBatchParser
             if (k.Is("END") && cases > 0) { cases--; continue; }
             if (depth > 0) continue;
             if (k.IsOp(";")) return i;
-            if (k.Is("END") || k.Is("ELSE")) return i;
+            if (cases == 0 && (k.Is("END") || k.Is("ELSE"))) return i;
             if (condition)
             {
                 if (Starters.Contains(k.Text)) return i;
@@ -270,6 +270,7 @@ public static class TSqlBatchParser
                 case "CREATE":
                 case "ALTER":
                     if (w is "SELECT") { kind = "SELECT"; continue; }
+                    if (w == "ALTER" && prev.Is("OR")) continue; // CREATE OR ALTER
                     break;
                 case "DELETE":
                     break;
