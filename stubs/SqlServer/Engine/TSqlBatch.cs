@@ -269,6 +269,7 @@ public static class TSqlBatchParser
                     break;
                 case "CREATE":
                 case "ALTER":
+                    if (w == "ALTER" && prev.Is("OR")) continue;
                     if (w is "SELECT") { kind = "SELECT"; continue; }
                     if (w == "ALTER" && prev.Is("OR")) continue; // CREATE OR ALTER
                     break;
