@@ -359,14 +359,16 @@ public sealed class PgSqlSession : ISqlSession
 
     static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1";
 
-    async Task<PgResult> RunPg(string sql, IReadOnlyList<string> vars, Batch b, CancellationToken ct)
+    async Task<PgResult> RunPg(string sql, IReadOnlyList<string> vars, Batch b, CancellationToken ct, bool untypedNulls = false)
     {
         if (Trace) Console.Error.WriteLine("[pg] " + sql);
         await using var cmd = new NpgsqlCommand(sql, _conn, _tx);
         foreach (var name in vars)
         {
             var v = Lookup(b, name);
-            cmd.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = v.Type.DbType, Value = v.Type.ToPg(v.Value) });
+            cmd.Parameters.Add(untypedNulls && v.Value == null
+                ? new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = DBNull.Value }
+                : new NpgsqlParameter { NpgsqlDbType = v.Type.DbType, Value = v.Type.ToPg(v.Value) });
         }
         if (_tx != null)
         {
@@ -399,12 +401,21 @@ public sealed class PgSqlSession : ISqlSession
             }
             return res;
         }
-        catch (PostgresException) when (_tx != null)
+        catch (PostgresException e) when (_tx != null || NullClash(e))
         {
-            await using var rb = new NpgsqlCommand("ROLLBACK TO SAVEPOINT tsql_statement", _conn, _tx);
-            await rb.ExecuteNonQueryAsync(ct);
+            if (_tx != null)
+            {
+                await using var rb = new NpgsqlCommand("ROLLBACK TO SAVEPOINT tsql_statement", _conn, _tx);
+                await rb.ExecuteNonQueryAsync(ct);
+            }
+            // SQL Server converts a NULL parameter to whatever its place needs (COALESCE(@nvarchar, bit_column)):
+            // on a type clash the statement runs once more with its NULL parameters untyped
+            if (NullClash(e)) return await RunPg(sql, vars, b, ct, untypedNulls: true);
             throw;
         }
+
+        bool NullClash(PostgresException e) =>
+            !untypedNulls && e.SqlState is "42804" or "42883" && vars.Any(n => Lookup(b, n).Value == null);
     }
 
     async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct)

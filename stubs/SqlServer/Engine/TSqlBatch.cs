@@ -271,7 +271,6 @@ public static class TSqlBatchParser
                 case "ALTER":
                     if (w == "ALTER" && prev.Is("OR")) continue;
                     if (w is "SELECT") { kind = "SELECT"; continue; }
-                    if (w == "ALTER" && prev.Is("OR")) continue; // CREATE OR ALTER
                     break;
                 case "DELETE":
                     break;
