@@ -258,6 +258,8 @@ public sealed class PgSqlSession : ISqlSession
                     rs.Rows.Count == 0 ? new List<object?[]>() : new List<object?[]> { new object?[] { ForJsonText(rs, ps.JsonIncludeNulls, ps.JsonWithoutArray) } });
             b.Items.Add(rs);
             _rowCount = rs.Rows.Count;
+            // the count that follows a result set is the SELECT's own (the wire layer marks it so)
+            if (!_noCount && ps.Kind is "SELECT" or "WITH") b.Items.Add(new RowCountItem(rs.Rows.Count));
         }
         if (ps.Kind is "INSERT" or "UPDATE" or "DELETE" or "MERGE")
         {
@@ -547,7 +549,7 @@ public sealed class PgSqlSession : ISqlSession
         string table = e.TableName ?? "";
         return e.SqlState switch
         {
-            "23505" => (e.ConstraintName ?? "").StartsWith("pk", StringComparison.OrdinalIgnoreCase)
+            "23505" => (e.ConstraintName ?? "").StartsWith("pk", StringComparison.OrdinalIgnoreCase) || (e.ConstraintName ?? "").EndsWith("_pkey", StringComparison.Ordinal)
                 ? new ErrorItem(2627, 1, 14, $"Violation of PRIMARY KEY constraint '{e.ConstraintName}'. Cannot insert duplicate key in object 'dbo.{table}'. {e.Detail}")
                 : new ErrorItem(2601, 1, 14, $"Cannot insert duplicate key row in object 'dbo.{table}' with unique index '{e.ConstraintName}'. {e.Detail}"),
             "23503" => new ErrorItem(547, 0, 16, $"The statement conflicted with the FOREIGN KEY constraint \"{e.ConstraintName}\". {e.Detail}"),
