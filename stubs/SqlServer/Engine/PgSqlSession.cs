@@ -37,7 +37,7 @@ public sealed class PgSqlSession : ISqlSession
     readonly PgSqlEngine _engine;
     readonly NpgsqlConnection _conn;
     NpgsqlTransaction? _tx;
-    bool _noCount;
+    bool _noCount, _sessionLocks;
     long _rowCount;
 
     internal PgSqlSession(PgSqlEngine engine, NpgsqlConnection conn)
@@ -64,6 +64,10 @@ public sealed class PgSqlSession : ISqlSession
         catch (EndBatch) { }
         catch (TSqlException e) { b.Items.Add(new ErrorItem(e.Number, e.State, e.Class, e.Message)); }
         catch (PostgresException e) { b.Items.Add(MapError(e)); }
+        catch (Exception e) when (e is not OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            b.Items.Add(new ErrorItem(50000, 1, 16, "SQL Server stand-in: " + e.Message));
+        }
         return b.Items;
     }
 
@@ -93,6 +97,8 @@ public sealed class PgSqlSession : ISqlSession
         await RollbackAsync(ct);
         _noCount = false;
         _rowCount = 0;
+        if (!_sessionLocks) return;
+        _sessionLocks = false;
         await using var cmd = new NpgsqlCommand("SELECT pg_advisory_unlock_all()", _conn);
         await cmd.ExecuteNonQueryAsync(ct);
     }
@@ -340,6 +346,7 @@ public sealed class PgSqlSession : ISqlSession
         if (xact && _tx == null) return -999;
         string fn = "pg_try_advisory" + (xact ? "_xact" : "") + "_lock" + (mode.Equals("Shared", StringComparison.OrdinalIgnoreCase) ? "_shared" : "");
         long key = LockKey(resource);
+        _sessionLocks |= !xact;
         var sw = Stopwatch.StartNew();
         for (bool waited = false; ; waited = true)
         {
@@ -401,10 +408,10 @@ public sealed class PgSqlSession : ISqlSession
             }
             return res;
         }
-        catch (PostgresException) when (_tx != null)
+        catch (Exception e) when (_tx != null && (e is PostgresException || e is OperationCanceledException))
         {
             await using var rb = new NpgsqlCommand("ROLLBACK TO SAVEPOINT tsql_statement", _conn, _tx);
-            await rb.ExecuteNonQueryAsync(ct);
+            await rb.ExecuteNonQueryAsync(CancellationToken.None);
             throw;
         }
     }
