@@ -416,7 +416,11 @@ public sealed class PgSqlSession : ISqlSession
         }
     }
 
-    async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct)
+    async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct) =>
+        (await TableColumns(oid, ct)).TryGetValue(attnum, out var m) ? m : null;
+
+    /// <summary>The T-SQL type and spelling of each column of a table or view, from its column comments.</summary>
+    async Task<Dictionary<short, (TypeSpec Type, string Name)>> TableColumns(uint oid, CancellationToken ct)
     {
         if (!_engine.Columns.TryGetValue(oid, out var cols))
         {
@@ -434,7 +438,7 @@ public sealed class PgSqlSession : ISqlSession
                 }
             _engine.Columns[oid] = cols;
         }
-        return cols.TryGetValue(attnum, out var m) ? m : null;
+        return cols;
     }
 
     async Task<(TypeSpec Type, string Name)?> ColumnByName(string table, string column, CancellationToken ct)
@@ -446,8 +450,7 @@ public sealed class PgSqlSession : ISqlSession
             if (await cmd.ExecuteScalarAsync(ct) is not uint found) return null;
             _engine.Tables[table] = oid = found;
         }
-        await ColumnMeta(oid, 0, ct);
-        foreach (var m in _engine.Columns[oid].Values)
+        foreach (var m in (await TableColumns(oid, ct)).Values)
             if (m.Name.Equals(column, StringComparison.OrdinalIgnoreCase)) return m;
         return null;
     }
