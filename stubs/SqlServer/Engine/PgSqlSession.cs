@@ -37,7 +37,7 @@ public sealed class PgSqlSession : ISqlSession
     readonly PgSqlEngine _engine;
     readonly NpgsqlConnection _conn;
     NpgsqlTransaction? _tx;
-    bool _noCount;
+    bool _noCount, _sessionLocks;
     long _rowCount;
 
     internal PgSqlSession(PgSqlEngine engine, NpgsqlConnection conn)
@@ -64,6 +64,10 @@ public sealed class PgSqlSession : ISqlSession
         catch (EndBatch) { }
         catch (TSqlException e) { b.Items.Add(new ErrorItem(e.Number, e.State, e.Class, e.Message)); }
         catch (PostgresException e) { b.Items.Add(MapError(e)); }
+        catch (Exception e) when (e is not OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            b.Items.Add(new ErrorItem(50000, 1, 16, "SQL Server stand-in: " + e.Message));
+        }
         return b.Items;
     }
 
@@ -93,6 +97,8 @@ public sealed class PgSqlSession : ISqlSession
         await RollbackAsync(ct);
         _noCount = false;
         _rowCount = 0;
+        if (!_sessionLocks) return;
+        _sessionLocks = false;
         await using var cmd = new NpgsqlCommand("SELECT pg_advisory_unlock_all()", _conn);
         await cmd.ExecuteNonQueryAsync(ct);
     }
@@ -258,6 +264,8 @@ public sealed class PgSqlSession : ISqlSession
                     rs.Rows.Count == 0 ? new List<object?[]>() : new List<object?[]> { new object?[] { ForJsonText(rs, ps.JsonIncludeNulls, ps.JsonWithoutArray) } });
             b.Items.Add(rs);
             _rowCount = rs.Rows.Count;
+            // the count that follows a result set is the SELECT's own (the wire layer marks it so)
+            if (!_noCount && ps.Kind is "SELECT" or "WITH") b.Items.Add(new RowCountItem(rs.Rows.Count));
         }
         if (ps.Kind is "INSERT" or "UPDATE" or "DELETE" or "MERGE")
         {
@@ -338,6 +346,7 @@ public sealed class PgSqlSession : ISqlSession
         if (xact && _tx == null) return -999;
         string fn = "pg_try_advisory" + (xact ? "_xact" : "") + "_lock" + (mode.Equals("Shared", StringComparison.OrdinalIgnoreCase) ? "_shared" : "");
         long key = LockKey(resource);
+        _sessionLocks |= !xact;
         var sw = Stopwatch.StartNew();
         for (bool waited = false; ; waited = true)
         {
@@ -401,16 +410,16 @@ public sealed class PgSqlSession : ISqlSession
             }
             return res;
         }
-        catch (PostgresException e) when (_tx != null || NullClash(e))
+        catch (Exception e) when (_tx != null && (e is PostgresException || e is OperationCanceledException) || e is PostgresException pe && NullClash(pe))
         {
             if (_tx != null)
             {
                 await using var rb = new NpgsqlCommand("ROLLBACK TO SAVEPOINT tsql_statement", _conn, _tx);
-                await rb.ExecuteNonQueryAsync(ct);
+                await rb.ExecuteNonQueryAsync(CancellationToken.None);
             }
             // SQL Server converts a NULL parameter to whatever its place needs (COALESCE(@nvarchar, bit_column)):
             // on a type clash the statement runs once more with its NULL parameters untyped
-            if (NullClash(e)) return await RunPg(sql, vars, b, ct, untypedNulls: true);
+            if (e is PostgresException clash && NullClash(clash)) return await RunPg(sql, vars, b, ct, untypedNulls: true);
             throw;
         }
 
@@ -418,7 +427,11 @@ public sealed class PgSqlSession : ISqlSession
             !untypedNulls && e.SqlState is "42804" or "42883" && vars.Any(n => Lookup(b, n).Value == null);
     }
 
-    async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct)
+    async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct) =>
+        (await TableColumns(oid, ct)).TryGetValue(attnum, out var m) ? m : null;
+
+    /// <summary>The T-SQL type and spelling of each column of a table or view, from its column comments.</summary>
+    async Task<Dictionary<short, (TypeSpec Type, string Name)>> TableColumns(uint oid, CancellationToken ct)
     {
         if (!_engine.Columns.TryGetValue(oid, out var cols))
         {
@@ -436,7 +449,7 @@ public sealed class PgSqlSession : ISqlSession
                 }
             _engine.Columns[oid] = cols;
         }
-        return cols.TryGetValue(attnum, out var m) ? m : null;
+        return cols;
     }
 
     async Task<(TypeSpec Type, string Name)?> ColumnByName(string table, string column, CancellationToken ct)
@@ -448,8 +461,7 @@ public sealed class PgSqlSession : ISqlSession
             if (await cmd.ExecuteScalarAsync(ct) is not uint found) return null;
             _engine.Tables[table] = oid = found;
         }
-        await ColumnMeta(oid, 0, ct);
-        foreach (var m in _engine.Columns[oid].Values)
+        foreach (var m in (await TableColumns(oid, ct)).Values)
             if (m.Name.Equals(column, StringComparison.OrdinalIgnoreCase)) return m;
         return null;
     }
@@ -558,7 +570,7 @@ public sealed class PgSqlSession : ISqlSession
         string table = e.TableName ?? "";
         return e.SqlState switch
         {
-            "23505" => (e.ConstraintName ?? "").StartsWith("pk", StringComparison.OrdinalIgnoreCase)
+            "23505" => (e.ConstraintName ?? "").StartsWith("pk", StringComparison.OrdinalIgnoreCase) || (e.ConstraintName ?? "").EndsWith("_pkey", StringComparison.Ordinal)
                 ? new ErrorItem(2627, 1, 14, $"Violation of PRIMARY KEY constraint '{e.ConstraintName}'. Cannot insert duplicate key in object 'dbo.{table}'. {e.Detail}")
                 : new ErrorItem(2601, 1, 14, $"Cannot insert duplicate key row in object 'dbo.{table}' with unique index '{e.ConstraintName}'. {e.Detail}"),
             "23503" => new ErrorItem(547, 0, 16, $"The statement conflicted with the FOREIGN KEY constraint \"{e.ConstraintName}\". {e.Detail}"),
