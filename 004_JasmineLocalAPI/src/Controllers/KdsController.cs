@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using KdsActionResultDto = Jasmine.Outlet.Core.DTOs.KdsActionResultDto;
 using JasmineLocalAPI.DTOs;
 using JasmineLocalAPI.Helpers;
 using Microsoft.AspNetCore.Mvc;

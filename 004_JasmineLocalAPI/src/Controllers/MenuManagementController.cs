@@ -1,3 +1,4 @@
+using MenuAddOnDto = Jasmine.Outlet.Core.DTOs.MenuAddOnDto;
 using JasmineLocalAPI.DTOs;
 using JasmineLocalAPI.Helpers;
 using Microsoft.AspNetCore.Cors;
