@@ -319,31 +319,6 @@ namespace JasmineLocalAPI.Helpers
             return details;
         }
 
-        // ─── Receipt lines ───────────────────────────────────────────────────
-
-        /// <summary>
-        /// The master's live (not voided) lines as the receipt prints them: unit rows of the same
-        /// item, add-ons and taxed price make one line, in the order first added; Quantity counts
-        /// the units and Amount sums their taxed prices. Add-on names follow the item name on
-        /// their own line.
-        /// </summary>
-        public static async Task<List<ReceiptLineDto>> FetchReceiptLinesAsync(long masterId, CancellationToken cancellationToken)
-        {
-            var details = await FetchOrdersDetailsAsync(new OrderDetailFilterCriteria { Master_ID = masterId });
-            cancellationToken.ThrowIfCancellationRequested();
-            return details
-                .GroupBy(d => (d.Item_ID, d.Item_Name_PL, d.Item_Name_SL, d.AddOns_Names_PL, d.AddOns_Names_SL, d.Item_TaxedPrice))
-                .Select(g => new ReceiptLineDto(
-                    WithAddOns(g.Key.Item_Name_PL, g.Key.AddOns_Names_PL),
-                    WithAddOns(g.Key.Item_Name_SL, g.Key.AddOns_Names_SL),
-                    g.Count(),
-                    g.Sum(d => d.Item_TaxedPrice)))
-                .ToList();
-        }
-
-        private static string WithAddOns(string name, string? addOns)
-            => string.IsNullOrWhiteSpace(addOns) ? name : name + "\n" + addOns;
-
         // ─── Shared ──────────────────────────────────────────────────────────
 
         private static void AddScope(SqlCommand cmd, long? customerId, long? restaurantId, long? outletId)
