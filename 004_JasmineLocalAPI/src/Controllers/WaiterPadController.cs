@@ -103,7 +103,7 @@ public class WaiterPadController : BaseApiController
     /// - `X-API-Key`: See README or config for value.
     /// 
     /// **Sample Request:**
-    /// `GET /api/WaiterPad/GetOrdersMastersForUser?User_Name=John&Status=Open`
+    /// `GET /api/WaiterPad/GetOrdersMastersForUser?User_Name=John&amp;Status=Open`
     /// </remarks>
     /// <param name="User_Name">The login/waiter name to filter by.</param>
     /// <param name="Status">Options: "Open", "Closed", "Cancelled", "All". Default: "Open".</param>
