@@ -37,7 +37,7 @@ public sealed class PgSqlSession : ISqlSession
     readonly PgSqlEngine _engine;
     readonly NpgsqlConnection _conn;
     NpgsqlTransaction? _tx;
-    bool _noCount;
+    bool _noCount, _sessionLocks;
     long _rowCount;
 
     internal PgSqlSession(PgSqlEngine engine, NpgsqlConnection conn)
@@ -64,6 +64,10 @@ public sealed class PgSqlSession : ISqlSession
         catch (EndBatch) { }
         catch (TSqlException e) { b.Items.Add(new ErrorItem(e.Number, e.State, e.Class, e.Message)); }
         catch (PostgresException e) { b.Items.Add(MapError(e)); }
+        catch (Exception e) when (e is not OperationCanceledException && !ct.IsCancellationRequested)
+        {
+            b.Items.Add(new ErrorItem(50000, 1, 16, "SQL Server stand-in: " + e.Message));
+        }
         return b.Items;
     }
 
@@ -93,6 +97,8 @@ public sealed class PgSqlSession : ISqlSession
         await RollbackAsync(ct);
         _noCount = false;
         _rowCount = 0;
+        if (!_sessionLocks) return;
+        _sessionLocks = false;
         await using var cmd = new NpgsqlCommand("SELECT pg_advisory_unlock_all()", _conn);
         await cmd.ExecuteNonQueryAsync(ct);
     }
@@ -340,6 +346,7 @@ public sealed class PgSqlSession : ISqlSession
         if (xact && _tx == null) return -999;
         string fn = "pg_try_advisory" + (xact ? "_xact" : "") + "_lock" + (mode.Equals("Shared", StringComparison.OrdinalIgnoreCase) ? "_shared" : "");
         long key = LockKey(resource);
+        _sessionLocks |= !xact;
         var sw = Stopwatch.StartNew();
         for (bool waited = false; ; waited = true)
         {
@@ -401,15 +408,19 @@ public sealed class PgSqlSession : ISqlSession
             }
             return res;
         }
-        catch (PostgresException) when (_tx != null)
+        catch (Exception e) when (_tx != null && (e is PostgresException || e is OperationCanceledException))
         {
             await using var rb = new NpgsqlCommand("ROLLBACK TO SAVEPOINT tsql_statement", _conn, _tx);
-            await rb.ExecuteNonQueryAsync(ct);
+            await rb.ExecuteNonQueryAsync(CancellationToken.None);
             throw;
         }
     }
 
-    async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct)
+    async Task<(TypeSpec Type, string Name)?> ColumnMeta(uint oid, short attnum, CancellationToken ct) =>
+        (await TableColumns(oid, ct)).TryGetValue(attnum, out var m) ? m : null;
+
+    /// <summary>The T-SQL type and spelling of each column of a table or view, from its column comments.</summary>
+    async Task<Dictionary<short, (TypeSpec Type, string Name)>> TableColumns(uint oid, CancellationToken ct)
     {
         if (!_engine.Columns.TryGetValue(oid, out var cols))
         {
@@ -427,7 +438,7 @@ public sealed class PgSqlSession : ISqlSession
                 }
             _engine.Columns[oid] = cols;
         }
-        return cols.TryGetValue(attnum, out var m) ? m : null;
+        return cols;
     }
 
     async Task<(TypeSpec Type, string Name)?> ColumnByName(string table, string column, CancellationToken ct)
@@ -439,8 +450,7 @@ public sealed class PgSqlSession : ISqlSession
             if (await cmd.ExecuteScalarAsync(ct) is not uint found) return null;
             _engine.Tables[table] = oid = found;
         }
-        await ColumnMeta(oid, 0, ct);
-        foreach (var m in _engine.Columns[oid].Values)
+        foreach (var m in (await TableColumns(oid, ct)).Values)
             if (m.Name.Equals(column, StringComparison.OrdinalIgnoreCase)) return m;
         return null;
     }
