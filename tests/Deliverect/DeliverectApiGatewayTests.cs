@@ -45,7 +45,7 @@ public sealed class DeliverectApiGatewayTests : IDisposable
             string reply;
             lock (_validTokens)
             {
-                if (ctx.Request.Url!.AbsolutePath == "/oauth/token")
+                if (ctx.Request.Url!.AbsolutePath.EndsWith("/oauth/token"))
                 {
                     using var doc = JsonDocument.Parse(new StreamReader(ctx.Request.InputStream).ReadToEnd());
                     var token = $"token-{++_tokensIssued}";
@@ -72,10 +72,9 @@ public sealed class DeliverectApiGatewayTests : IDisposable
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
-            // The LocalAPI tests start the program, which sets the base URL (with a path) for the process.
-            var basePath = new Uri(DeliverectApiGateway.GetBaseUrl(false)).AbsolutePath.TrimEnd('/');
-            var path = request.RequestUri!.PathAndQuery;
-            request.RequestUri = new Uri(loopback + (path.StartsWith(basePath + "/") ? path[basePath.Length..] : path));
+            // Whatever base the gateway took (the LocalAPI tests may set one for the process), the
+            // path goes to the loopback server unchanged.
+            request.RequestUri = new Uri(loopback + request.RequestUri!.PathAndQuery);
             return base.SendAsync(request, ct);
         }
     }
