@@ -9,6 +9,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using CloseOrderResponseDto = Jasmine.Deliverect.Core.DTOs.CloseOrderResponseDto;
 using JasmineLocalAPI.DTOs;
 using JasmineLocalAPI.Helpers;
 using JasmineLocalAPI.Helpers.Deliverect;
@@ -130,11 +131,11 @@ namespace JasmineLocalAPI.Controllers
                 }
 
                 var intake = new DeliverectIntake(
-                    autoAccept: AppConfig.Deliverect_Auto_Accept,
-                    operationallyPaid: parsedOrder.IsAlreadyPaid && !(parsedOrder.ReceivablesAccount > 0),
-                    rawPayloadJson: rawJson,
-                    channelOrderId: payload.ChannelOrderDisplayId ?? payload.ChannelOrderId ?? string.Empty,
-                    channelName: parsedOrder.ChannelName);
+                    AutoAccept: AppConfig.Deliverect_Auto_Accept,
+                    CompanySelectionRequired: parsedOrder.IsAlreadyPaid && !(parsedOrder.ReceivablesAccount > 0),
+                    RawPayload: rawJson,
+                    ChannelDisplayId: payload.ChannelOrderDisplayId ?? payload.ChannelOrderId ?? string.Empty,
+                    ChannelName: parsedOrder.ChannelName);
 
                 parsedOrder.CreateOrderRequest.SendToKitchen = false;
                 parsedOrder.CreateOrderRequest.Kitchen_Status = "New";
@@ -239,10 +240,10 @@ namespace JasmineLocalAPI.Controllers
                         120,
                         "POS Validation",
                         actionBy,
-                        channelOrderId: payload.ChannelOrderDisplayId ?? payload.ChannelOrderId ?? string.Empty,
+                        channelOrderDisplayId: payload.ChannelOrderDisplayId ?? payload.ChannelOrderId ?? string.Empty,
                         channelName: payload.Channel.ToString(),
-                        actionRemarks: reason,
-                        supplementaryJson: rawJson);
+                        reason: reason,
+                        rawPayload: rawJson);
                 }
                 catch (Exception ex)
                 {
@@ -413,7 +414,7 @@ namespace JasmineLocalAPI.Controllers
                         80, // Driver Assigned Status
                         "OmniChannel Driver Assignment",
                         ResolveOrderActor(operatorName),
-                        actionRemarks: "Driver assigned: " + cleanDriverName);
+                        reason: "Driver assigned: " + cleanDriverName);
                 }
 
                 return Ok(new
@@ -479,8 +480,8 @@ namespace JasmineLocalAPI.Controllers
                         50, // Under Preparation (tracker status 50)
                         "OmniChannel Prep Delay",
                         ResolveOrderActor(operatorName),
-                        actionRemarks: $"Prep time delayed +{minutes}m",
-                        preparationMinutes: minutes);
+                        reason: $"Prep time delayed +{minutes}m",
+                        prepTimeMinutes: minutes);
                 }
 
                 return Ok(new
@@ -1217,7 +1218,7 @@ WHERE Customer_ID = @CustomerID AND Restaurant_ID = @RestaurantID
 
                         await DeliverectTrackerHelper.WriteTransitionAsync(
                             connection, transaction, customerId, restaurantId, outletId, masterId,
-                            orderSeq, deliverectOrderId, 90, "OmniChannel Financial Closure", cashier, actionRemarks: $"Order closed via {orderPayOption} ({totalPaid:N2})");
+                            orderSeq, deliverectOrderId, 90, "OmniChannel Financial Closure", cashier, reason: $"Order closed via {orderPayOption} ({totalPaid:N2})");
 
                         await transaction.CommitAsync();
                         }
@@ -1246,7 +1247,8 @@ WHERE Customer_ID = @CustomerID AND Restaurant_ID = @RestaurantID
                     MasterId = masterId,
                     CloseDateTime = closeDateTime,
                     TotalPaid = totalPaid,
-                    Payments = committedPayments
+                    Payments = committedPayments.ConvertAll(p => new Jasmine.Outlet.Core.DTOs.PaymentTenderDto { AccountId = p.AccountId,
+                        PaymentKind = p.PaymentKind, AccountName = p.AccountName, Amount = p.Amount, Remarks = p.Remarks })
                 });
             }
             catch (Exception ex)
@@ -1414,7 +1416,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                         await DeliverectTrackerHelper.WriteTransitionAsync(
                             connection, transaction, customerId, restaurantId, outletId, masterId,
                             orderSeq, deliverectOrderId, 100, "Financial Review", actor,
-                            actionRemarks: "Channel requested cancellation after financial close. Review the payment and invoice.");
+                            reason: "Channel requested cancellation after financial close. Review the payment and invoice.");
                     }
                     await transaction.CommitAsync();
                     return "FinancialReview";
@@ -1605,10 +1607,10 @@ SELECT @CancelledPayments;";
                 await DeliverectTrackerHelper.WriteTransitionAsync(
                     connection, transaction, customerId, restaurantId, outletId, masterId,
                     orderSeq, deliverectOrderId, 110, source, actor,
-                    actionRemarks: reason,
+                    reason: reason,
                     receiptId: $"{outletId}-{masterId}",
-                    supplementaryJson: cancelledPaymentsJson,
-                    fromWebhook: fromWebhook);
+                    rawPayload: cancelledPaymentsJson,
+                    queue: fromWebhook);
 
                 await transaction.CommitAsync();
 
@@ -1617,7 +1619,7 @@ SELECT @CancelledPayments;";
                     ? $"ALARM: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by Customer/Channel AFTER sending to kitchen! Halt preparation immediately."
                     : $"Notice: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by Customer/Channel before kitchen preparation.";
                 string alertTitle = hasKitchenLine ? "Voiding" : "Order Cancellation";
-                _ = Helpers.CloudNotificationService.SendNotificationAsync(alertMessage, alertTitle);
+                Helpers.CloudNotificationService.SendNotificationAsync(alertMessage, alertTitle);
 
                 return "Cancelled";
             }
@@ -1831,8 +1833,8 @@ SELECT @CancelledPayments;";
                                 outletId,
                                 masterId,
                                 actor,
-                                sentKitchenComputer: null,
-                                submittedAt: null);
+                                printingOptions: null,
+                                dispatchTime: null);
                     }
                     else
                     {

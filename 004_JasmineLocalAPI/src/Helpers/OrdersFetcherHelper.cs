@@ -213,6 +213,252 @@ namespace JasmineLocalAPI.Helpers
             };
         }
 
+        // ─── Deliverect (origin 4) board, details and history ────────────────
+
+        // The board columns beyond the master: the operational payload flattened by
+        // vw_OmniChannelOrdersOperational, plus a queued channel update (a tracker row with a
+        // notify time) and a prepaid order still waiting for a delivery company (its inbound row
+        // carries the reason RegisterIntakeAsync writes only in that case).
+        private const string OmniChannelColumns = @",
+                om.Pickup_Time, om.Delivery_Time, om.Delivery_Is_Asap, om.Courier_Delivery_By, om.Courier_Name,
+                om.Courier_Phone, om.Customer_Access_Code, om.Address_Street, om.Address_Area, om.Address_City,
+                om.Address_Notes, om.Bag_Fee, om.Service_Charge, om.Small_Order_Fee, om.Delivery_Cost, om.Customer_Tip,
+                om.Driver_Tip, om.Order_Notes, om.Order_Is_Already_Paid, om.Payment_Amount, om.Payment_Due,
+                om.Payment_Type, om.Payment_Rebate, om.Restaurant_Must_Collect, om.Collect_Amount,
+                CAST(CASE WHEN EXISTS (SELECT 1 FROM DeliverectOrdersTracker t
+                    WHERE t.Customer_ID = om.Customer_ID AND t.Restaurant_ID = om.Restaurant_ID AND t.Outlet_ID = om.Outlet_ID
+                      AND t.Master_ID = om.Master_ID AND t.Notify_After_Utc IS NOT NULL) THEN 1 ELSE 0 END AS bit) AS Channel_Update_Pending,
+                CAST(CASE WHEN om.Kitchen_Status = 'New' AND EXISTS (SELECT 1 FROM DeliverectOrdersTracker t
+                    WHERE t.Customer_ID = om.Customer_ID AND t.Restaurant_ID = om.Restaurant_ID AND t.Outlet_ID = om.Outlet_ID
+                      AND t.Master_ID = om.Master_ID AND t.New_Status = 10 AND t.Action_Source = 'Webhook Inbound'
+                      AND t.Reason IS NOT NULL) THEN 1 ELSE 0 END AS bit) AS Company_Selection_Required";
+
+        private const int HistoryPageSize = 50;
+
+        /// <summary>
+        /// The Deliverect board: masters of vw_OmniChannelOrdersOperational matching every
+        /// criterion that is set, oldest first, with their delivery and payment fields.
+        /// </summary>
+        public static async Task<List<OrderMasterDto>> FetchOmniChannelOrdersMastersAsync(OrderMasterFilterCriteria criteria)
+        {
+            var masters = new List<OrderMasterDto>();
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync();
+
+            using var cmd = new SqlCommand { Connection = connection };
+            var sql = new StringBuilder("SELECT" + MasterColumns + OmniChannelColumns + @"
+                FROM vw_OmniChannelOrdersOperational om
+                WHERE om.Customer_ID = @Customer_ID AND om.Restaurant_ID = @Restaurant_ID AND om.Outlet_ID = @Outlet_ID");
+            AddScope(cmd, criteria.Customer_ID, criteria.Restaurant_ID, criteria.Outlet_ID);
+            AppendMasterFilters(cmd, sql, criteria);
+            sql.Append(" ORDER BY om.Open_DateTime ASC, om.Master_ID ASC;");
+            cmd.CommandText = sql.ToString();
+
+            using var reader = await cmd.ExecuteReaderAsync();
+            while (await reader.ReadAsync())
+            {
+                masters.Add(ReadOmniChannelMaster(reader));
+            }
+            return masters;
+        }
+
+        /// <summary>
+        /// One master as the board shows it, or null. A set orderOrigin also requires that origin.
+        /// </summary>
+        public static async Task<OrderMasterDto?> FetchSingleOmniChannelOrderMasterAsync(
+            long masterId, long customerId, long restaurantId, long outletId, int? orderOrigin)
+        {
+            var masters = await FetchOmniChannelOrdersMastersAsync(new OrderMasterFilterCriteria
+            {
+                Customer_ID = customerId,
+                Restaurant_ID = restaurantId,
+                Outlet_ID = outletId,
+                Master_ID = masterId,
+                Order_Origin = orderOrigin
+            });
+            return masters.Count > 0 ? masters[0] : null;
+        }
+
+        /// <summary>
+        /// The orderIsAlreadyPaid flag of the order's inbound webhook (its first status 10 row),
+        /// for closed orders whose operational payload is gone; null when it is not recorded.
+        /// </summary>
+        public static async Task<bool?> FetchHistoryIntakePaidFlagAsync(long masterId, CancellationToken cancellationToken)
+        {
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync(cancellationToken);
+
+            using var cmd = new SqlCommand(@"
+                SELECT TOP (1) TRY_CONVERT(bit, JSON_VALUE(CASE WHEN ISJSON(t.Raw_Payload) = 1 THEN t.Raw_Payload END, '$.orderIsAlreadyPaid'))
+                FROM DeliverectOrdersTracker t
+                WHERE t.Customer_ID = @Customer_ID AND t.Restaurant_ID = @Restaurant_ID AND t.Outlet_ID = @Outlet_ID
+                  AND t.Master_ID = @Master_ID AND t.New_Status = 10 AND t.Action_Source = 'Webhook Inbound'
+                ORDER BY t.Tracker_ID;", connection);
+            AddScope(cmd, null, null, null);
+            cmd.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
+            var value = await cmd.ExecuteScalarAsync(cancellationToken);
+            return value is null or DBNull ? null : Convert.ToBoolean(value);
+        }
+
+        /// <summary>
+        /// One page (newest first) of the outlet's Deliverect orders. A reference finds orders on
+        /// any date: local = Order_Seq, sequence = Master_ID, platform = the channel's display id,
+        /// channel order id or Deliverect order id. Otherwise the date mode picks the working date
+        /// (current: POSGeneralSettings.Working_Date, else today; previous: the day before) or the
+        /// open dates From..To. Outcome: completed = closed and finalized, closed = financially
+        /// closed, forced = forced closed, cancelled / rejected = forced closed by the channel /
+        /// by staff, awaiting = not yet financially closed. Settlement: platform = settled to a
+        /// delivery company, cashier = otherwise.
+        /// </summary>
+        public static async Task<OrderHistoryResult> FetchOrderHistoryAsync(OrderHistoryQuery filter, CancellationToken cancellationToken)
+        {
+            using var connection = new SqlConnection(AppConfig.POSConnString);
+            await connection.OpenAsync(cancellationToken);
+
+            using var cmd = new SqlCommand { Connection = connection };
+            AddScope(cmd, null, null, null);
+            const string cancelledBy = @"EXISTS (SELECT 1 FROM DeliverectOrdersTracker t
+                WHERE t.Customer_ID = om.Customer_ID AND t.Restaurant_ID = om.Restaurant_ID AND t.Outlet_ID = om.Outlet_ID
+                  AND t.Master_ID = om.Master_ID AND t.New_Status = 110 AND t.Action_Source = 'Webhook Cancellation')";
+            var sql = new StringBuilder(@"
+                SELECT om.Master_ID, om.Order_Seq, om.Order_Kind, om.Order_Upper_Line, om.Order_Downer_Line,
+                       om.Working_Date, om.Close_DateTime, om.Value_Net, om.Order_Tips, om.Value_With_Tips,
+                       om.Financial_Status, om.Kitchen_Status, om.Platform_Channel_ID,
+                       COALESCE(ch.Channel_Name, om.Integrator_Name) AS Channel_Name,
+                       CAST(CASE WHEN " + cancelledBy + @" THEN 1 ELSE 0 END AS bit) AS Cancelled_By_Channel
+                FROM OrdersMasterView om
+                LEFT JOIN DeliverectChannels ch ON ch.Channel_ID = om.Platform_Channel_ID
+                WHERE om.Customer_ID = @Customer_ID AND om.Restaurant_ID = @Restaurant_ID AND om.Outlet_ID = @Outlet_ID
+                  AND om.Order_Origin = 4");
+
+            DateTime? workingDate = null, from = null, to = null;
+            string? reference = string.IsNullOrWhiteSpace(filter.Reference) ? null : filter.Reference.Trim();
+            if (reference != null)
+            {
+                if (filter.ReferenceType == "platform")
+                {
+                    sql.Append(" AND (om.Channel_Order_Display_ID = @Reference OR om.Channel_Order_ID = @Reference OR om.Integrator_Order_ID = @Reference)");
+                    cmd.Parameters.Add("@Reference", SqlDbType.NVarChar, 100).Value = reference;
+                }
+                else
+                {
+                    sql.Append(filter.ReferenceType == "sequence" ? " AND om.Master_ID = @Reference" : " AND om.Order_Seq = @Reference");
+                    cmd.Parameters.Add("@Reference", SqlDbType.BigInt).Value = long.Parse(reference);
+                }
+            }
+            else if (filter.DateMode == "custom")
+            {
+                from = filter.From!.Value.ToDateTime(TimeOnly.MinValue);
+                to = filter.To!.Value.ToDateTime(TimeOnly.MinValue);
+                sql.Append(" AND om.Open_DateTime >= @From AND om.Open_DateTime < @ToNext");
+                cmd.Parameters.Add("@From", SqlDbType.DateTime).Value = from.Value;
+                cmd.Parameters.Add("@ToNext", SqlDbType.DateTime).Value = to.Value.AddDays(1);
+            }
+            else
+            {
+                using (var settings = new SqlCommand(@"SELECT TOP (1) Working_Date FROM POSGeneralSettings
+                    WHERE Customer_ID = @Customer_ID AND Restaurant_ID = @Restaurant_ID AND Outlet_ID = @Outlet_ID", connection))
+                {
+                    AddScope(settings, null, null, null);
+                    var current = await settings.ExecuteScalarAsync(cancellationToken);
+                    workingDate = current is null or DBNull ? DateTime.Today : Convert.ToDateTime(current).Date;
+                }
+                if (filter.DateMode == "previous") workingDate = workingDate.Value.AddDays(-1);
+                sql.Append(" AND om.Working_Date = @Working_Date");
+                cmd.Parameters.Add("@Working_Date", SqlDbType.Date).Value = workingDate.Value;
+            }
+
+            sql.Append(filter.Outcome switch
+            {
+                "completed" => " AND om.Financial_Status = 'Closed' AND om.Kitchen_Status = 'Finalized'",
+                "closed" => " AND om.Financial_Status = 'Closed' AND om.Kitchen_Status <> 'Forced Closed'",
+                "forced" => " AND om.Kitchen_Status = 'Forced Closed'",
+                "cancelled" => " AND om.Kitchen_Status = 'Forced Closed' AND " + cancelledBy,
+                "rejected" => " AND om.Kitchen_Status = 'Forced Closed' AND NOT " + cancelledBy,
+                _ => " AND om.Financial_Status <> 'Closed'"
+            });
+            if (filter.Settlement != null)
+            {
+                sql.Append(filter.Settlement == "platform"
+                    ? " AND om.Order_PayOption = 'Mobile App Company'"
+                    : " AND ISNULL(om.Order_PayOption, '') <> 'Mobile App Company'");
+            }
+            if (filter.Fulfillment.HasValue)
+            {
+                sql.Append(" AND om.Order_Kind = @Order_Kind");
+                cmd.Parameters.Add("@Order_Kind", SqlDbType.BigInt).Value = filter.Fulfillment.Value;
+            }
+            if (filter.Platform.HasValue)
+            {
+                sql.Append(" AND om.Platform_Channel_ID = @Platform");
+                cmd.Parameters.Add("@Platform", SqlDbType.Int).Value = filter.Platform.Value;
+            }
+            // One row beyond the page tells whether another page follows.
+            sql.Append(" ORDER BY om.Open_DateTime DESC, om.Master_ID DESC OFFSET @Skip ROWS FETCH NEXT @Take ROWS ONLY;");
+            cmd.Parameters.Add("@Skip", SqlDbType.BigInt).Value = (long)(filter.Page - 1) * HistoryPageSize;
+            cmd.Parameters.Add("@Take", SqlDbType.Int).Value = HistoryPageSize + 1;
+            cmd.CommandText = sql.ToString();
+
+            var orders = new List<OrderHistoryRow>();
+            var channels = new List<OrderHistoryChannel>();
+            using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
+            while (await reader.ReadAsync(cancellationToken))
+            {
+                if (orders.Count == HistoryPageSize) return new OrderHistoryResult(workingDate, from, to, orders, channels, true);
+                string kitchen = Str(reader, "Kitchen_Status") ?? string.Empty;
+                string outcome = kitchen == "Forced Closed"
+                    ? (Bool(reader, "Cancelled_By_Channel") ? "cancelled" : "rejected")
+                    : Str(reader, "Financial_Status") != "Closed" ? "awaiting"
+                    : kitchen == "Finalized" ? "completed" : "closed";
+                orders.Add(new OrderHistoryRow(
+                    Long(reader, "Master_ID"), (int)Long(reader, "Order_Seq"), (int)Long(reader, "Order_Kind"),
+                    Str(reader, "Order_Upper_Line") ?? string.Empty, Str(reader, "Order_Downer_Line") ?? string.Empty,
+                    Date(reader, "Working_Date") ?? DateTime.MinValue, Date(reader, "Close_DateTime"),
+                    Dec(reader, "Value_Net") ?? 0m, outcome)
+                {
+                    Order_Tips = Dec(reader, "Order_Tips") ?? 0m,
+                    Value_With_Tips = Dec(reader, "Value_With_Tips") ?? 0m
+                });
+                int channelId = (int)Long(reader, "Platform_Channel_ID");
+                if (channelId > 0 && !channels.Exists(c => c.Id == channelId))
+                    channels.Add(new OrderHistoryChannel(channelId, Str(reader, "Channel_Name") ?? string.Empty));
+            }
+            return new OrderHistoryResult(workingDate, from, to, orders, channels, false);
+        }
+
+        private static OrderMasterDto ReadOmniChannelMaster(SqlDataReader r)
+        {
+            var master = ReadMaster(r);
+            master.Pickup_Time = Str(r, "Pickup_Time");
+            master.Delivery_Time = Str(r, "Delivery_Time");
+            master.Delivery_Is_Asap = r.IsDBNull(r.GetOrdinal("Delivery_Is_Asap")) ? null : Bool(r, "Delivery_Is_Asap");
+            master.Courier_Delivery_By = Str(r, "Courier_Delivery_By");
+            master.Courier_Name = Str(r, "Courier_Name");
+            master.Courier_Phone = Str(r, "Courier_Phone");
+            master.Customer_Access_Code = Str(r, "Customer_Access_Code");
+            master.Address_Street = Str(r, "Address_Street");
+            master.Address_Area = Str(r, "Address_Area");
+            master.Address_City = Str(r, "Address_City");
+            master.Address_Notes = Str(r, "Address_Notes");
+            master.Bag_Fee = Dec(r, "Bag_Fee");
+            master.Service_Charge = Dec(r, "Service_Charge");
+            master.Small_Order_Fee = Dec(r, "Small_Order_Fee");
+            master.Delivery_Cost = Dec(r, "Delivery_Cost");
+            master.Customer_Tip = Dec(r, "Customer_Tip");
+            master.Driver_Tip = Dec(r, "Driver_Tip");
+            master.Order_Notes = Str(r, "Order_Notes");
+            master.Order_Is_Already_Paid = r.IsDBNull(r.GetOrdinal("Order_Is_Already_Paid")) ? null : Bool(r, "Order_Is_Already_Paid");
+            master.Payment_Amount = Dec(r, "Payment_Amount");
+            master.Payment_Due = Dec(r, "Payment_Due");
+            master.Payment_Type = (int)Long(r, "Payment_Type");
+            master.Payment_Rebate = Dec(r, "Payment_Rebate");
+            master.Restaurant_Must_Collect = Bool(r, "Restaurant_Must_Collect");
+            master.Collect_Amount = Dec(r, "Collect_Amount") ?? 0m;
+            master.Channel_Update_Pending = Bool(r, "Channel_Update_Pending");
+            master.Company_Selection_Required = Bool(r, "Company_Selection_Required");
+            return master;
+        }
+
         // ─── Details ─────────────────────────────────────────────────────────
 
         /// <summary>
