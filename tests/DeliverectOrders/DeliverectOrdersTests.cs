@@ -7,6 +7,8 @@ using Jasmine.Tests.LocalApi;
 using JasmineLocalAPI.Helpers;
 using JasmineLocalAPI.Helpers.Deliverect;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Jasmine.Tests.DeliverectOrders;
 
@@ -29,6 +31,7 @@ public class DeliverectOrdersTests
     {
         _api = api;
         SeedOnce.Value.GetAwaiter().GetResult();
+        Worker.StopAsync(CancellationToken.None).GetAwaiter().GetResult();
     }
 
     private static readonly Lazy<Task> SeedOnce = new(SeedAsync);
@@ -38,7 +41,7 @@ public class DeliverectOrdersTests
     [Fact]
     public async Task P13_Webhook_ChecksHmac_StoresOrder_AutoAccepts_AndAcknowledgesReplay()
     {
-        await SettingsAsync(autoAccept: true, hmac: true);
+        await SettingsAsync(autoAccept: true, hmac: true, autoPrint: true);
         string id = NewId(), body = OrderJson(id, paid: false);
         using var deliverect = _api.Factory.CreateClient();
 
@@ -48,17 +51,18 @@ public class DeliverectOrdersTests
         Assert.Null(await ScalarAsync("SELECT Master_ID FROM OrdersMaster WHERE Integrator_Order_ID = @Id", ("@Id", id)));
 
         long masterId = await IntakeAsync(body);
-        Assert.Equal(new[] { 20 }, await StatusesAsync(id, 1));
+        Assert.Equal(new[] { 20, 50 }, await StatusesAsync(id, 2));
 
         var details = await DetailsAsync(masterId);
         var master = details.GetProperty("master");
-        Assert.Equal("Accepted", master.GetProperty("Kitchen_Status").GetString());
+        Assert.Equal("Under Preparation", master.GetProperty("Kitchen_Status").GetString());
         Assert.Equal("12 Palm Street", master.GetProperty("Address_Street").GetString());
         var items = details.GetProperty("items").EnumerateArray().ToList();
         Assert.Equal(3, items.Count);
         Assert.Equal("Cheese#Bacon", items[0].GetProperty("AddOns_Names_PL").GetString());
         Assert.Equal(5.00m, items[0].GetProperty("Item_Price").GetDecimal());
-        Assert.Equal(new[] { 10, 20 }, Tracker(details).Select(t => t.GetProperty("NewStatus").GetInt32()));
+        Assert.All(items, i => Assert.True(i.GetProperty("isSent").GetBoolean()));
+        Assert.Equal(new[] { 10, 20, 50 }, Tracker(details).Select(t => t.GetProperty("NewStatus").GetInt32()));
 
         var replay = await Json(await SendWebhookAsync(deliverect, body, Sign(body, Secret)));
         Assert.Equal(masterId, replay.GetProperty("master_id").GetInt64());
@@ -109,6 +113,9 @@ public class DeliverectOrdersTests
         string cancelledBody = OrderJson(cancelledId, paid: false);
         long cancelled = await IntakeAsync(cancelledBody), rejected = await IntakeAsync(OrderJson(rejectedId, paid: false));
         await RunWorkerAsync(rejectedId, 1);
+        await StatusesAsync(cancelledId, 1);
+        Assert.Equal("Success", await ActionAsync(cancelled, "accept"));
+        Assert.Equal("Success", await ActionAsync(cancelled, "send-to-kitchen"));
 
         var reject = await Json(await _api.Client.PostAsync($"/api/v1/DeliverectOrders/{rejected}/reject?reason=Out%20of%20stock", null));
         Assert.True(reject.GetProperty("localOrderCancelled").GetBoolean());
@@ -117,8 +124,9 @@ public class DeliverectOrdersTests
 
         var cancel = await Json(await SendWebhookAsync(_api.Factory.CreateClient(), cancelledBody.Replace("\"status\":10", "\"status\":100"), null));
         Assert.Equal("Order cancelled locally.", cancel.GetProperty("message").GetString());
-        await RunWorkerAsync(cancelledId, 2);
-        Assert.Equal(new[] { 10, 110 }, await StatusesAsync(cancelledId, 2));
+        await RunWorkerAsync(cancelledId, 4);
+        Assert.Equal(new[] { 10, 20, 50, 110 }, await StatusesAsync(cancelledId, 4));
+        Assert.Equal("Burger + Cheese + Bacon", await ScalarAsync("SELECT MIN(Item_Name) FROM AfterKitchenVoids WHERE Master_ID = @M", ("@M", cancelled)));
 
         foreach (var masterId in new[] { cancelled, rejected })
         {
@@ -199,27 +207,40 @@ public class DeliverectOrdersTests
     [Fact]
     public async Task P17_PayAtTable_ListsTheBill_TakesPayments_AndTheTableIsClaimedOnce()
     {
-        await SettingsAsync(autoAccept: true);
+        await SettingsAsync(autoAccept: true, hmac: true);
         await ExecAsync("UPDATE DinnerTables SET isOccupied = 0 WHERE DT_ID = @T", ("@T", TableId));
-        string id = NewId(), secondId = NewId();
+        string id = NewId(), secondId = NewId(), second = OrderJson(secondId, paid: false, table: "H12-T1");
         long masterId = await IntakeAsync(OrderJson(id, paid: false, table: "H12-T1"));
 
-        var taken = await Json(await SendWebhookAsync(_api.Factory.CreateClient(), OrderJson(secondId, paid: false, table: "H12-T1"), null));
+        var taken = await Json(await SendWebhookAsync(_api.Factory.CreateClient(), second, Sign(second, Secret)));
         Assert.Equal("TableUnavailable", taken.GetProperty("error_code").GetString());
         Assert.Equal(new[] { 120 }, await StatusesAsync(secondId, 1));
 
-        var bill = (await Json(await _api.Client.GetAsync($"/api/v1/TableBills/deliverect/bills?tableId={TableId}")))[0];
+        // Deliverect calls these with its signature and without the outlet's API key.
+        using var deliverect = _api.Factory.CreateClient();
+        var list = new HttpRequestMessage(HttpMethod.Get, $"/api/v1/TableBills/deliverect/bills?tableId={TableId}");
+        list.Headers.Add("x-server-authorization-hmac-sha256", Sign("", Secret));
+        var bill = (await Json(await deliverect.SendAsync(list)))[0];
         Assert.Equal($"{AppConfig.Outlet_ID}-{masterId}", bill.GetProperty("id").GetString());
         int due = bill.GetProperty("totalDue").GetInt32();
 
-        long counter = Convert.ToInt64(await ScalarAsync("SELECT Counter_Value FROM OutletsCounters WHERE Counter_Kind = 'Payment_ID' AND Customer_ID = @C", ("@C", AppConfig.Customer_ID)));
-        var over = await _api.Client.PostAsJsonAsync("/api/v1/TableBills/deliverect/billPayments", new { billId = bill.GetProperty("id").GetString(), amount = due + 1 });
-        Assert.Equal(HttpStatusCode.BadRequest, over.StatusCode);
-        var paid = await Json(await _api.Client.PostAsJsonAsync("/api/v1/TableBills/deliverect/billPayments", new { billId = bill.GetProperty("id").GetString(), amount = 500, name = "Apple Pay" }));
+        long counter = Convert.ToInt64(await ScalarAsync("SELECT Counter_Value FROM OutletsCounters WHERE Counter_Kind = 'Payment_ID' AND Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await PayAsync(deliverect, $"{{\"billId\":\"{masterId}\",\"amount\":{due + 1}}}")).StatusCode);
+        var paid = await Json(await PayAsync(deliverect, $"{{\"billId\":\"{masterId}\",\"amount\":500,\"name\":\"Apple Pay\"}}"));
         Assert.Equal(due - 500, paid.GetProperty("totalDue").GetInt32());
         Assert.Equal("Apple Pay", paid.GetProperty("payments")[0].GetProperty("name").GetString());
         Assert.Equal(counter + 1, Convert.ToInt64(await ScalarAsync("SELECT Payment_ID FROM OrdersPayments WHERE Master_ID = @M", ("@M", masterId))));
-        Assert.Equal(counter + 1, Convert.ToInt64(await ScalarAsync("SELECT Counter_Value FROM OutletsCounters WHERE Counter_Kind = 'Payment_ID' AND Customer_ID = @C", ("@C", AppConfig.Customer_ID))));
+        Assert.Equal(counter + 1, Convert.ToInt64(await ScalarAsync("SELECT Counter_Value FROM OutletsCounters WHERE Counter_Kind = 'Payment_ID' AND Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O")));
+    }
+
+    private static Task<HttpResponseMessage> PayAsync(HttpClient deliverect, string body)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/TableBills/deliverect/billPayments")
+        {
+            Content = new StringContent(body, Encoding.UTF8, "application/json")
+        };
+        request.Headers.Add("x-server-authorization-hmac-sha256", Sign(body, Secret));
+        return deliverect.SendAsync(request);
     }
 
     [Fact]
@@ -320,12 +341,17 @@ public class DeliverectOrdersTests
         }
     }
 
-    private Task RunWorkerAsync(string orderId, int count) => RunWorkerAsync(async () => (await StatusesAsync(orderId, 0)).Length >= count);
+    /// <summary>Runs the worker until the stand-in holds the order's statuses and no update is left queued.</summary>
+    private Task RunWorkerAsync(string orderId, int count) => RunWorkerAsync(async () => (await StatusesAsync(orderId, 0)).Length >= count
+        && Convert.ToInt64(await ScalarAsync("SELECT COUNT(*) FROM DeliverectOrdersTracker WHERE Deliverect_Order_ID = @Id AND Notify_After_Utc IS NOT NULL", ("@Id", orderId))) == 0);
 
-    /// <summary>One DeliverectNotificationWorker as the program registers it, until the condition holds.</summary>
-    private static async Task RunWorkerAsync(Func<Task<bool>> until)
+    /// <summary>
+    /// The program's DeliverectNotificationWorker, run until the condition holds. Between these
+    /// runs it stays stopped, so no round races a step that expects a queued update.
+    /// </summary>
+    private async Task RunWorkerAsync(Func<Task<bool>> until)
     {
-        var worker = new DeliverectNotificationWorker();
+        var worker = Worker;
         await worker.StartAsync(CancellationToken.None);
         try
         {
@@ -338,15 +364,18 @@ public class DeliverectOrdersTests
         }
     }
 
-    private async Task SettingsAsync(bool autoAccept, bool hmac = false, string clientSecret = "")
+    private DeliverectNotificationWorker Worker =>
+        _api.Factory.Services.GetServices<IHostedService>().OfType<DeliverectNotificationWorker>().Single();
+
+    private async Task SettingsAsync(bool autoAccept, bool hmac = false, string clientSecret = "", bool autoPrint = false)
     {
         _hmac = hmac;
         await ExecAsync(@"IF NOT EXISTS (SELECT 1 FROM DeliverectSettings WHERE Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O)
                 INSERT INTO DeliverectSettings (Customer_ID, Restaurant_ID, Outlet_ID) VALUES (@C, @R, @O);
-            UPDATE DeliverectSettings SET isEnabled = 1, Auto_Accept = @A, Auto_Print = 0, EnableHmacValidation = @H,
-                WebhookSecret = @S, Client_ID = '', Client_Secret = @CS, Account_ID = '', Location_ID = '', Updated_DateTime = GETDATE()
+            UPDATE DeliverectSettings SET isEnabled = 1, Auto_Accept = @A, Auto_Print = @P, EnableHmacValidation = @H,
+                WebhookSecret = @S, Heartbeat_Interval_Sec = 1, Client_ID = '', Client_Secret = @CS, Account_ID = '', Location_ID = '', Updated_DateTime = GETDATE()
             WHERE Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O;",
-            ("@A", autoAccept), ("@H", hmac), ("@S", Secret), ("@CS", clientSecret));
+            ("@A", autoAccept), ("@P", autoPrint), ("@H", hmac), ("@S", Secret), ("@CS", clientSecret));
         DeliverectSettingsHelper.ReloadSettings();
     }
 
@@ -374,12 +403,8 @@ public class DeliverectOrdersTests
             IF NOT EXISTS (SELECT 1 FROM DinnerTables WHERE Customer_ID = @C AND DT_ID = 9120)
                 INSERT INTO DinnerTables (Customer_ID, Restaurant_ID, Outlet_ID, DT_ID, DT_Name, Section_ID, isOccupied, isActive)
                 VALUES (@C, @R, @O, 9120, 'H12-T1', 912, 0, 1);
-            IF NOT EXISTS (SELECT 1 FROM MenusItems WHERE Customer_ID = @C AND Item_ID = 912001)
-                INSERT INTO MenusItems (Customer_ID, Restaurant_ID, Item_ID, Item_Name_PL, Item_Name_SL, Price, Cost)
-                VALUES (@C, @R, 912001, 'Burger', N'برجر', 4, 1), (@C, @R, 912002, 'Fries', N'بطاطس', 3, 1);
-            IF NOT EXISTS (SELECT 1 FROM MenusAddOns WHERE Customer_ID = @C AND AddOn_ID = 912101)
-                INSERT INTO MenusAddOns (Customer_ID, Restaurant_ID, AddOn_ID, AddOn_Name_PL, AddOn_Name_SL, Price, Cost)
-                VALUES (@C, @R, 912101, 'Cheese', N'جبن', 0.5, 0), (@C, @R, 912102, 'Bacon', N'لحم', 0.5, 0), (@C, @R, 912103, 'Salt', N'ملح', 0, 0);
+            IF NOT EXISTS (SELECT 1 FROM DinnerSections WHERE Customer_ID = @C AND Section_ID = 912)
+                INSERT INTO DinnerSections (Customer_ID, Restaurant_ID, Outlet_ID, Section_ID, Section_Name, isActive) VALUES (@C, @R, @O, 912, 'H12 Hall', 1);
             IF NOT EXISTS (SELECT 1 FROM OutletsCounters WHERE Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O AND Counter_Kind = 'Payment_ID')
                 INSERT INTO OutletsCounters (Customer_ID, Restaurant_ID, Outlet_ID, Counter_Kind, Counter_Value) VALUES (@C, @R, @O, 'Payment_ID', 0);");
     }

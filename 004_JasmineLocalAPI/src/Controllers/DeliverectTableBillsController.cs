@@ -87,7 +87,7 @@ namespace JasmineLocalAPI.Controllers
                 var beforeBills = await TableBillsHelper.GetBillsForDeliverectAsync(
                     AppConfig.Outlet_ID,
                     tableId: null,
-                    billId: effectiveBillId);
+                    billId: $"{AppConfig.Outlet_ID}-{masterId}");
 
                 if (beforeBills.Count == 0)
                 {
@@ -229,7 +229,7 @@ namespace JasmineLocalAPI.Controllers
                 var millisResult = await TableBillsHelper.GetBillsForDeliverectAsync(
                     AppConfig.Outlet_ID,
                     tableId: null,
-                    billId: effectiveBillId);
+                    billId: $"{AppConfig.Outlet_ID}-{masterId}");
 
                 return Ok(millisResult.Count > 0 ? millisResult[0] : billBefore);
             }

@@ -429,8 +429,8 @@ namespace JasmineLocalAPI.Helpers
         private static OrderMasterDto ReadOmniChannelMaster(SqlDataReader r)
         {
             var master = ReadMaster(r);
-            master.Pickup_Time = Str(r, "Pickup_Time");
-            master.Delivery_Time = Str(r, "Delivery_Time");
+            master.Pickup_Time = Iso(r, "Pickup_Time");
+            master.Delivery_Time = Iso(r, "Delivery_Time");
             master.Delivery_Is_Asap = r.IsDBNull(r.GetOrdinal("Delivery_Is_Asap")) ? null : Bool(r, "Delivery_Is_Asap");
             master.Courier_Delivery_By = Str(r, "Courier_Delivery_By");
             master.Courier_Name = Str(r, "Courier_Name");
@@ -579,6 +579,18 @@ namespace JasmineLocalAPI.Helpers
         {
             int i = r.GetOrdinal(name);
             return r.IsDBNull(i) ? null : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        // Times as ISO 8601 text (round-trip format), with the offset when the column carries one.
+        private static string? Iso(SqlDataReader r, string name)
+        {
+            int i = r.GetOrdinal(name);
+            return r.IsDBNull(i) ? null : r.GetValue(i) switch
+            {
+                DateTimeOffset o => o.ToString("o"),
+                DateTime d => d.ToString("o"),
+                var v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)
+            };
         }
 
         private static long Long(SqlDataReader r, string name)

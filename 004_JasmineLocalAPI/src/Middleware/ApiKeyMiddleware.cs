@@ -86,6 +86,7 @@ namespace JasmineLocalAPI.Middleware
                 normalizedPath.Equals("/api/v1/deliverect/products", StringComparison.OrdinalIgnoreCase) ||
                 normalizedPath.Equals("/api/v1/deliverect/syncproducts", StringComparison.OrdinalIgnoreCase) ||
                 normalizedPath.Equals("/api/v1/TableBills/deliverect/bills", StringComparison.OrdinalIgnoreCase) ||
+                normalizedPath.StartsWith("/api/v1/TableBills/deliverect/billPayments", StringComparison.OrdinalIgnoreCase) ||
                 normalizedPath.Equals("/syncProducts", StringComparison.OrdinalIgnoreCase))
             {
                 await _next(context);
