@@ -52,6 +52,7 @@ public class DeliverectOrdersTests
 
         long masterId = await IntakeAsync(body);
         Assert.Equal(new[] { 20, 50 }, await StatusesAsync(id, 2));
+        await TrackedAsync(masterId, 50);
 
         var details = await DetailsAsync(masterId);
         var master = details.GetProperty("master");
@@ -145,7 +146,7 @@ public class DeliverectOrdersTests
         await SettingsAsync(autoAccept: true);
         string id = NewId();
         long masterId = await IntakeAsync(OrderJson(id, paid: false));
-        await StatusesAsync(id, 1);
+        await TrackedAsync(masterId, 20);
 
         var active = await Json(await _api.Client.GetAsync("/api/v1/DeliverectOrders/active"));
         var onBoard = active.EnumerateArray().Single(o => o.GetProperty("Master_ID").GetInt64() == masterId);
@@ -188,10 +189,13 @@ public class DeliverectOrdersTests
         string mappedId = NewId(), freeId = NewId();
         long mapped = await IntakeAsync(OrderJson(mappedId, paid: true, link: MappedLink, channel: 9120));
         long free = await IntakeAsync(OrderJson(freeId, paid: true, link: "h12-link-free", channel: 9121));
-        await StatusesAsync(mappedId, 1);
+        await TrackedAsync(mapped, 20);
 
         var mappedPayment = (await DetailsAsync(mapped)).GetProperty("payments")[0];
         Assert.Equal(("Mobile App Company", 1210912L), (mappedPayment.GetProperty("paymentKind").GetString(), mappedPayment.GetProperty("accountId").GetInt64()));
+        Assert.Equal("Success", await ActionAsync(mapped, "send-to-kitchen"));
+        var closed = await Json(await _api.Client.PostAsJsonAsync($"/api/v1/DeliverectOrders/{mapped}/close-order", new { payments = Array.Empty<object>() }));
+        Assert.Equal(mappedPayment.GetProperty("amount").GetDecimal(), closed.GetProperty("TotalPaid").GetDecimal());
 
         var waiting = (await DetailsAsync(free)).GetProperty("master");
         Assert.True(waiting.GetProperty("Company_Selection_Required").GetBoolean());
@@ -324,6 +328,10 @@ public class DeliverectOrdersTests
         return rows.EnumerateArray().FirstOrDefault(match);
     }
 
+    /// <summary>Waits until the order's tracker holds the status (the local commit after Deliverect confirmed it).</summary>
+    private Task TrackedAsync(long masterId, int status) =>
+        UntilAsync(async () => (await TrackerRowAsync(masterId, t => t.GetProperty("NewStatus").GetInt32() == status)).ValueKind != JsonValueKind.Undefined);
+
     private async Task<JsonElement> StandInOrderAsync(string orderId)
     {
         using var outside = new HttpClient { BaseAddress = new Uri(new Uri(_api.Configuration["Deliverect:ApiBaseUrl"]!).GetLeftPart(UriPartial.Authority)) };
@@ -355,13 +363,18 @@ public class DeliverectOrdersTests
         await worker.StartAsync(CancellationToken.None);
         try
         {
-            for (int i = 0; i < 100 && !await until(); i++) await Task.Delay(100);
-            Assert.True(await until());
+            await UntilAsync(until);
         }
         finally
         {
             await worker.StopAsync(CancellationToken.None);
         }
+    }
+
+    private static async Task UntilAsync(Func<Task<bool>> condition)
+    {
+        for (int i = 0; i < 100 && !await condition(); i++) await Task.Delay(100);
+        Assert.True(await condition());
     }
 
     private DeliverectNotificationWorker Worker =>
