@@ -69,6 +69,13 @@ public class DeliverectOrdersTests
         Assert.Equal(masterId, replay.GetProperty("master_id").GetInt64());
         Assert.StartsWith("Order already processed", replay.GetProperty("message").GetString());
         Assert.Equal(1L, Convert.ToInt64(await ScalarAsync("SELECT COUNT(*) FROM OrdersMaster WHERE Integrator_Order_ID = @Id", ("@Id", id))));
+
+        // Two deliveries of one new order at once: the registration lock lets one create it.
+        string twinId = NewId(), twin = OrderJson(twinId, paid: false);
+        var twins = await Task.WhenAll(SendWebhookAsync(deliverect, twin, Sign(twin, Secret)), SendWebhookAsync(_api.Factory.CreateClient(), twin, Sign(twin, Secret)));
+        var ids = await Task.WhenAll(twins.Select(async r => (await Json(r)).GetProperty("master_id").GetInt64()));
+        Assert.Equal(ids[0], ids[1]);
+        Assert.Equal(1L, Convert.ToInt64(await ScalarAsync("SELECT COUNT(*) FROM OrdersMaster WHERE Integrator_Order_ID = @Id", ("@Id", twinId))));
     }
 
     [Fact]
@@ -412,7 +419,9 @@ public class DeliverectOrdersTests
                        (@C, @R, 1202, 'H12 Couriers', 1, 1210913, 5110913, 0, 0, 0, NULL, NULL);
             IF NOT EXISTS (SELECT 1 FROM CustomersCOA WHERE Customer_ID = @C AND Account_ID = 10301912)
                 INSERT INTO CustomersCOA (Customer_ID, Restaurant_ID, Account_ID, Account_Name, Account_Name_SL, isActive)
-                VALUES (@C, @R, 10301912, 'H12 Card', 'بطاقة', 1);
+                VALUES (@C, @R, 10301912, 'H12 Card', N'بطاقة', 1);
+            IF NOT EXISTS (SELECT 1 FROM CustomersCOA WHERE Customer_ID = @C AND Account_ID = 10102912)
+                INSERT INTO CustomersCOA (Customer_ID, Restaurant_ID, Account_ID, Account_Name, isActive) VALUES (@C, @R, 10102912, 'H12 Cashbox', 1);
             IF NOT EXISTS (SELECT 1 FROM DinnerTables WHERE Customer_ID = @C AND DT_ID = 9120)
                 INSERT INTO DinnerTables (Customer_ID, Restaurant_ID, Outlet_ID, DT_ID, DT_Name, Section_ID, isOccupied, isActive)
                 VALUES (@C, @R, @O, 9120, 'H12-T1', 912, 0, 1);
