@@ -205,7 +205,8 @@ public class DeliverectOrdersTests
         Assert.Equal(mappedPayment.GetProperty("amount").GetDecimal(), closed.GetProperty("TotalPaid").GetDecimal());
 
         var waiting = (await DetailsAsync(free)).GetProperty("master");
-        Assert.True(waiting.GetProperty("Company_Selection_Required").GetBoolean());
+        Assert.Equal((true, "New", true), (waiting.GetProperty("Order_Is_Already_Paid").GetBoolean(),
+            waiting.GetProperty("Kitchen_Status").GetString(), waiting.GetProperty("Channel_Update_Pending").GetBoolean()));
         await RunWorkerAsync(freeId, 1);
         Assert.Equal("CompanyRequired", await ActionAsync(free, "accept", HttpStatusCode.Conflict));
         Assert.Equal("Success", await ActionAsync(free, $"accept?companyId={PickedCompany}"));
