@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Jasmine.Tests.LocalApi;
 
 /// <summary>
-/// P1, P2, P24, P25: the program starts with its key gate, /status, the cloud hub proxy and the
-/// Cloud Bridge, against the stand-ins.
+/// P1, P2, P24, P25, P26: the program starts with its key gate, /status, the cloud hub proxy and the
+/// Cloud Bridge and the self-update check, against the stand-ins.
 /// </summary>
 [Collection(LocalApiCollection.Name)]
 public class LocalApiStartTests
@@ -127,5 +127,25 @@ public class LocalApiStartTests
         await (bridge.ExecuteTask ?? Task.CompletedTask).WaitAsync(TimeSpan.FromSeconds(20));
 
         Assert.Equal(expectedState, bridge.GetBridgeState());
+    }
+
+    [Fact]
+    public async Task SelfUpdate_ChecksTheCloudVersion_AndDownloadsTheNewerBuild()
+    {
+        // The check runs once, 30 s after the program starts; the cloud's minimum is above this build.
+        JsonElement updates = default;
+        for (int i = 0; i < 120; i++)
+        {
+            using var status = JsonDocument.Parse(await _api.Client.GetStringAsync("/status"));
+            updates = status.RootElement.GetProperty("updates").Clone();
+            if (updates.GetProperty("status").GetString() is not ("Idle" or "Downloading")) break;
+            await Task.Delay(500);
+        }
+        Assert.Equal("ReadyToInstall", updates.GetProperty("status").GetString());
+        Assert.True(updates.GetProperty("forceUpdate").GetBoolean());
+        var file = updates.GetProperty("downloadedFile").GetString()!;
+        using var outside = new HttpClient { BaseAddress = new Uri(OutsideOrigin) };
+        var published = await outside.GetByteArrayAsync("/downloads/" + Path.GetFileName(file));
+        Assert.Equal(published, await File.ReadAllBytesAsync(file));
     }
 }
