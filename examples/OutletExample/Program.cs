@@ -3,6 +3,7 @@
 // Usage: dotnet run --project examples/OutletExample -- [LocalAPI URL] [API key] [printer port]
 using Jasmine.Deliverect.Core.Extensions;
 using Jasmine.Outlet.Core.DTOs;
+using Jasmine.Outlet.Core.Helpers;
 using Jasmine.Outlet.Core.Printing;
 using Jasmine.Outlet.Core.Services;
 using OutletExample;
@@ -39,24 +40,24 @@ if (update.IsDirectInstaller)
     Console.WriteLine(downloaded ? $"Installer saved: {installerPath}" : $"Installer download failed: {downloadError}");
 }
 
-// WaiterPad: two items for the kitchen station, ordered and sent to the kitchen.
-settings.StationId = 1;
-settings.StationNamePL = "Hot Kitchen";
-settings.StationNameSL = "المطبخ الساخن";
+// WaiterPad: two items, ordered and sent to the kitchen.
 var orderRequest = new CreateOrderWithDetailsRequest
 {
     Waiter_Name = "Example Waiter",
     Order_Upper_Line = "Table 1",
     Items =
     [
-        new OrderItemDto { Menu_Item_ID = 101, Menu_Item_Name_PL = "Chicken Shawarma", Menu_Item_Name_SL = "شاورما دجاج", Ordered_Item_Qty = 2, Ordered_Item_Price = 18m, Ordered_Item_TaxedPrice = 18.9m, Station_ID = settings.StationId },
-        new OrderItemDto { Menu_Item_ID = 102, Menu_Item_Name_PL = "Lentil Soup", Menu_Item_Name_SL = "شوربة عدس", Ordered_Item_Qty = 1, Ordered_Item_Price = 12m, Ordered_Item_TaxedPrice = 12.6m, Station_ID = settings.StationId },
+        new OrderItemDto { Menu_Category_Kind = "Food", Menu_Item_ID = 101, Menu_Item_Name_PL = "Chicken Shawarma", Menu_Item_Name_SL = "شاورما دجاج", Ordered_Item_Qty = 2, Ordered_Item_Price = 18m, Ordered_Item_TaxedPrice = 18.9m },
+        new OrderItemDto { Menu_Category_Kind = "Food", Menu_Item_ID = 102, Menu_Item_Name_PL = "Lentil Soup", Menu_Item_Name_SL = "شوربة عدس", Ordered_Item_Qty = 1, Ordered_Item_Price = 12m, Ordered_Item_TaxedPrice = 12.6m },
     ],
 };
 var created = await api.PostAsync<OrderOperationResultDto>("WaiterPad/CreateOrderWithDetails", orderRequest);
 Console.WriteLine($"Order created: #{created.Master_ID} seq {created.Order_Seq}, {created.TotalItemsQty} items, {created.Value_Net:0.00}");
 
-// KDS: the board of this screen's station.
+// KDS: this screen is the packaging station, whose board holds every order with a waiting item.
+settings.StationId = KdsOrderHelper.PackagingStationId;
+settings.StationNamePL = KdsStrings.PackagingStation("en");
+settings.StationNameSL = KdsStrings.PackagingStation("ar");
 var kds = new KdsWorkspaceService(api) { GridColumns = settings.KdsGridColumns, GridRows = settings.KdsGridRows };
 var (boardOk, boardError, slots) = await kds.RefreshKdsBoardAsync(settings.StationId, resetToFirstPage: true);
 Console.WriteLine($"KDS board '{settings.GetActiveStationDisplayName()}': {(boardOk ? $"{kds.DisplayedOrdersCount} orders, page 1 of {kds.TotalPages}" : boardError)}");

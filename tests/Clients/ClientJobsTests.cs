@@ -1,6 +1,10 @@
-using System.Net;
+using System.Text;
+using System.Text.Json;
+using Jasmine.Deliverect.Core.DTOs;
+using Jasmine.Deliverect.Core.Extensions;
 using Jasmine.Outlet.Core.Services;
 using Jasmine.Tests.LocalApi;
+using Jasmine.Tests.OrdersAndKds;
 using OutletExample;
 
 namespace Jasmine.Tests.Clients;
@@ -84,5 +88,52 @@ public class ClientJobsTests
     {
         var check = await new AppUpdateService(NewClient(NewSettings())).CheckForUpdateAsync(appId, version);
         Assert.Equal(expected, check.Status);
+    }
+
+    [Fact]
+    public async Task L7_board_refresh_shows_the_station_orders_and_the_poll_counts_a_new_one()
+    {
+        var floor = await PosFloor.SetUpAsync(_api);
+        var first = await floor.OpenOrderAsync(floor.BurgerLine(2), floor.JuiceLine(1));
+        var kds = new KdsWorkspaceService(NewClient(NewSettings()));
+
+        var (ok, error, slots) = await kds.RefreshKdsBoardAsync(floor.Grill);
+        Assert.True(ok, error);
+        var slot = Assert.Single(slots, s => s.IsVisible);
+        Assert.Equal(first.Master_ID, slot.Master!.Master_ID);
+        Assert.Equal(["2 Burger"], slot.Items.Select(i => $"{i.FormattedQty} {i.Displayed_Name_PL}"));
+
+        await floor.OpenOrderAsync(floor.BurgerLine(1));
+        Assert.Equal((true, 2, 1, true), await kds.CheckForNewOrdersAsync(floor.Grill));
+    }
+
+    [Fact]
+    public async Task L9_the_pos_readies_deliverect_then_lists_and_reads_an_incoming_order()
+    {
+        var client = NewClient(NewSettings());
+        Assert.True((await client.EnsureDeliverectSchemaAsync()).ok);
+        var (updated, message, saved) = await client.UpdateDeliverectSettingsAsync(
+            new DeliverectSettingsUpdateModel { IsEnabled = true, EnableHmacValidation = false, Auto_Accept = false });
+        Assert.True(updated, message);
+        Assert.Equal((true, false, false), (saved!.IsEnabled, saved.EnableHmacValidation, saved.Auto_Accept));
+
+        // Deliverect posts an order to the webhook.
+        var id = "l9-" + Guid.NewGuid().ToString("N")[..20];
+        var order = JsonSerializer.Serialize(new Dictionary<string, object?>
+        {
+            ["_id"] = id, ["account"] = "64f1a0c2e4b0a1b2c3d40001", ["location"] = "64f1a0c2e4b0a1b2c3d4a001",
+            ["channelOrderId"] = "CH-" + id, ["channelOrderDisplayId"] = "L9-" + id[3..9], ["channel"] = 7, ["status"] = 10,
+            ["orderType"] = 2, ["decimalDigits"] = 2, ["orderIsAlreadyPaid"] = true, ["payment"] = new { amount = 1200, due = 0, type = 0 },
+            ["customer"] = new { name = "Lina", phoneNumber = "+97455501234" },
+            ["items"] = new[] { new { plu = "9901", name = "Falafel Wrap", price = 600, quantity = 2 } },
+        });
+        using var deliverect = _api.Factory.CreateClient();
+        var intake = await deliverect.PostAsync("/api/v1/DeliverectOrders/webhook", new StringContent(order, Encoding.UTF8, "application/json"));
+        var masterId = JsonDocument.Parse(await intake.Content.ReadAsStringAsync()).RootElement.GetProperty("master_id").GetInt64();
+
+        var onBoard = Assert.Single(await client.GetActiveDeliverectOrdersAsync(), o => o.Master_ID == masterId);
+        Assert.Equal("L9-" + id[3..9], onBoard.DisplayOrderId);
+        var details = await client.GetDeliverectOrderDetailsAsync(masterId);
+        Assert.Equal(2m, details!.Items.Where(i => i.Displayed_Name_PL == "Falafel Wrap").Sum(i => i.Item_Qty));
     }
 }
