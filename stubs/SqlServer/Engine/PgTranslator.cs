@@ -79,6 +79,7 @@ public sealed class PgTranslator
     PgStatement st = new();
     string? lastIdent;
     Dictionary<string, string>? renames;
+    readonly Dictionary<string, string> fromTables = new(StringComparer.OrdinalIgnoreCase);
     string? targetTable;
 
     public PgTranslator(List<Token> tokens, Func<string, TypeSpec?> varType)
@@ -680,6 +681,7 @@ public sealed class PgTranslator
         int listEnd = FindWord(i, end, "FROM", "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "EXCEPT", "INTERSECT", "FOR", "INTO", "OPTION");
         if (listEnd < end && t[listEnd].Is("INTO")) throw Unsupported("SELECT ... INTO");
         var hints = top ? new List<ResultHint>() : null;
+        if (top) FromTables(listEnd, end);
         bool first = true;
         foreach (var item in Commas(i, listEnd))
         {
@@ -699,6 +701,24 @@ public sealed class PgTranslator
         }
         if (top) st.Hints = hints;
         i = listEnd;
+    }
+
+    /// <summary>The tables the FROM clause at i names, by alias (or by name when it has none).</summary>
+    void FromTables(int i, int end)
+    {
+        fromTables.Clear();
+        if (i >= end || !t[i].Is("FROM")) return;
+        int stop = FindWord(i + 1, end, "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "EXCEPT", "INTERSECT", "FOR", "OPTION");
+        for (int k = i; k < stop; k++)
+        {
+            if (t[k].IsOp("(")) { k = Match(k); continue; }
+            if (!(t[k].Is("FROM") || t[k].Is("JOIN") || t[k].IsOp(",")) || k + 1 >= stop || !t[k + 1].IsName) continue;
+            int j = k + 1;
+            string table = Name(ref j);
+            if (j < stop && t[j].Is("AS")) j++;
+            string alias = j < stop && IsIdentLike(t[j]) && !t[j].Is("WITH") ? t[j].Text : table;
+            fromTables[alias] = table;
+        }
     }
 
     (Span Expr, string? Alias) SplitAlias(Span item)
@@ -758,10 +778,16 @@ public sealed class PgTranslator
                 }
             case "ISNULL":
                 {
+                    // ISNULL takes the type of its first argument: a cast, a variable or a table column
+                    var a = args[0];
                     var inner = new ResultHint();
-                    TypeOf(args[0], inner);
+                    TypeOf(a, inner);
                     h.Type = inner.Type;
                     h.Var = inner.Var;
+                    string? table = null;
+                    if (a.Count == 1 && a[0].IsName && fromTables.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 1) table = fromTables.Values.First();
+                    else if (a.Count == 3 && a[0].IsName && a[1].IsOp(".") && a[2].IsName) fromTables.TryGetValue(a[0].Text, out table);
+                    if (table != null) { h.Table = table; h.Column = a[a.Count - 1].Text; }
                     break;
                 }
             case "OBJECT_ID": case "COUNT": case "DATEDIFF": case "DATEPART": case "ISJSON": h.Type = TypeSpec.Int; break;
