@@ -10,7 +10,7 @@ CREATE SCHEMA IF NOT EXISTS sys;
 
 -- 'dbo.Name', '[dbo].[Name]' or 'Name' -> the folded PostgreSQL name
 CREATE OR REPLACE FUNCTION tsql_name(n text) RETURNS text LANGUAGE sql IMMUTABLE AS
-$$ SELECT lower(regexp_replace(regexp_replace(n, '^.*[.]', ''), '[\[\]"]', '', 'g')) $$;
+$$ SELECT lower(regexp_replace(regexp_replace(n COLLATE "C", '^.*[.]', ''), '[\[\]"]', '', 'g')) $$;
 
 CREATE OR REPLACE FUNCTION object_id(n text, t text DEFAULT NULL) RETURNS integer LANGUAGE sql STABLE AS $$
   SELECT c.oid::integer FROM pg_class c
@@ -74,6 +74,31 @@ CREATE OR REPLACE FUNCTION datepart(p text, d time) RETURNS integer LANGUAGE sql
 
 CREATE OR REPLACE FUNCTION datetimefromparts(y int, m int, d int, h int, mi int, s int, ms int) RETURNS timestamp LANGUAGE sql IMMUTABLE AS
 $$ SELECT make_timestamp(y, m, d, h, mi, s + ms / 1000.0) $$;
+
+-- Character columns compare as SQL Server's default collation does: case-insensitively (COLLATE tsql_ci
+-- on every character column), and LIKE ignores case too (translated to the operators ~~~ and !~~~)
+DO $$ BEGIN
+  IF NOT EXISTS (SELECT 1 FROM pg_collation WHERE collname = 'tsql_ci') THEN
+    IF EXISTS (SELECT 1 FROM pg_collation WHERE collname = 'und-x-icu') THEN
+      CREATE COLLATION tsql_ci (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
+    ELSE
+      CREATE COLLATION tsql_ci FROM "C";
+    END IF;
+  END IF;
+END $$;
+CREATE OR REPLACE FUNCTION tsql_like(a text, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS
+$$ SELECT (a COLLATE "C") ILIKE (b COLLATE "C") $$;
+DO $$ BEGIN
+  IF EXISTS (SELECT 1 FROM pg_collation WHERE collname = 'und-x-icu') THEN
+    CREATE OR REPLACE FUNCTION tsql_like(a text, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS
+    'SELECT (a COLLATE "und-x-icu") ILIKE (b COLLATE "und-x-icu")';
+  END IF;
+  IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '~~~') THEN
+    CREATE FUNCTION tsql_notlike(a text, b text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT NOT tsql_like(a, b)';
+    CREATE OPERATOR ~~~ (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_like);
+    CREATE OPERATOR !~~~ (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_notlike);
+  END IF;
+END $$;
 
 -- T-SQL string concatenation with +
 CREATE OR REPLACE FUNCTION tsql_concat(a text, b text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT a || b $$;
@@ -141,7 +166,7 @@ $$ BEGIN RETURN v::uuid; EXCEPTION WHEN others THEN RETURN NULL; END $$;
 -- JSON_VALUE / ISJSON / the rows OPENJSON reads
 CREATE OR REPLACE FUNCTION json_value(j text, path text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN jsonb_typeof(v) IN ('object', 'array') THEN NULL ELSE v #>> '{}' END
-  FROM (SELECT (j::jsonb) #> coalesce(string_to_array(nullif(regexp_replace(path, '^\s*(lax|strict)?\s*\$\.?', ''), ''), '.'), '{}') AS v) s $$;
+  FROM (SELECT (j::jsonb) #> coalesce(string_to_array(nullif(regexp_replace(path COLLATE "C", '^\s*(lax|strict)?\s*\$\.?', ''), ''), '.'), '{}') AS v) s $$;
 CREATE OR REPLACE FUNCTION isjson(x text) RETURNS integer LANGUAGE plpgsql IMMUTABLE AS $$
 BEGIN
   IF x IS NULL THEN RETURN NULL; END IF;

@@ -36,7 +36,17 @@ public sealed class PgSqlEngine : ISqlEngine
             await conn.OpenAsync(ct);
             string q = "\"" + db.Replace("\"", "\"\"") + "\"";
             await using (var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS {q} WITH (FORCE)", conn)) await drop.ExecuteNonQueryAsync(ct);
-            await using (var create = new NpgsqlCommand($"CREATE DATABASE {q} ENCODING 'UTF8' TEMPLATE template0", conn)) await create.ExecuteNonQueryAsync(ct);
+            // ICU's root collation sorts text as SQL Server's case-insensitive default collation does (a, A, b, B)
+            try
+            {
+                await using var create = new NpgsqlCommand($"CREATE DATABASE {q} ENCODING 'UTF8' TEMPLATE template0 LOCALE_PROVIDER icu ICU_LOCALE 'und' LOCALE 'C.UTF-8'", conn);
+                await create.ExecuteNonQueryAsync(ct);
+            }
+            catch (PostgresException)
+            {
+                await using var create = new NpgsqlCommand($"CREATE DATABASE {q} ENCODING 'UTF8' TEMPLATE template0", conn);
+                await create.ExecuteNonQueryAsync(ct);
+            }
         }
         Columns.Clear();
         Tables.Clear();

@@ -410,7 +410,7 @@ public sealed class PgTranslator
             int k = j + 2;
             string col = t[k++].Text;
             var type = TSqlBatchParser.ParseType(t, ref k);
-            parts.Add($"ALTER COLUMN {Ident(col)} TYPE {type.Pg} USING {Ident(col)}::{type.Pg}");
+            parts.Add($"ALTER COLUMN {Ident(col)} TYPE {type.Pg}{Collate(type)} USING {Ident(col)}::{type.Pg}");
             if (k < end && t[k].Is("NOT")) parts.Add($"ALTER COLUMN {Ident(col)} SET NOT NULL");
             else if (k < end && t[k].Is("NULL")) parts.Add($"ALTER COLUMN {Ident(col)} DROP NOT NULL");
             st.After.Add(ColumnComment(table, col, type));
@@ -418,6 +418,10 @@ public sealed class PgTranslator
         else parts.Add(Query(j, end, false));
         st.Sql = "ALTER TABLE " + Ident(table) + " " + string.Join(", ", parts);
     }
+
+    /// <summary>Character columns take the case-insensitive collation PgSetup creates.</summary>
+    static string Collate(TypeSpec type) =>
+        type.Type is TSqlType.NVarChar or TSqlType.VarChar or TSqlType.NVarCharMax or TSqlType.VarCharMax ? " COLLATE tsql_ci" : "";
 
     static bool IsConstraintStart(Token k) =>
         k.Is("CONSTRAINT") || k.Is("PRIMARY") || k.Is("UNIQUE") || k.Is("FOREIGN") || k.Is("CHECK");
@@ -454,7 +458,7 @@ public sealed class PgTranslator
         string name = t[i++].Text;
         if (t[i].Is("AS")) throw Unsupported("computed columns");
         var type = TSqlBatchParser.ParseType(t, ref i);
-        var sb = new StringBuilder(Ident(name) + " " + type.Pg);
+        var sb = new StringBuilder(Ident(name) + " " + type.Pg + Collate(type));
         while (i < end)
         {
             var k = t[i];
@@ -635,7 +639,9 @@ public sealed class PgTranslator
                     continue;
                 }
                 if (k.Is("BY") && i + 1 < end && (t[i + 1].Is("TARGET")) && i > 0 && t[i - 1].Is("MATCHED")) { i += 2; continue; }
-                if (k.Is("LIKE")) { Out("ILIKE"); i++; continue; }
+                if (k.Is("LIKE")) { Out("~~~"); i++; continue; }
+                if (k.Is("NOT") && i + 1 < end && t[i + 1].Is("LIKE")) { Out("!~~~"); i += 2; continue; }
+                if (k.Is("ESCAPE")) throw Unsupported("LIKE ... ESCAPE");
                 if (k.Is("GROUP")) sc.Grouped = true;
                 if (callNext && SpecialFunctions.Contains(k.Text)) { Function(ref i, sc); continue; }
                 if (callNext && PlainFunctions.Contains(k.Text))
