@@ -462,7 +462,7 @@ public sealed class PgSqlSession : ISqlSession
         if (hints != null)
         {
             int star = hints.FindIndex(h => h.Star);
-            if (star < 0 && hints.Count == n) hints.CopyTo(aligned);
+            if (star < 0 && hints.Count == n) for (int k = 0; k < n; k++) aligned[k] = hints[k];
             else if (star >= 0)
             {
                 int after = hints.Count - star - 1;

@@ -234,7 +234,6 @@ public sealed class PgTranslator
     {
         i++;
         if (t[i].Is("INTO")) i++;
-        int nameAt = i;
         string table = Name(ref i);
         targetTable = table;
         int outAt = FindWord(i, end, "OUTPUT");
@@ -246,7 +245,6 @@ public sealed class PgTranslator
             st.Sql = "INSERT INTO " + Ident(table) + " " + Query(i, outAt, false) + " " + Query(outEnd, end, false) + returning;
             return;
         }
-        _ = nameAt;
         st.Sql = "INSERT INTO " + Ident(table) + " " + Query(i, end, false);
     }
 
@@ -624,7 +622,7 @@ public sealed class PgTranslator
                     i = j + 1;
                     continue;
                 }
-                if ((k.Is("OUTER") || k.Is("CROSS")) && i + 1 < end && t[i + 1].Is("APPLY")) { Apply(ref i, end, sc); continue; }
+                if ((k.Is("OUTER") || k.Is("CROSS")) && i + 1 < end && t[i + 1].Is("APPLY")) { Apply(ref i, end); continue; }
                 if (k.Is("ORDER") && i + 1 < end && t[i + 1].Is("BY")) { OrderBy(ref i, end, sc); continue; }
                 if (k.Is("FOR") && i + 1 < end && (t[i + 1].Is("JSON") || t[i + 1].Is("XML")))
                 {
@@ -836,7 +834,7 @@ public sealed class PgTranslator
         i = clauseEnd;
     }
 
-    void Apply(ref int i, int end, Scope sc)
+    void Apply(ref int i, int end)
     {
         bool outer = t[i].Is("OUTER");
         i += 2;
@@ -853,7 +851,6 @@ public sealed class PgTranslator
         if (i >= end || !IsIdentLike(t[i])) throw Unsupported("APPLY without an alias");
         string alias = Ident(t[i++].Text);
         Out((outer ? "LEFT JOIN LATERAL " : "CROSS JOIN LATERAL ") + sub + " AS " + alias + (outer ? " ON TRUE" : ""));
-        _ = sc;
     }
 
     string OpenJson(ref int i, int end)

@@ -230,7 +230,7 @@ public static class TSqlBatchParser
     static int FindEnd(List<Token> t, int i, string? kind, bool condition = false)
     {
         int depth = 0, cases = 0;
-        bool setSeen = false, cteBody = false, mergeSeen = false;
+        bool setSeen = false, cteBody = false;
         for (; i < t.Count; i++)
         {
             var k = t[i];
@@ -265,7 +265,7 @@ public static class TSqlBatchParser
                     if (w == "SET" && !setSeen) { setSeen = true; continue; }
                     break;
                 case "MERGE":
-                    if (w is "UPDATE" or "INSERT" or "DELETE" or "SET") { mergeSeen = true; continue; }
+                    if (w is "UPDATE" or "INSERT" or "DELETE" or "SET") continue;
                     break;
                 case "CREATE":
                 case "ALTER":
@@ -275,7 +275,6 @@ public static class TSqlBatchParser
                 case "DELETE":
                     break;
             }
-            _ = mergeSeen;
             return i;
         }
         return t.Count;
