@@ -79,6 +79,7 @@ public sealed class PgTranslator
     PgStatement st = new();
     string? lastIdent;
     Dictionary<string, string>? renames;
+    readonly Dictionary<string, string> fromTables = new(StringComparer.OrdinalIgnoreCase);
     string? targetTable;
 
     public PgTranslator(List<Token> tokens, Func<string, TypeSpec?> varType)
@@ -233,7 +234,6 @@ public sealed class PgTranslator
     {
         i++;
         if (t[i].Is("INTO")) i++;
-        int nameAt = i;
         string table = Name(ref i);
         targetTable = table;
         int outAt = FindWord(i, end, "OUTPUT");
@@ -245,7 +245,6 @@ public sealed class PgTranslator
             st.Sql = "INSERT INTO " + Ident(table) + " " + Query(i, outAt, false) + " " + Query(outEnd, end, false) + returning;
             return;
         }
-        _ = nameAt;
         st.Sql = "INSERT INTO " + Ident(table) + " " + Query(i, end, false);
     }
 
@@ -409,7 +408,7 @@ public sealed class PgTranslator
             int k = j + 2;
             string col = t[k++].Text;
             var type = TSqlBatchParser.ParseType(t, ref k);
-            parts.Add($"ALTER COLUMN {Ident(col)} TYPE {type.Pg} USING {Ident(col)}::{type.Pg}");
+            parts.Add($"ALTER COLUMN {Ident(col)} TYPE {type.Pg}{Collate(type)} USING {Ident(col)}::{type.Pg}");
             if (k < end && t[k].Is("NOT")) parts.Add($"ALTER COLUMN {Ident(col)} SET NOT NULL");
             else if (k < end && t[k].Is("NULL")) parts.Add($"ALTER COLUMN {Ident(col)} DROP NOT NULL");
             st.After.Add(ColumnComment(table, col, type));
@@ -417,6 +416,10 @@ public sealed class PgTranslator
         else parts.Add(Query(j, end, false));
         st.Sql = "ALTER TABLE " + Ident(table) + " " + string.Join(", ", parts);
     }
+
+    /// <summary>Character columns take the case-insensitive collation PgSetup creates.</summary>
+    static string Collate(TypeSpec type) =>
+        type.Type is TSqlType.NVarChar or TSqlType.VarChar or TSqlType.NVarCharMax or TSqlType.VarCharMax ? " COLLATE tsql_ci" : "";
 
     static bool IsConstraintStart(Token k) =>
         k.Is("CONSTRAINT") || k.Is("PRIMARY") || k.Is("UNIQUE") || k.Is("FOREIGN") || k.Is("CHECK");
@@ -453,7 +456,7 @@ public sealed class PgTranslator
         string name = t[i++].Text;
         if (t[i].Is("AS")) throw Unsupported("computed columns");
         var type = TSqlBatchParser.ParseType(t, ref i);
-        var sb = new StringBuilder(Ident(name) + " " + type.Pg);
+        var sb = new StringBuilder(Ident(name) + " " + type.Pg + Collate(type));
         while (i < end)
         {
             var k = t[i];
@@ -619,7 +622,7 @@ public sealed class PgTranslator
                     i = j + 1;
                     continue;
                 }
-                if ((k.Is("OUTER") || k.Is("CROSS")) && i + 1 < end && t[i + 1].Is("APPLY")) { Apply(ref i, end, sc); continue; }
+                if ((k.Is("OUTER") || k.Is("CROSS")) && i + 1 < end && t[i + 1].Is("APPLY")) { Apply(ref i, end); continue; }
                 if (k.Is("ORDER") && i + 1 < end && t[i + 1].Is("BY")) { OrderBy(ref i, end, sc); continue; }
                 if (k.Is("FOR") && i + 1 < end && (t[i + 1].Is("JSON") || t[i + 1].Is("XML")))
                 {
@@ -634,7 +637,9 @@ public sealed class PgTranslator
                     continue;
                 }
                 if (k.Is("BY") && i + 1 < end && (t[i + 1].Is("TARGET")) && i > 0 && t[i - 1].Is("MATCHED")) { i += 2; continue; }
-                if (k.Is("LIKE")) { Out("ILIKE"); i++; continue; }
+                if (k.Is("LIKE")) { Out("~~~"); i++; continue; }
+                if (k.Is("NOT") && i + 1 < end && t[i + 1].Is("LIKE")) { Out("!~~~"); i += 2; continue; }
+                if (k.Is("ESCAPE")) throw Unsupported("LIKE ... ESCAPE");
                 if (k.Is("GROUP")) sc.Grouped = true;
                 if (callNext && SpecialFunctions.Contains(k.Text)) { Function(ref i, sc); continue; }
                 if (callNext && PlainFunctions.Contains(k.Text))
@@ -680,6 +685,7 @@ public sealed class PgTranslator
         int listEnd = FindWord(i, end, "FROM", "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "EXCEPT", "INTERSECT", "FOR", "INTO", "OPTION");
         if (listEnd < end && t[listEnd].Is("INTO")) throw Unsupported("SELECT ... INTO");
         var hints = top ? new List<ResultHint>() : null;
+        if (top) FromTables(listEnd, end);
         bool first = true;
         foreach (var item in Commas(i, listEnd))
         {
@@ -699,6 +705,24 @@ public sealed class PgTranslator
         }
         if (top) st.Hints = hints;
         i = listEnd;
+    }
+
+    /// <summary>The tables the FROM clause at i names, by alias (or by name when it has none).</summary>
+    void FromTables(int i, int end)
+    {
+        fromTables.Clear();
+        if (i >= end || !t[i].Is("FROM")) return;
+        int stop = FindWord(i + 1, end, "WHERE", "GROUP", "HAVING", "ORDER", "UNION", "EXCEPT", "INTERSECT", "FOR", "OPTION");
+        for (int k = i; k < stop; k++)
+        {
+            if (t[k].IsOp("(")) { k = Match(k); continue; }
+            if (!(t[k].Is("FROM") || t[k].Is("JOIN") || t[k].IsOp(",")) || k + 1 >= stop || !t[k + 1].IsName) continue;
+            int j = k + 1;
+            string table = Name(ref j);
+            if (j < stop && t[j].Is("AS")) j++;
+            string alias = j < stop && IsIdentLike(t[j]) && !t[j].Is("WITH") ? t[j].Text : table;
+            fromTables[alias] = table;
+        }
     }
 
     (Span Expr, string? Alias) SplitAlias(Span item)
@@ -758,10 +782,16 @@ public sealed class PgTranslator
                 }
             case "ISNULL":
                 {
+                    // ISNULL takes the type of its first argument: a cast, a variable or a table column
+                    var a = args[0];
                     var inner = new ResultHint();
-                    TypeOf(args[0], inner);
+                    TypeOf(a, inner);
                     h.Type = inner.Type;
                     h.Var = inner.Var;
+                    string? table = null;
+                    if (a.Count == 1 && a[0].IsName && fromTables.Values.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 1) table = fromTables.Values.First();
+                    else if (a.Count == 3 && a[0].IsName && a[1].IsOp(".") && a[2].IsName) fromTables.TryGetValue(a[0].Text, out table);
+                    if (table != null) { h.Table = table; h.Column = a[a.Count - 1].Text; }
                     break;
                 }
             case "OBJECT_ID": case "COUNT": case "DATEDIFF": case "DATEPART": case "ISJSON": h.Type = TypeSpec.Int; break;
@@ -804,7 +834,7 @@ public sealed class PgTranslator
         i = clauseEnd;
     }
 
-    void Apply(ref int i, int end, Scope sc)
+    void Apply(ref int i, int end)
     {
         bool outer = t[i].Is("OUTER");
         i += 2;
@@ -821,7 +851,6 @@ public sealed class PgTranslator
         if (i >= end || !IsIdentLike(t[i])) throw Unsupported("APPLY without an alias");
         string alias = Ident(t[i++].Text);
         Out((outer ? "LEFT JOIN LATERAL " : "CROSS JOIN LATERAL ") + sub + " AS " + alias + (outer ? " ON TRUE" : ""));
-        _ = sc;
     }
 
     string OpenJson(ref int i, int end)
