@@ -37,7 +37,7 @@ public class ClientJobsTests
 
         var refused = await Assert.ThrowsAsync<HttpRequestException>(
             () => NewClient(NewSettings("not-a-key-of-this-outlet")).CheckApplicationVersionAsync("Jasmine KDS", "3.4.1"));
-        Assert.StartsWith("HTTP 401: ", refused.Message);
+        Assert.Equal("HTTP 401: Invalid API Key.", refused.Message);
     }
 
     [Fact]
