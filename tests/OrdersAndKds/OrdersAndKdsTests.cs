@@ -107,6 +107,7 @@ public class OrdersAndKdsTests
         Assert.DoesNotContain(await f.GetAsync<List<DinnerTableDto>>("WaiterPad/GetListOfOutletTables?OnlyAvailable=true"), t => t.DT_ID == f.Table);
         var mine = await f.GetAsync<List<OrderMasterDto>>($"WaiterPad/GetOrdersMastersForUser?User_Name={f.Waiter}");
         Assert.Equal((order.Master_ID, f.Table.ToString(), 3, 56.500m), (mine.Single().Master_ID, mine[0].DT_ID, mine[0].Order_ItemsQty, mine[0].Value_Net));
+        Assert.Equal("Dine In", mine[0].Order_Kind_Desc_PL);
         Assert.Empty(await f.GetAsync<List<OrderMasterDto>>($"WaiterPad/GetOrdersMastersForUser?User_Name={f.Waiter}&Status=Closed"));
 
         var lines = await f.GetAsync<List<OrderDetailDto>>($"WaiterPad/GetOrderDetails?Master_ID={order.Master_ID}");

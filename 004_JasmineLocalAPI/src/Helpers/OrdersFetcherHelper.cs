@@ -20,7 +20,7 @@ namespace JasmineLocalAPI.Helpers
                 WHERE s.Customer_ID = d.Customer_ID AND s.Restaurant_ID = d.Restaurant_ID AND s.Station_ID = @Station_ID)";
 
         private const string MasterColumns = @"
-                om.Master_ID, om.Order_Seq, om.Open_DateTime, om.Close_DateTime, om.Order_Kind,
+                om.Master_ID, om.Order_Seq, om.Open_DateTime, om.Close_DateTime, om.Order_Kind, om.Order_Kind_Desc,
                 om.Cashier_Name, om.Order_Upper_Line, om.Order_Downer_Line, om.Master_Remarks,
                 om.Order_ItemsQty, om.Value_Grand, om.Value_Net, om.Value_With_Tips,
                 om.Payments_Count, om.Payments_Value, om.DT_ID, om.Order_Origin, om.Waiter_Name,
@@ -57,7 +57,9 @@ namespace JasmineLocalAPI.Helpers
             using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
-                masters.Add(ReadMaster(reader));
+                var master = ReadMaster(reader);
+                master.Order_Kind_Desc_PL = Str(reader, "Order_Kind_Desc") ?? string.Empty;
+                masters.Add(master);
             }
             return masters;
         }
