@@ -135,5 +135,9 @@ public class ClientJobsTests
         Assert.Equal("L9-" + id[3..9], onBoard.DisplayOrderId);
         var details = await client.GetDeliverectOrderDetailsAsync(masterId);
         Assert.Equal(2m, details!.Items.Where(i => i.Displayed_Name_PL == "Falafel Wrap").Sum(i => i.Item_Qty));
+
+        // The hub's credit customers (the cloud's records) read as settlement accounts.
+        var credit = await client.GetCreditCustomersAsync();
+        Assert.Contains(credit, a => a.AccountId > 0 && a.AccountName == "Al Noor Trading");
     }
 }

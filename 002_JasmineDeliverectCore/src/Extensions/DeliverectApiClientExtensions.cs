@@ -945,11 +945,17 @@ public static class DeliverectApiClientExtensions
             using var req = client.CreateRequest(HttpMethod.Get, url);
             using var resp = await client.HttpClient.SendAsync(req);
             if (!resp.IsSuccessStatusCode) return new();
-            return await resp.Content.ReadFromJsonAsync<List<SettlementAccountDto>>(JasmineLocalApiClient.DefaultJsonOptions)
-                   ?? new();
+            // The hub passes the cloud's credit-customer records through under the cloud's names.
+            var records = await resp.Content.ReadFromJsonAsync<List<CreditCustomerRecord>>(JasmineLocalApiClient.DefaultJsonOptions);
+            return records?.Select(r => new SettlementAccountDto
+            {
+                AccountId = r.Account_ID, AccountName = r.CreditCustomer_Name ?? "", AccountNamePL = r.CreditCustomer_Name, Balance = r.Balance
+            }).ToList() ?? new();
         }
         catch { return new(); }
     }
+
+    private sealed record CreditCustomerRecord(long Account_ID, string? CreditCustomer_Name, decimal? Balance);
 
     /// <summary>
     /// Reports the outlet's heartbeat status to the Local API.
