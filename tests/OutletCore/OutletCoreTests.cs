@@ -61,7 +61,7 @@ public class OutletCoreTests
     [InlineData("na")]
     public async Task L5_without_a_licence_code_the_licence_is_invalid(string code)
     {
-        var settings = new Settings { LicenceCode = code, LicenceStatus = "Active" };
+        var settings = new OutletExample.InMemoryOutletSettings { LicenceCode = code, LicenceStatus = "Active" };
         var manager = new OutletLicenceManager(new JasmineLocalApiClient(), settings);
 
         var (status, desc) = manager.GetLicenceStatus();
@@ -69,35 +69,5 @@ public class OutletCoreTests
         Assert.Contains("Licence was not found!", desc);
         Assert.Equal(("Invalid", desc), await manager.CheckLicenceAsync());
         Assert.Equal("Active", settings.LicenceStatus);
-    }
-
-    private sealed class Settings : IOutletClientSettings
-    {
-        public bool IsFirstRun { get; set; }
-        public bool IsOnboardingV2Completed { get; set; }
-        public string ServerUrl { get; set; } = string.Empty;
-        public string ApiKey { get; set; } = string.Empty;
-        public string MasterPassword { get; set; } = string.Empty;
-        public string Language { get; set; } = "en";
-        public bool IsArabic => Language == "ar";
-        public long CustomerId { get; set; }
-        public long RestaurantId { get; set; }
-        public long OutletId { get; set; }
-        public string RestaurantNamePL { get; set; } = string.Empty;
-        public string OutletNamePL { get; set; } = string.Empty;
-        public string LicenceCode { get; set; } = string.Empty;
-        public string LicenceStatus { get; set; } = string.Empty;
-        public string LicenceMessage { get; set; } = string.Empty;
-        public string LegalStatusLastChecked { get; set; } = string.Empty;
-        public string DeviceToken { get; set; } = string.Empty;
-        public string DeviceInfoString => "test";
-
-        public void ConfigureApiClient(JasmineLocalApiClient client)
-        {
-            client.ServerUrl = ServerUrl;
-            client.ApiKey = ApiKey;
-            client.LicenceCode = LicenceCode;
-            client.DeviceToken = DeviceToken;
-        }
     }
 }
