@@ -116,6 +116,9 @@ public class ClientJobsTests
             new DeliverectSettingsUpdateModel { IsEnabled = true, EnableHmacValidation = false, Auto_Accept = false });
         Assert.True(updated, message);
         Assert.Equal((true, false, false), (saved!.IsEnabled, saved.EnableHmacValidation, saved.Auto_Accept));
+        var diagnostics = await client.GetDeliverectDiagnosticsAsync();
+        Assert.Equal((JasmineLocalAPI.Helpers.AppConfig.Outlet_ID, "Staging", true, Environment.MachineName),
+            (diagnostics!.Outlet_ID, diagnostics.Environment, diagnostics.IsDatabaseHealthy, diagnostics.MachineName));
 
         // Deliverect posts an order to the webhook.
         var id = "l9-" + Guid.NewGuid().ToString("N")[..20];

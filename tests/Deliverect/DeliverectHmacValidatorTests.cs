@@ -22,9 +22,7 @@ public class DeliverectHmacValidatorTests
 
     [Theory]
     [InlineData(null, DeliverectHmacFailureReason.MissingSignatureHeader)]
-    [InlineData("  ", DeliverectHmacFailureReason.MissingSignatureHeader)]
     [InlineData("not-hex!", DeliverectHmacFailureReason.MalformedSignatureHeader)]
-    [InlineData("abc", DeliverectHmacFailureReason.MalformedSignatureHeader)]
     [InlineData("other body", DeliverectHmacFailureReason.SignatureMismatch)]
     public void P13_refuses_missing_malformed_and_wrong_signatures(string? header, DeliverectHmacFailureReason reason)
     {

@@ -41,7 +41,9 @@ public class DeliverectOrdersTests
     [Fact]
     public async Task P13_Webhook_ChecksHmac_StoresOrder_AutoAccepts_AndAcknowledgesReplay()
     {
-        await SettingsAsync(autoAccept: true, hmac: true, autoPrint: true);
+        // The row as it stands is what ensure-schema takes in, over the settings read before it.
+        await SettingsAsync(autoAccept: false);
+        await SettingsAsync(autoAccept: true, hmac: true, autoPrint: true, viaEnsureSchema: true);
         string id = NewId(), body = OrderJson(id, paid: false);
         using var deliverect = _api.Factory.CreateClient();
 
@@ -186,6 +188,12 @@ public class DeliverectOrdersTests
         Assert.Equal(CardAccount, forPrint.GetProperty("payments")[0].GetProperty("accountId").GetInt64());
         var history = await Json(await _api.Client.GetAsync($"/api/v1/DeliverectOrders/history?outcome=closed&referenceType=platform&reference={id}"));
         Assert.Equal((masterId, 1.5m), (history.GetProperty("Orders")[0].GetProperty("Master_ID").GetInt64(), history.GetProperty("Orders")[0].GetProperty("Order_Tips").GetDecimal()));
+
+        // Custom dates bound the open date: an order opened on D is found on D though its working date is the day before.
+        var opened = Convert.ToDateTime(await ScalarAsync("SELECT Open_DateTime FROM OrdersMaster WHERE Master_ID = @M", ("@M", masterId)));
+        await ExecAsync("UPDATE OrdersMaster SET Working_Date = @W WHERE Master_ID = @M", ("@W", opened.Date.AddDays(-1)), ("@M", masterId));
+        var onDay = await Json(await _api.Client.GetAsync($"/api/v1/DeliverectOrders/history?outcome=closed&dateMode=custom&from={opened:yyyy-MM-dd}&to={opened:yyyy-MM-dd}"));
+        Assert.Contains(onDay.GetProperty("Orders").EnumerateArray(), o => o.GetProperty("Master_ID").GetInt64() == masterId);
         Assert.Equal(90, Tracker(forPrint).Last().GetProperty("NewStatus").GetInt32());
     }
 
@@ -258,15 +266,24 @@ public class DeliverectOrdersTests
     [Fact]
     public async Task P27_NotificationWorker_KeepsARefusedUpdateWithItsError_AndSendsItLater()
     {
-        await SettingsAsync(autoAccept: false, clientSecret: "wrong-secret");
+        await SettingsAsync(autoAccept: false, clientSecret: "wrong-secret", heartbeatSeconds: 600);
         string id = NewId();
         long masterId = await IntakeAsync(OrderJson(id, paid: false));
-        await RunWorkerAsync(async () => (await TrackerRowAsync(masterId, t => t.GetProperty("ChannelUpdateError").ValueKind == JsonValueKind.String)).ValueKind != JsonValueKind.Undefined);
-        Assert.Empty(await StatusesAsync(id, 0));
-        Assert.True((await TrackerRowAsync(masterId, t => true)).GetProperty("ChannelUpdatePending").GetBoolean());
+        await Worker.StartAsync(CancellationToken.None);
+        try
+        {
+            await UntilAsync(async () => (await TrackerRowAsync(masterId, t => t.GetProperty("ChannelUpdateError").ValueKind == JsonValueKind.String)).ValueKind != JsonValueKind.Undefined);
+            Assert.Empty(await StatusesAsync(id, 0));
+            Assert.True((await TrackerRowAsync(masterId, t => true)).GetProperty("ChannelUpdatePending").GetBoolean());
 
-        await SettingsAsync(autoAccept: false);
-        await RunWorkerAsync(id, 1);
+            // The worker now waits out 600 s; the interval the settings change to applies to that wait.
+            await SettingsAsync(autoAccept: false);
+            await UntilAsync(SentAsync(id, 1));
+        }
+        finally
+        {
+            await Worker.StopAsync(CancellationToken.None);
+        }
         var row = await TrackerRowAsync(masterId, t => true);
         Assert.False(row.GetProperty("ChannelUpdatePending").GetBoolean());
         Assert.Equal(JsonValueKind.Null, row.GetProperty("ChannelUpdateError").ValueKind);
@@ -358,8 +375,10 @@ public class DeliverectOrdersTests
     }
 
     /// <summary>Runs the worker until the stand-in holds the order's statuses and no update is left queued.</summary>
-    private Task RunWorkerAsync(string orderId, int count) => RunWorkerAsync(async () => (await StatusesAsync(orderId, 0)).Length >= count
-        && Convert.ToInt64(await ScalarAsync("SELECT COUNT(*) FROM DeliverectOrdersTracker WHERE Deliverect_Order_ID = @Id AND Notify_After_Utc IS NOT NULL", ("@Id", orderId))) == 0);
+    private Task RunWorkerAsync(string orderId, int count) => RunWorkerAsync(SentAsync(orderId, count));
+
+    private Func<Task<bool>> SentAsync(string orderId, int count) => async () => (await StatusesAsync(orderId, 0)).Length >= count
+        && Convert.ToInt64(await ScalarAsync("SELECT COUNT(*) FROM DeliverectOrdersTracker WHERE Deliverect_Order_ID = @Id AND Notify_After_Utc IS NOT NULL", ("@Id", orderId))) == 0;
 
     /// <summary>
     /// The program's DeliverectNotificationWorker, run until the condition holds. Between these
@@ -388,16 +407,20 @@ public class DeliverectOrdersTests
     private DeliverectNotificationWorker Worker =>
         _api.Factory.Services.GetServices<IHostedService>().OfType<DeliverectNotificationWorker>().Single();
 
-    private async Task SettingsAsync(bool autoAccept, bool hmac = false, string clientSecret = "", bool autoPrint = false)
+    private async Task SettingsAsync(bool autoAccept, bool hmac = false, string clientSecret = "", bool autoPrint = false,
+        int heartbeatSeconds = 1, bool viaEnsureSchema = false)
     {
         _hmac = hmac;
         await ExecAsync(@"IF NOT EXISTS (SELECT 1 FROM DeliverectSettings WHERE Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O)
                 INSERT INTO DeliverectSettings (Customer_ID, Restaurant_ID, Outlet_ID) VALUES (@C, @R, @O);
             UPDATE DeliverectSettings SET isEnabled = 1, Auto_Accept = @A, Auto_Print = @P, EnableHmacValidation = @H,
-                WebhookSecret = @S, Heartbeat_Interval_Sec = 1, Client_ID = '', Client_Secret = @CS, Account_ID = '', Location_ID = '', Updated_DateTime = GETDATE()
+                WebhookSecret = @S, Heartbeat_Interval_Sec = @HB, Client_ID = '', Client_Secret = @CS, Account_ID = '', Location_ID = '', Updated_DateTime = GETDATE()
             WHERE Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O;",
-            ("@A", autoAccept), ("@P", autoPrint), ("@H", hmac), ("@S", Secret), ("@CS", clientSecret));
-        DeliverectSettingsHelper.ReloadSettings();
+            ("@A", autoAccept), ("@P", autoPrint), ("@H", hmac), ("@S", Secret), ("@CS", clientSecret), ("@HB", heartbeatSeconds));
+        if (viaEnsureSchema)
+            Assert.Equal(HttpStatusCode.OK, (await _api.Client.PostAsync("/api/v1/DeliverectSettings/ensure-schema", null)).StatusCode);
+        else
+            DeliverectSettingsHelper.ReloadSettings();
     }
 
     private static async Task<JsonElement> Json(HttpResponseMessage response)

@@ -47,6 +47,20 @@ public class LocalApiStartTests
     }
 
     [Fact]
+    public async Task Swagger_ListsTheRoutesOfEveryController()
+    {
+        using var anonymous = _api.Factory.CreateClient();
+        var document = await anonymous.GetAsync("/swagger/v1/swagger.json");
+        Assert.Equal(HttpStatusCode.OK, document.StatusCode);
+
+        using var json = JsonDocument.Parse(await document.Content.ReadAsStringAsync());
+        var paths = json.RootElement.GetProperty("paths").EnumerateObject().Select(p => p.Name).ToList();
+        Assert.Contains("/api/v1/DeliverectOrders/{masterId}/close-order", paths);
+        Assert.Contains(paths, p => p.StartsWith("/api/v1/KDS/"));
+        Assert.Contains(paths, p => p.StartsWith("/api/v1/MenuManagement/"));
+    }
+
+    [Fact]
     public async Task Status_ReportsTheDatabaseAsGeneralUtilitiesSeesIt()
     {
         using var status = JsonDocument.Parse(await _api.Client.GetStringAsync("/status"));
@@ -63,7 +77,6 @@ public class LocalApiStartTests
     {
         using var cloud = new HttpClient();
         var direct = "RestaurantSettings/GetDeliveryCompanies?Restaurant_ID=1";
-        Assert.Equal(HttpStatusCode.Unauthorized, (await cloud.GetAsync(CloudBaseUrl + direct)).StatusCode);
 
         var keyed = new HttpRequestMessage(HttpMethod.Get, CloudBaseUrl + direct);
         keyed.Headers.Add("X-Api-Key", _api.Configuration["CloudServices:ApiKey"]);

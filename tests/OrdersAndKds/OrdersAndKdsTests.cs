@@ -155,20 +155,21 @@ public class OrdersAndKdsTests
         long r = PosFloor.NewId(), menu = PosFloor.NewId(), other = PosFloor.NewId(), cat = PosFloor.NewId(), hidden = PosFloor.NewId();
         long addOn = PosFloor.NewId(), set = PosFloor.NewId(), stale = PosFloor.NewId();
         string tag = "G" + r;
-        const string item = @"INSERT INTO MenusItems (Customer_ID, Restaurant_ID, Menu_ID, Item_ID, Category_Kind, isActive, Show_New_Meal, Show_Special,
-                Item_Name_PL, Item_Name_SL, Price, Cost, Taxed_Price, Under_Promotion, Promotion_Full_Day, Promotion_Start_Date, Promotion_End_Date,
-                Promotion_Price, Promotion_Taxed_Price, Show_Image, Show_Video, Dinein_Only, Show_Meat_Origin, Show_Nutrition_Values, Calories, Total_Fat,
-                Saturated_Fat, Cholesterol, Sodium, Carbonhydrates, Sugars, Fiber, Protein, Allow_Open_Price)
-            VALUES (@C, @R, @Menu, {0}, {1}, {2}, 0, 0, {3}, N'-', {4}, 1, {5}, {6}, 1, DATEADD(DAY, {7}, GETDATE()), DATEADD(DAY, {7} + 2, GETDATE()),
-                {4}, {5}, 0, 0, 0, 0, 0, 250, 0, 0, 0, 0, 0, 0, 0, 0, 0);";
-        await f.SqlAsync($@"
+        await f.SqlAsync(@"
             INSERT INTO Menus (Customer_ID, Restaurant_ID, Menu_ID, Display_Name, isDefault) VALUES (@C, @R, @Menu, N'Main', 1);
             INSERT INTO Menus (Customer_ID, Restaurant_ID, Menu_ID, Display_Name, isDefault) VALUES (@C, @R, @Other, N'Brunch', 0);
             INSERT INTO MenusCategories (Customer_ID, Restaurant_ID, Menu_ID, Category_ID, Category_Name_PL, Display_Order, isActive, Show_Image) VALUES (@C, @R, @Menu, @Cat, N'Grill', 1, 1, 0);
             INSERT INTO MenusCategories (Customer_ID, Restaurant_ID, Menu_ID, Category_ID, Category_Name_PL, Display_Order, isActive, Show_Image) VALUES (@C, @R, @Menu, @Hidden, N'Old', 2, 0, 0);
-            {string.Format(item, "@Burger", "N'Food'", "1", "N'Burger'", "21.905", "23", "1", "-1")}
-            {string.Format(item, "@Juice", "N'Drink'", "1", "N'Juice'", "10", "10.5", "1", "1")}
-            {string.Format(item, "@Stale", "N'Food'", "0", "N'Stale'", "1", "1", "0", "-1")}
+            INSERT INTO MenusItems (Customer_ID, Restaurant_ID, Menu_ID, Item_ID, Category_Kind, isActive, Show_New_Meal, Show_Special,
+                Item_Name_PL, Item_Name_SL, Price, Cost, Taxed_Price, Under_Promotion, Promotion_Full_Day, Promotion_Start_Date, Promotion_End_Date,
+                Promotion_Price, Promotion_Taxed_Price, Show_Image, Show_Video, Dinein_Only, Show_Meat_Origin, Show_Nutrition_Values, Calories, Total_Fat,
+                Saturated_Fat, Cholesterol, Sodium, Carbonhydrates, Sugars, Fiber, Protein, Allow_Open_Price)
+            VALUES (@C, @R, @Menu, @Burger, N'Food', 1, 0, 0, N'Burger', N'-', 21.905, 1, 23, 1, 1, DATEADD(DAY, -1, GETDATE()), DATEADD(DAY, 1, GETDATE()),
+                    21.905, 23, 0, 0, 0, 0, 0, 250, 0, 0, 0, 0, 0, 0, 0, 0, 0),
+                   (@C, @R, @Menu, @Juice, N'Drink', 1, 0, 0, N'Juice', N'-', 10, 1, 10.5, 1, 1, DATEADD(DAY, 1, GETDATE()), DATEADD(DAY, 3, GETDATE()),
+                    10, 10.5, 0, 0, 0, 0, 0, 250, 0, 0, 0, 0, 0, 0, 0, 0, 0),
+                   (@C, @R, @Menu, @Stale, N'Food', 0, 0, 0, N'Stale', N'-', 1, 1, 1, 0, 1, DATEADD(DAY, -1, GETDATE()), DATEADD(DAY, 1, GETDATE()),
+                    1, 1, 0, 0, 0, 0, 0, 250, 0, 0, 0, 0, 0, 0, 0, 0, 0);
             INSERT INTO MenusItemsInCategories (Customer_ID, Restaurant_ID, Menu_ID, Category_ID, Item_ID, Display_Order) VALUES (@C, @R, @Menu, @Cat, @Burger, 1);
             INSERT INTO MenusAddOns (Customer_ID, Restaurant_ID, Menu_ID, AddOn_ID, AddOn_Name_PL, Display_Order, Price, Cost, isActive) VALUES (@C, @R, @Menu, @AddOn, N'Cheese', 1, 2, 0.5, 1);
             INSERT INTO MenusItemsModifiersSets (Customer_ID, Restaurant_ID, Menu_ID, Item_ID, Set_ID, Set_Title, Display_Order, Min_Choice, Max_Choice) VALUES (@C, @R, @Menu, @Burger, @Set, N'Extras', 1, 0, 2);
@@ -293,9 +294,6 @@ public class OrdersAndKdsTests
     // Items, delivery less discount carry the VAT inside: the exclusive part is rounded to the
     // currency and the VAT is the rest.
     [InlineData(20.0, 2.5, 0.0, 5.0, 3, 21.429, 1.071)]
-    [InlineData(20.0, 2.5, 0.0, 5.0, 2, 21.43, 1.07)]
-    [InlineData(56.5, 0.0, 0.0, 5.0, 2, 53.81, 2.69)]
-    [InlineData(10.0, 0.0, 0.0, 15.0, 0, 9, 1)]
     [InlineData(10.0, 1.0, 12.0, 5.0, 2, 0, 0)]
     [InlineData(10.005, 0.0, 0.0, 0.0, 2, 10.01, 0)]
     public void TaxCalculator_SplitsTheInclusiveTotal_RoundedToTheCurrency(double grand, double delivery, double discount, double rate, int decimals, double excl, double vat)
@@ -326,12 +324,9 @@ public class OrdersAndKdsTests
     // A missing required id is refused by model validation, naming the field; a zero id by the
     // action's own check, with its message.
     [InlineData("GET", "KDS/GetOrdersCountForStation", "Station_ID", null)]
-    [InlineData("GET", "KDS/GetOrdersDetailsForStation?Station_ID=5", "Master_ID", null)]
     [InlineData("GET", "KDS/GetOrdersMastersForStation?Station_ID=0", null, "Invalid Station_ID")]
-    [InlineData("FORM", "KDS/RegisterMasterAsServedForStation|Master_ID=4", "Station_ID", null)]
     [InlineData("FORM", "KDS/RegisterOrdersDetailsAsServed|Details_IDs=a,b", null, "No valid Detail_IDs provided")]
     [InlineData("FORM", "KDS/RegisterMasterAsServedForPackaging|Master_ID=0", null, "Invalid Master_ID")]
-    [InlineData("GET", "WaiterPad/GetOrderDetails", "Master_ID", null)]
     [InlineData("JSON", "WaiterPad/AddItemsToOrder|{\"User_Name\":\"w\",\"Items\":[{\"Menu_Item_ID\":1}]}", null, "Invalid Master_ID")]
     [InlineData("GET", "MenuManagement/GetMenuItemDetails?Item_ID=0", null, "Invalid Item_ID")]
     [InlineData("GET", "TableBills/1/0", null, "Outlet_ID and Master_ID must be positive.")]

@@ -761,7 +761,7 @@ namespace JasmineLocalAPI.Controllers
         /// Returns diagnostic contextual information about the Deliverect integration setup.
         /// </summary>
         [HttpGet("diagnostics")]
-        [ProducesResponseType(StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(SystemDiagnosticsDto), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(Microsoft.AspNetCore.Mvc.ProblemDetails), StatusCodes.Status500InternalServerError)]
         public IActionResult GetDiagnostics()
         {
@@ -787,40 +787,35 @@ namespace JasmineLocalAPI.Controllers
                 var now = DateTime.Now;
                 var timeZone = TimeZoneInfo.Local;
 
-                return Ok(new
+                return Ok(new SystemDiagnosticsDto
                 {
-                    deliverect = new
-                    {
-                        customerId = AppConfig.Customer_ID,
-                        restaurantId = AppConfig.Restaurant_ID,
-                        outletId = AppConfig.Outlet_ID,
-                        currencySymbol = AppConfig.Currency_Symbol,
-                        currencyMinorUnit = AppConfig.Currency_Minor_Unit,
+                    Customer_ID = AppConfig.Customer_ID,
+                    Restaurant_ID = AppConfig.Restaurant_ID,
+                    Outlet_ID = AppConfig.Outlet_ID,
+                    Currency_Symbol = AppConfig.Currency_Symbol,
+                    Currency_Decimals = AppConfig.Currency_Minor_Unit,
 
-                        environment = AppConfig.Deliverect_UseProductionAPI ? "Production" : "Staging",
-                        clientId = AppConfig.Deliverect_Client_ID,
-                        locationId = AppConfig.Deliverect_Location_ID,
-                        jasmineLocationId = AppConfig.Deliverect_Jasmine_Location_ID,
-                        accountId = AppConfig.Deliverect_Account_ID,
-                        tunnelUrl = AppConfig.Deliverect_PublicWebhookLocalUrl,
+                    Environment = AppConfig.Deliverect_UseProductionAPI ? "Production" : "Staging",
+                    Deliverect_Client_ID = AppConfig.Deliverect_Client_ID,
+                    Deliverect_Location_ID = AppConfig.Deliverect_Location_ID,
+                    Jasmine_Location_ID = AppConfig.Deliverect_Jasmine_Location_ID,
+                    Deliverect_Account_ID = AppConfig.Deliverect_Account_ID,
+                    PublicWebhookUrl = AppConfig.Deliverect_PublicWebhookLocalUrl,
 
-                        autoAccept = AppConfig.Deliverect_Auto_Accept,
-                        autoPrint = AppConfig.Deliverect_Auto_Print,
-                        hmacValidationEnabled = AppConfig.Deliverect_EnableHmacValidation
-                    },
-                    database = new
-                    {
-                        server = builder.DataSource,
-                        database = builder.InitialCatalog,
-                        isConnected = hasDb,
-                        status = dbConnectionTest
-                    },
-                    server = new
-                    {
-                        timestamp = now.ToString("yyyy-MM-dd HH:mm:ss"),
-                        timezone = timeZone.DisplayName,
-                        machineName = Environment.MachineName
-                    }
+                    Auto_Accept = AppConfig.Deliverect_Auto_Accept,
+                    Auto_Print = AppConfig.Deliverect_Auto_Print,
+                    EnableHmacValidation = AppConfig.Deliverect_EnableHmacValidation,
+
+                    DatabaseServer = builder.DataSource,
+                    DatabaseName = builder.InitialCatalog,
+                    IsDatabaseHealthy = hasDb,
+                    DatabaseStatus = dbConnectionTest,
+
+                    ServerLocalTime = now.ToString("yyyy-MM-dd HH:mm:ss"),
+                    ServerUtcTime = now.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss"),
+                    TimeZoneName = timeZone.DisplayName,
+                    MachineName = Environment.MachineName,
+                    ApiHost = Request.Host.Value ?? string.Empty
                 });
             }
             catch (Exception ex)

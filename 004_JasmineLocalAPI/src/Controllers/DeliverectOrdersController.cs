@@ -9,7 +9,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using CloseOrderResponseDto = Jasmine.Deliverect.Core.DTOs.CloseOrderResponseDto;
 using JasmineLocalAPI.DTOs;
 using JasmineLocalAPI.Helpers;
 using JasmineLocalAPI.Helpers.Deliverect;
@@ -1247,8 +1246,7 @@ WHERE Customer_ID = @CustomerID AND Restaurant_ID = @RestaurantID
                     MasterId = masterId,
                     CloseDateTime = closeDateTime,
                     TotalPaid = totalPaid,
-                    Payments = committedPayments.ConvertAll(p => new Jasmine.Outlet.Core.DTOs.PaymentTenderDto { AccountId = p.AccountId,
-                        PaymentKind = p.PaymentKind, AccountName = p.AccountName, Amount = p.Amount, Remarks = p.Remarks })
+                    Payments = committedPayments
                 });
             }
             catch (Exception ex)

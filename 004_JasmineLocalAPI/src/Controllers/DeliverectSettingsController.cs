@@ -24,6 +24,7 @@ namespace JasmineLocalAPI.Controllers
             try
             {
                 var response = await DeliverectSchemaHelper.EnsureDeliverectIntegrationSchemaAsync();
+                DeliverectSettingsHelper.ReloadSettings();
                 return Ok(response);
             }
             catch (Exception ex)

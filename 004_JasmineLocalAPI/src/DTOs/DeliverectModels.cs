@@ -119,6 +119,8 @@ public class SystemDiagnosticsDto
     public long Customer_ID { get; set; }
     public long Restaurant_ID { get; set; }
     public long Outlet_ID { get; set; }
+    public string Currency_Symbol { get; set; } = string.Empty;
+    public int Currency_Decimals { get; set; }
     public string Deliverect_Location_ID { get; set; } = string.Empty;
     public string Jasmine_Location_ID { get; set; } = string.Empty;
     public string Deliverect_Account_ID { get; set; } = string.Empty;
@@ -220,6 +222,16 @@ public class PaymentTenderDto
 
     [JsonPropertyName("accountName")]
     public string AccountName { get; set; } = string.Empty;
+}
+
+public class CloseOrderResponseDto
+{
+    public bool Success { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public long MasterId { get; set; }
+    public DateTime CloseDateTime { get; set; }
+    public decimal TotalPaid { get; set; }
+    public List<PaymentTenderDto> Payments { get; set; } = new();
 }
 
 public sealed class RegisterOrderTipRequestDto

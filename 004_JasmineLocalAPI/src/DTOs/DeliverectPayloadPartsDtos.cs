@@ -307,29 +307,6 @@ namespace JasmineLocalAPI.DTOs
 
     public class DeliverectStoreStatusSyncUpdateItem
     {
-        [JsonPropertyName("eventTime")]
-        public string? EventTime { get; set; }
-
-        [JsonPropertyName("event")]
-        public string? Event { get; set; }
-
-        [JsonPropertyName("source")]
-        public string? Source { get; set; }
-
-        [JsonPropertyName("reason")]
-        public string? Reason { get; set; }
-
-        [JsonPropertyName("channelLinkId")]
-        public string? ChannelLinkId { get; set; }
-
-        [JsonPropertyName("locationId")]
-        public string? LocationId { get; set; }
-
-        [JsonPropertyName("channel")]
-        public int? Channel { get; set; }
-
-        [JsonPropertyName("averagePreparationTime")]
-        public int? AveragePreparationTime { get; set; }
     }
 
     // -----------------------------------------------------------------------

@@ -482,9 +482,9 @@ namespace JasmineLocalAPI.Helpers
         /// <summary>
         /// One page (50, newest first) of this outlet's Deliverect orders (Order_Origin 4). Dates:
         /// "current" is the working date of POSGeneralSettings (today without one), "previous" the day
-        /// before, "custom" From..To; a Reference finds its order on any date (local: Order_Seq,
-        /// sequence: Master_ID, platform: the channel's order id or display id). Outcomes:
-        /// completed = closed and not forced; closed = financially closed; forced = forced closed;
+        /// before, "custom" the orders opened on From..To; a Reference finds its order on any date
+        /// (local: Order_Seq, sequence: Master_ID, platform: the channel's order id or display id).
+        /// Outcomes: completed = closed and not forced; closed = financially closed; forced = forced closed;
         /// cancelled = forced closed by the channel's cancellation; rejected = forced closed here;
         /// awaiting = a cancellation after close waiting for financial review. Settlement: platform =
         /// closed to a delivery company, cashier = closed without one.
@@ -517,9 +517,9 @@ namespace JasmineLocalAPI.Helpers
             {
                 from = filter.From!.Value.ToDateTime(TimeOnly.MinValue);
                 to = filter.To!.Value.ToDateTime(TimeOnly.MinValue);
-                where.Append(" AND om.Working_Date >= @From AND om.Working_Date < @ToNext");
-                cmd.Parameters.Add("@From", SqlDbType.Date).Value = from.Value;
-                cmd.Parameters.Add("@ToNext", SqlDbType.Date).Value = to.Value.AddDays(1);
+                where.Append(" AND om.Open_DateTime >= @From AND om.Open_DateTime < @ToNext");
+                cmd.Parameters.Add("@From", SqlDbType.DateTime).Value = from.Value;
+                cmd.Parameters.Add("@ToNext", SqlDbType.DateTime).Value = to.Value.AddDays(1);
             }
             else
             {

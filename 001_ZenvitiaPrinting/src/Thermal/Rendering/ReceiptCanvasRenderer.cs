@@ -228,28 +228,6 @@ public class ReceiptCanvasRenderer : IReceiptCanvasRenderer
         });
     }
 
-    public void AddPngImage(byte[] pngBytes, int maxWidthPx = 240, ReceiptAlign align = ReceiptAlign.Center)
-    {
-        _rows.Add((c, cv, top) =>
-        {
-            using var image = SKImage.FromEncodedData(pngBytes);
-            if (image == null) return 0f;
-            float w = Math.Min(Math.Min(image.Width, maxWidthPx), c.ContentWidth);
-            float h = image.Height * w / image.Width;
-            if (cv != null)
-            {
-                float x = align switch
-                {
-                    ReceiptAlign.Center => Margin + (c.ContentWidth - w) / 2f,
-                    ReceiptAlign.End => Margin + c.ContentWidth - w,
-                    _ => Margin
-                };
-                cv.DrawImage(image, SKRect.Create(x, top, w, h), new SKSamplingOptions(SKFilterMode.Linear));
-            }
-            return h;
-        });
-    }
-
     /// <summary>
     /// GS v 0 (1D 76 30 00), then width in bytes and height in dots as little-endian words, then
     /// one bit per dot, most significant bit leftmost, set for black.

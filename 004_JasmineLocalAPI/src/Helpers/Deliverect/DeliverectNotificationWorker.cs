@@ -28,12 +28,16 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                     DebugHelper.Print("DeliverectNotificationWorker: round failed: {0}", ex.Message);
                 }
 
-                // The interval is read each round, so a settings change applies without a restart.
-                int seconds = AppConfig.Deliverect_Heartbeat_Interval_Sec;
-                if (seconds <= 0) seconds = 600;
+                // The interval is read every second while waiting, so a settings change applies to
+                // the wait under way, without a restart.
+                var waitStarted = DateTime.UtcNow;
                 try
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(seconds), stoppingToken);
+                    while (DateTime.UtcNow - waitStarted < TimeSpan.FromSeconds(
+                        AppConfig.Deliverect_Heartbeat_Interval_Sec > 0 ? AppConfig.Deliverect_Heartbeat_Interval_Sec : 600))
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken);
+                    }
                 }
                 catch (OperationCanceledException)
                 {
