@@ -269,6 +269,8 @@ public class DeliverectOrdersTests
         await SettingsAsync(autoAccept: false, clientSecret: "wrong-secret", heartbeatSeconds: 600);
         string id = NewId();
         long masterId = await IntakeAsync(OrderJson(id, paid: false));
+        // The queue mark is kept to the second: the worker's first round must find the row due.
+        await UntilAsync(async () => Convert.ToInt64(await ScalarAsync("SELECT COUNT(*) FROM DeliverectOrdersTracker WHERE Deliverect_Order_ID = @Id AND Notify_After_Utc <= SYSUTCDATETIME()", ("@Id", id))) > 0);
         await Worker.StartAsync(CancellationToken.None);
         try
         {
