@@ -136,6 +136,9 @@ public class ClientJobsTests
 
         var onBoard = Assert.Single(await client.GetActiveDeliverectOrdersAsync(), o => o.Master_ID == masterId);
         Assert.Equal("L9-" + id[3..9], onBoard.DisplayOrderId);
+        // A fee whose amount is text counts zero; the other fees stay.
+        onBoard.Extra_Fees_Json = """{"fees":[{"feeNamePL":"Service","amountIncludingVat":"2.5"},{"feeNamePL":"Bag","amountIncludingVat":1.5}]}""";
+        Assert.Equal(new[] { 0m, 1.5m }, onBoard.GetExtraFeeLines().Select(l => l.AmountIncludingVat));
         var details = await client.GetDeliverectOrderDetailsAsync(masterId);
         Assert.Equal(2m, details!.Items.Where(i => i.Displayed_Name_PL == "Falafel Wrap").Sum(i => i.Item_Qty));
 

@@ -251,6 +251,11 @@ public class DeliverectOrdersTests
         Assert.Equal("Apple Pay", paid.GetProperty("payments")[0].GetProperty("name").GetString());
         Assert.Equal(counter + 1, Convert.ToInt64(await ScalarAsync("SELECT Payment_ID FROM OrdersPayments WHERE Master_ID = @M", ("@M", masterId))));
         Assert.Equal(counter + 1, Convert.ToInt64(await ScalarAsync("SELECT Counter_Value FROM OutletsCounters WHERE Counter_Kind = 'Payment_ID' AND Customer_ID = @C AND Restaurant_ID = @R AND Outlet_ID = @O")));
+
+        // Two payments of the whole balance at once: the bill takes one of them.
+        string rest = $"{{\"billId\":\"{masterId}\",\"amount\":{due - 500}}}";
+        var racing = await Task.WhenAll(PayAsync(deliverect, rest), PayAsync(deliverect, rest));
+        Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.BadRequest }, racing.Select(r => r.StatusCode).Order());
     }
 
     private static Task<HttpResponseMessage> PayAsync(HttpClient deliverect, string body)

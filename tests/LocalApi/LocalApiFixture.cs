@@ -23,6 +23,10 @@ public sealed class LocalApiFixture : IDisposable
 
     public LocalApiFixture()
     {
+        // An earlier build's installer under the file name the cloud gives the new one: the update
+        // check must download the new build, not launch this.
+        var updates = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Updates")).FullName;
+        File.WriteAllText(Path.Combine(updates, "JasmineLocalAPI_Setup_5.2.0.exe"), "an earlier build");
         ApiKey = Configuration.GetSection("ApiKeys").GetChildren()
             .First(k => k.GetValue("IsActive", true))["Key"]!;
         Client = Factory.CreateClient();

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using Jasmine.Tests.OrdersAndKds;
 using JasmineLocalAPI.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -89,6 +90,13 @@ public class LocalApiStartTests
         var forwarded = await _api.Client.GetAsync("/api/v1/JRMSCloudServicesHub/Forward/" + direct);
         Assert.Equal(HttpStatusCode.OK, forwarded.StatusCode);
         Assert.Equal(expected, await forwarded.Content.ReadAsStringAsync());
+
+        // A multipart form goes on with its boundary.
+        var pulseId = Guid.NewGuid().ToString("N");
+        using var form = new MultipartFormDataContent { { new StringContent(pulseId), "Pulse_ID" }, { new StringContent("{}"), "Pulse_Data" } };
+        var posted = await _api.Client.PostAsync("/api/v1/JRMSCloudServicesHub/Forward/Pulses/ReceivePulse", form);
+        Assert.True(posted.StatusCode == HttpStatusCode.OK, await posted.Content.ReadAsStringAsync());
+        Assert.Contains(pulseId, await cloud.GetStringAsync(OutsideOrigin + "/standin/cloud/pulses"));
     }
 
     [Fact]
@@ -121,6 +129,18 @@ public class LocalApiStartTests
         }
         Assert.StartsWith("OK: ", result);
         Assert.Contains(result!["OK: ".Length..], await outside.GetStringAsync("/standin/cloud/pulses"));
+
+        // A dine-in order open for 45 minutes counts among the pending orders and sets their age.
+        var floor = await PosFloor.SetUpAsync(_api);
+        var dineIn = await floor.OpenOrderAsync(floor.JuiceLine(1));
+        await floor.SqlAsync("UPDATE OrdersMaster SET Open_DateTime = DATEADD(MINUTE, -45, GETDATE()) WHERE Master_ID = @M", ("@M", dineIn.Master_ID));
+        try
+        {
+            var (_, _, _, pulseJson) = await _api.Factory.Services.GetRequiredService<PulseReportBuilderService>()
+                .BuildPulseJsonAsync(PosFloor.Customer, PosFloor.Restaurant, PosFloor.Outlet);
+            Assert.True(JsonDocument.Parse(pulseJson).RootElement.GetProperty("snapshot").GetProperty("pending_orders").GetProperty("oldest_active_minutes").GetInt32() >= 45, pulseJson);
+        }
+        finally { await floor.SqlAsync("UPDATE OrdersMaster SET Financial_Status = 'Closed' WHERE Master_ID = @M", ("@M", dineIn.Master_ID)); }
     }
 
     [Theory]

@@ -46,6 +46,12 @@ public class ReceiptRenderingTests
         int height = RasterHeight(CustomerCheckReceiptFormatter.BuildReceiptRaster(Order(), Items(), Customer), 576);
         int plain = RasterHeight(CustomerCheckReceiptFormatter.BuildReceiptRaster(Order(), Items(withModifiers: false), Customer), 576);
         Assert.True(height > plain, $"modifier lines should add height: {height} vs {plain}");
+
+        // A fee whose amount is text still prints its line (at zero) beside the other fee.
+        var withFees = Order();
+        withFees.Extra_Fees_Json = """{"fees":[{"feeNamePL":"Service","amountIncludingVat":"2.5"},{"feeNamePL":"Bag","amountIncludingVat":1.5}]}""";
+        Assert.Equal(new[] { 0m, 1.5m }, withFees.GetExtraFeeLines().Select(l => l.AmountIncludingVat));
+        Assert.True(RasterHeight(CustomerCheckReceiptFormatter.BuildReceiptRaster(withFees, Items(), Customer), 576) > height);
     }
 
     [Fact]

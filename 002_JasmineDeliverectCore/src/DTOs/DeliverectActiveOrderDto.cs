@@ -122,6 +122,7 @@ public class DeliverectActiveOrderDto
                 // A missing or non-numeric amount counts as zero and does not drop the line on its
                 // own.
                 decimal amt = el.TryGetProperty("amountIncludingVat", out JsonElement amtEl)
+                    && amtEl.ValueKind == JsonValueKind.Number
                     && amtEl.TryGetDecimal(out decimal dv)
                     ? dv
                     : 0m;

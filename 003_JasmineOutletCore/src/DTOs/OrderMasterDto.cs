@@ -81,7 +81,7 @@ public class OrderMasterDto
                 // a number, becomes 0.
                 var pl = item.TryGetProperty("feeNamePL", out var pEl) ? pEl.GetString() ?? string.Empty : string.Empty;
                 var sl = item.TryGetProperty("feeNameSL", out var sEl) ? sEl.GetString() ?? string.Empty : string.Empty;
-                var amt = item.TryGetProperty("amountIncludingVat", out var aEl) && aEl.TryGetDecimal(out var d) ? d : 0m;
+                var amt = item.TryGetProperty("amountIncludingVat", out var aEl) && aEl.ValueKind == JsonValueKind.Number && aEl.TryGetDecimal(out var d) ? d : 0m;
                 // Entries with no names and a zero amount are skipped.
                 if (!string.IsNullOrWhiteSpace(pl) || !string.IsNullOrWhiteSpace(sl) || amt != 0m)
                 {

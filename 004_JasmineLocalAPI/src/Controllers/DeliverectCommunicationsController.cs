@@ -1025,8 +1025,8 @@ namespace JasmineLocalAPI.Controllers
                             string? sourceReason = upd.TryGetProperty("reason", out var rsnEl) && rsnEl.ValueKind != JsonValueKind.Null ? rsnEl.GetString() : null;
                             string? channelLinkId = upd.TryGetProperty("channelLinkId", out var chlEl) ? chlEl.GetString() : null;
                             string? locationId = upd.TryGetProperty("locationId", out var locEl) ? locEl.GetString() : null;
-                            int? channelIdVal = upd.TryGetProperty("channel", out var chEl) && chEl.TryGetInt32(out int ch) ? ch : (int?)null;
-                            int? avgPrepTime = upd.TryGetProperty("averagePreparationTime", out var avgEl) && avgEl.TryGetInt32(out int avg) ? avg : (int?)null;
+                            int? channelIdVal = upd.TryGetProperty("channel", out var chEl) && chEl.ValueKind == JsonValueKind.Number && chEl.TryGetInt32(out int ch) ? ch : (int?)null;
+                            int? avgPrepTime = upd.TryGetProperty("averagePreparationTime", out var avgEl) && avgEl.ValueKind == JsonValueKind.Number && avgEl.TryGetInt32(out int avg) ? avg : (int?)null;
                             
                             if (avgPrepTime.HasValue)
                             {
@@ -1370,7 +1370,7 @@ namespace JasmineLocalAPI.Controllers
                     while (await reader.ReadAsync())
                     {
                         long id = Convert.ToInt64(reader["Section_ID"]);
-                        string name = reader["Section_Name"]?.ToString() ?? $"Section {id}";
+                        string name = reader["Section_Name"] as string ?? $"Section {id}";
                         floors.Add(new DeliverectFloorDto { Id = id.ToString(), Name = name });
                     }
                 }
@@ -1394,7 +1394,7 @@ namespace JasmineLocalAPI.Controllers
                     while (await reader.ReadAsync())
                     {
                         long id = Convert.ToInt64(reader["DT_ID"]);
-                        string name = reader["DT_Name"]?.ToString() ?? $"Table {id}";
+                        string name = reader["DT_Name"] as string ?? $"Table {id}";
                         long floorId = reader["Section_ID"] != DBNull.Value ? Convert.ToInt64(reader["Section_ID"]) : 1;
                         long seats = Convert.ToInt64(reader["Seats"]);
                         tables.Add(new DeliverectTableDto { Id = id.ToString(), Name = name, FloorId = floorId.ToString(), Seats = seats });

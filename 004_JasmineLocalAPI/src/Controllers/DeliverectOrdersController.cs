@@ -1494,7 +1494,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     voidCommand.Parameters.Add("@Void_WorkingDate", SqlDbType.DateTime).Value = workingDate;
                     voidCommand.Parameters.Add("@Void_DateTime", SqlDbType.DateTime).Value = defaultDate;
                     voidCommand.Parameters.Add("@Void_By", SqlDbType.NVarChar, 255).Value = "Deliverect";
-                    voidCommand.Parameters.Add("@Void_Reason", SqlDbType.NVarChar, 255).Value = "Cancelled by Customer/Channel";
+                    voidCommand.Parameters.Add("@Void_Reason", SqlDbType.NVarChar, 255).Value = reason;
                     voidCommand.Parameters.Add("@Master_Seq", SqlDbType.Int).Value = (int)orderSeq;
                     voidCommand.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
                     voidCommand.Parameters.Add("@Item_ID", SqlDbType.BigInt).Value = line.ItemId;
@@ -1614,8 +1614,8 @@ SELECT @CancelledPayments;";
 
                 string receiptString = $"{outletId}-{masterId}";
                 string alertMessage = hasKitchenLine
-                    ? $"ALARM: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by Customer/Channel AFTER sending to kitchen! Halt preparation immediately."
-                    : $"Notice: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by Customer/Channel before kitchen preparation.";
+                    ? $"ALARM: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by {actor} AFTER sending to kitchen! Halt preparation immediately."
+                    : $"Notice: Deliverect Order #{orderSeq} (Receipt: {receiptString}) was CANCELLED by {actor} before kitchen preparation.";
                 string alertTitle = hasKitchenLine ? "Voiding" : "Order Cancellation";
                 Helpers.CloudNotificationService.SendNotificationAsync(alertMessage, alertTitle);
 

@@ -148,7 +148,7 @@ namespace JasmineLocalAPI.Controllers
                 long outletId = 0;
 
                 {
-                    var (existingStatus, _, dt) = DatabaseHelper.ExecuteQuery("SELECT TOP 1 Customer_ID, Restaurant_ID, Outlet_ID FROM dbo.DeliverectSettings;");
+                    var (existingStatus, _, dt) = DatabaseHelper.ExecuteQuery("SELECT TOP 1 Customer_ID, Restaurant_ID, Outlet_ID FROM dbo.DeliverectSettings ORDER BY isEnabled DESC, Updated_DateTime DESC, Created_DateTime DESC;");
                     if (existingStatus == "OK" && dt != null && dt.Rows.Count > 0)
                     {
                         customerId = Convert.ToInt64(dt.Rows[0]["Customer_ID"]);
@@ -280,10 +280,14 @@ namespace JasmineLocalAPI.Controllers
         {
             try
             {
-                var (status, _, dt) = DatabaseHelper.ExecuteQuery(@"
+                var (status, err, dt) = DatabaseHelper.ExecuteQuery(@"
                     SELECT Channel_ID, Channel_Name, Updated_At 
                     FROM dbo.DeliverectChannels 
                     ORDER BY Channel_Name ASC;");
+                if (status != "OK")
+                {
+                    return ApiResultHelper.ServerError(HttpContext, new Exception("Failed to read Deliverect channels: " + err));
+                }
 
                 var results = new List<DeliverectChannelDto>();
                 if (status == "OK" && dt != null)

@@ -106,7 +106,8 @@ namespace JasmineLocalAPI.Controllers
                 await using var conn = new SqlConnection(AppConfig.POSConnString);
                 await conn.OpenAsync();
                 // The order read, the balance check and the payment insert share this transaction,
-                // so a rejection at any step rolls back everything done so far.
+                // so a rejection at any step rolls back everything done so far. The order row stays
+                // locked until the end, so a second payment on the bill waits and sees this one.
                 await using SqlTransaction tx = (SqlTransaction)await conn.BeginTransactionAsync();
 
                 DateTime workingDate;
@@ -115,7 +116,7 @@ namespace JasmineLocalAPI.Controllers
 
                 await using (var cmd = new SqlCommand(@"
                     SELECT TOP 1 Working_Date, ISNULL(Value_Net, 0) AS Value_Net, Financial_Status
-                    FROM dbo.OrdersMaster
+                    FROM dbo.OrdersMaster WITH (UPDLOCK, HOLDLOCK)
                     WHERE Customer_ID = @Customer_ID
                       AND Restaurant_ID = @Restaurant_ID
                       AND Outlet_ID = @Outlet_ID
@@ -129,6 +130,7 @@ namespace JasmineLocalAPI.Controllers
                     await using var reader = await cmd.ExecuteReaderAsync();
                     if (!await reader.ReadAsync())
                     {
+                        await reader.CloseAsync();
                         await tx.RollbackAsync();
                         return ApiResultHelper.NotFound(HttpContext, $"Order Master_ID={masterId} not found.");
                     }
@@ -190,7 +192,7 @@ namespace JasmineLocalAPI.Controllers
 
                 // UPDLOCK holds the counter row until the transaction ends, so concurrent payments
                 // on this outlet are serialised and each gets the next Payment_ID. When no counter
-                // row exists, the payment is numbered 1.
+                // row exists, the payment is numbered 1 and the row is created with that value.
                 await using (var cmd = new SqlCommand(@"
                     DECLARE @Payment_ID bigint;
                     SELECT @Payment_ID = Counter_Value + 1
@@ -198,7 +200,11 @@ namespace JasmineLocalAPI.Controllers
                     WHERE Customer_ID = @Customer_ID AND Restaurant_ID = @Restaurant_ID AND Outlet_ID = @Outlet_ID AND Counter_Kind = 'Payment_ID';
 
                     IF @Payment_ID IS NULL
+                    BEGIN
                         SET @Payment_ID = 1;
+                        INSERT INTO dbo.OutletsCounters (Customer_ID, Restaurant_ID, Outlet_ID, Counter_Kind, Counter_Value)
+                        VALUES (@Customer_ID, @Restaurant_ID, @Outlet_ID, 'Payment_ID', @Payment_ID);
+                    END
                     ELSE
                         UPDATE dbo.OutletsCounters
                         SET Counter_Value = @Payment_ID

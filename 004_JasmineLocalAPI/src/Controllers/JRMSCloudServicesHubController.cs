@@ -296,18 +296,24 @@ namespace JasmineLocalAPI.Controllers
         [ProducesResponseType(StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status400BadRequest)]
         [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
-        public async Task<IActionResult> ForwardRequest(string targetPath)
+        public async Task<IActionResult> ForwardRequest()
         {
+            // Read from the route, not bound as a parameter: binding would read a form body into
+            // Request.Form and leave nothing to forward.
+            string? targetPath = RouteData.Values["targetPath"] as string;
             string cleanTarget = (targetPath ?? "").TrimStart('/') + Request.QueryString.Value;
 
             // Copy request body directly if it is a POST, PUT, or PATCH
             HttpContent? content = null;
             if (HttpMethods.IsPost(Request.Method) || HttpMethods.IsPut(Request.Method) || HttpMethods.IsPatch(Request.Method))
             {
-                using var reader = new StreamReader(Request.Body, Encoding.UTF8);
-                string bodyData = await reader.ReadToEndAsync();
+                // The bytes and the whole content type (a multipart boundary, a charset) go on as
+                // they came, so forms and binary bodies reach the cloud intact.
+                using var body = new MemoryStream();
+                await Request.Body.CopyToAsync(body);
                 string mediaType = Request.ContentType ?? "application/json";
-                content = new StringContent(bodyData, Encoding.UTF8, mediaType.Split(';')[0]);
+                content = new ByteArrayContent(body.ToArray());
+                content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(mediaType);
             }
 
             return await ForwardToCloudAsync(new HttpMethod(Request.Method), cleanTarget, content);

@@ -956,6 +956,26 @@ public class JasmineMenuOrdersController : BaseApiController
         JasmineMenuSettingsDto settings,
         string userName)
     {
+        // The buffered row stays locked until this promotion has marked it Accepted, so a
+        // concurrent accept of the same order waits here and then finds it accepted.
+        await using var claimConn = new SqlConnection(AppConfig.POSConnString);
+        await claimConn.OpenAsync();
+        await using var claimTx = (SqlTransaction)await claimConn.BeginTransactionAsync();
+        using (var cmdClaim = new SqlCommand(
+            @"SELECT Status, Master_ID FROM dbo.JasmineMenu_ActiveOrders WITH (UPDLOCK, HOLDLOCK)
+                WHERE Customer_ID = @Customer_ID AND Restaurant_ID = @Restaurant_ID AND Outlet_ID = @Outlet_ID AND Order_Guid = @Order_Guid;", claimConn, claimTx))
+        {
+            cmdClaim.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
+            cmdClaim.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
+            cmdClaim.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
+            cmdClaim.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = orderGuid;
+            using var rdrClaim = await cmdClaim.ExecuteReaderAsync();
+            if (await rdrClaim.ReadAsync() && !string.Equals(rdrClaim.GetString(0), "Pending", StringComparison.OrdinalIgnoreCase))
+            {
+                return ("AlreadyAccepted", rdrClaim.IsDBNull(1) ? 0L : rdrClaim.GetInt64(1), 0L, 0m);
+            }
+        }
+
         var globalSectionName = sectionName ?? string.Empty;
         var globalTableName = tableName;
 
@@ -994,6 +1014,13 @@ public class JasmineMenuOrdersController : BaseApiController
                     FROM dbo.OutletsCounters WITH (UPDLOCK)
                     WHERE Customer_ID = @Customer_ID AND Restaurant_ID = @Restaurant_ID AND Outlet_ID = @Outlet_ID AND Counter_Kind = 'Payment_ID';
 
+                    IF @Payment_ID IS NULL
+                    BEGIN
+                        SET @Payment_ID = 1;
+                        INSERT INTO dbo.OutletsCounters (Customer_ID, Restaurant_ID, Outlet_ID, Counter_Kind, Counter_Value)
+                        VALUES (@Customer_ID, @Restaurant_ID, @Outlet_ID, 'Payment_ID', 0);
+                    END
+
                     IF @Payment_ID IS NOT NULL
                     BEGIN
                         INSERT INTO dbo.OrdersPayments
@@ -1017,7 +1044,14 @@ public class JasmineMenuOrdersController : BaseApiController
                 cmdPay.Parameters.Add("@Account_Name", SqlDbType.NVarChar, 255).Value = arAccountName;
                 cmdPay.Parameters.Add("@Amount", SqlDbType.Decimal).Value = createResult.Value_Net + (orderTips > 0 ? orderTips : 0m);
                 cmdPay.Parameters.Add("@Cashier_Name", SqlDbType.NVarChar, 255).Value = userName;
-                await cmdPay.ExecuteNonQueryAsync();
+                // UPDLOCK holds the counter row only until its transaction ends, so the read, the
+                // insert and the counter update share one; concurrent payments then get distinct IDs.
+                using (var payTx = conn.BeginTransaction())
+                {
+                    cmdPay.Transaction = payTx;
+                    await cmdPay.ExecuteNonQueryAsync();
+                    await payTx.CommitAsync();
+                }
 
                 if (settings.Auto_Close_Paid)
                 {
@@ -1090,7 +1124,7 @@ public class JasmineMenuOrdersController : BaseApiController
                   AND Outlet_ID = @Outlet_ID
                   AND Order_Guid = @Order_Guid;";
 
-        using (var cmdPay = new SqlCommand(updateSql, conn))
+        using (var cmdPay = new SqlCommand(updateSql, claimConn, claimTx))
         {
             cmdPay.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = createResult.Master_ID;
             cmdPay.Parameters.Add("@User_Name", SqlDbType.NVarChar, 100).Value = userName;
@@ -1100,6 +1134,7 @@ public class JasmineMenuOrdersController : BaseApiController
             cmdPay.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = orderGuid;
             await cmdPay.ExecuteNonQueryAsync();
         }
+        await claimTx.CommitAsync();
 
         NotifyGuestAsync(customerEmail, orderNo, "Accepted", createResult.Master_ID, null);
 

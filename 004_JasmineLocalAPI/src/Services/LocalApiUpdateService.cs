@@ -175,7 +175,17 @@ public sealed class LocalApiUpdateService : BackgroundService
                 return;
             }
 
-            var updatesDir = Path.Combine(AppContext.BaseDirectory, "Updates");
+            // The installer is launched as it is, so it is taken only from the cloud that answered
+            // the version check (same scheme, host and port as CloudServices:BaseUrl).
+            if (Uri.Compare(new Uri(downloadUrl), new Uri(baseUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+            {
+                SetStatus("Error", "Cloud returned a download URL outside the cloud host.", availableVersion, isForced);
+                return;
+            }
+
+            // One folder per version, so an installer of an earlier version with the same file
+            // name is never taken for this one.
+            var updatesDir = Path.Combine(AppContext.BaseDirectory, "Updates", availableVersion);
             Directory.CreateDirectory(updatesDir);
 
             var setupFileName = Path.GetFileName(new Uri(downloadUrl).LocalPath);
@@ -186,7 +196,7 @@ public sealed class LocalApiUpdateService : BackgroundService
 
             var targetPath = Path.Combine(updatesDir, setupFileName);
 
-            // Reuse existing file if already downloaded
+            // Reuse this version's file if already downloaded
             if (!File.Exists(targetPath) || new FileInfo(targetPath).Length == 0)
             {
                 var tempPath = targetPath + ".tmp";
@@ -228,7 +238,7 @@ public sealed class LocalApiUpdateService : BackgroundService
             }
 
             // Optional update: just stage it for the admin to trigger later.
-            SetStatus("ReadyToInstall", $"Optional update {availableVersion} is downloaded and ready in Updates\\.",
+            SetStatus("ReadyToInstall", $"Optional update {availableVersion} is downloaded and ready in Updates\\{availableVersion}.",
                 availableVersion, forceUpdate: false, downloadedFile: targetPath);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)

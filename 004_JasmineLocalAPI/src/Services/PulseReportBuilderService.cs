@@ -498,8 +498,7 @@ public sealed class PulseReportBuilderService
     private static async Task<(int ActiveCount, int OldestMinutes)> LoadActiveStatsAsync(
         SqlConnection conn, long cid, long rid, long oid, DateTime day, CancellationToken ct)
     {
-        // Order kind 1 is excluded from this count and age, unlike the top list, which includes
-        // every kind.
+        // Counts and ages the same orders as the top list, every kind.
         const string sql = @"
                 SELECT COUNT(1) AS Active_Count,
                        ISNULL(DATEDIFF(MINUTE, MIN(Open_DateTime), GETDATE()), 0) AS Oldest_Minutes
@@ -508,7 +507,6 @@ public sealed class PulseReportBuilderService
                   AND Restaurant_ID = @Restaurant_ID
                   AND Outlet_ID = @Outlet_ID
                   AND Working_Date = @The_Day
-                  AND Order_Kind <> 1
                   AND Financial_Status IN ('Open', 'Check')
                   AND ISNULL(NULLIF(Order_PayOption, ''), 'Pending') = 'Pending';";
 

@@ -184,7 +184,9 @@ public sealed class PgTranslator
             case "CREATE": Create(i, end); break;
             case "ALTER": Alter(i, end); break;
             case "DROP":
-                st.Sql = Query(i, end, false);
+                // DROP INDEX name ON table: PostgreSQL names the index alone.
+                int on = t[i + 1].Is("INDEX") ? t.FindIndex(i, end - i, k => k.Is("ON")) : -1;
+                st.Sql = Query(i, on > 0 ? on : end, false);
                 st.Ddl = true;
                 break;
             default: throw Unsupported("the statement " + st.Kind);
@@ -412,6 +414,10 @@ public sealed class PgTranslator
             if (k < end && t[k].Is("NOT")) parts.Add($"ALTER COLUMN {Ident(col)} SET NOT NULL");
             else if (k < end && t[k].Is("NULL")) parts.Add($"ALTER COLUMN {Ident(col)} DROP NOT NULL");
             st.After.Add(ColumnComment(table, col, type));
+        }
+        else if (t[j].Is("DROP") && t[j + 1].Is("COLUMN"))
+        {
+            foreach (var el in Commas(j + 2, end)) parts.Add("DROP COLUMN " + Ident(t[el.Start].Text));
         }
         else parts.Add(Query(j, end, false));
         st.Sql = "ALTER TABLE " + Ident(table) + " " + string.Join(", ", parts);

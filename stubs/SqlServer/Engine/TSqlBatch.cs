@@ -270,6 +270,7 @@ public static class TSqlBatchParser
                 case "CREATE":
                 case "ALTER":
                     if (w == "ALTER" && prev.Is("OR")) continue;
+                    if (w == "DROP" && i + 1 < t.Count && t[i + 1].Is("COLUMN")) continue;
                     if (w is "SELECT") { kind = "SELECT"; continue; }
                     break;
                 case "DELETE":

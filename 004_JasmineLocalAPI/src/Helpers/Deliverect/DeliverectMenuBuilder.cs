@@ -190,10 +190,13 @@ namespace JasmineLocalAPI.Helpers.Deliverect
 
                 // Item to Modifier Sets
                 using (var setCmd = new SqlCommand(@"
-                    SELECT Item_ID, Set_ID
-                    FROM [dbo].[MenusItemsModifiersSets]
-                    WHERE Customer_ID = @CustomerID AND Restaurant_ID = @RestaurantID AND Menu_ID = @MenuID
-                    ORDER BY Display_Order ASC;", connection))
+                    SELECT ims.Item_ID, ims.Set_ID
+                    FROM [dbo].[MenusItemsModifiersSets] ims
+                    WHERE ims.Customer_ID = @CustomerID AND ims.Restaurant_ID = @RestaurantID AND ims.Menu_ID = @MenuID
+                      AND EXISTS (SELECT 1 FROM [dbo].[MenusModifiersSets] s
+                                  WHERE s.Customer_ID = ims.Customer_ID AND s.Restaurant_ID = ims.Restaurant_ID
+                                    AND s.Menu_ID = ims.Menu_ID AND s.Set_ID = ims.Set_ID AND s.isActive = 1)
+                    ORDER BY ims.Display_Order ASC;", connection))
                 {
                     setCmd.Parameters.Add("@CustomerID", System.Data.SqlDbType.BigInt).Value = customerId;
                     setCmd.Parameters.Add("@RestaurantID", System.Data.SqlDbType.BigInt).Value = restaurantId;
@@ -208,7 +211,8 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                             if (!itemsModifierSetsMap.ContainsKey(itemId))
                                 itemsModifierSetsMap[itemId] = new List<string>();
                             // The SET_ prefix must match the Plu given to modifier-set products in
-                            // step 5, or the item's sub-product reference points at nothing.
+                            // step 5, or the item's sub-product reference points at nothing; the
+                            // query keeps only active sets, the ones step 5 emits.
                             itemsModifierSetsMap[itemId].Add($"SET_{setId}");
                         }
                     }
@@ -216,9 +220,12 @@ namespace JasmineLocalAPI.Helpers.Deliverect
 
                 // Set to Add-Ons mapping
                 using (var setAddonCmd = new SqlCommand(@"
-                    SELECT Set_ID, AddOn_ID
-                    FROM [dbo].[MenusModifiersInSets]
-                    WHERE Customer_ID = @CustomerID AND Restaurant_ID = @RestaurantID AND Menu_ID = @MenuID;", connection))
+                    SELECT mis.Set_ID, mis.AddOn_ID
+                    FROM [dbo].[MenusModifiersInSets] mis
+                    WHERE mis.Customer_ID = @CustomerID AND mis.Restaurant_ID = @RestaurantID AND mis.Menu_ID = @MenuID
+                      AND EXISTS (SELECT 1 FROM [dbo].[MenusAddOns] a
+                                  WHERE a.Customer_ID = mis.Customer_ID AND a.Restaurant_ID = mis.Restaurant_ID
+                                    AND a.Menu_ID = mis.Menu_ID AND a.AddOn_ID = mis.AddOn_ID AND a.isActive = 1);", connection))
                 {
                     setAddonCmd.Parameters.Add("@CustomerID", System.Data.SqlDbType.BigInt).Value = customerId;
                     setAddonCmd.Parameters.Add("@RestaurantID", System.Data.SqlDbType.BigInt).Value = restaurantId;

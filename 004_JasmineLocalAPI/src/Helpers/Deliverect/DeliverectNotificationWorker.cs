@@ -27,6 +27,12 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                 {
                     DebugHelper.Print("DeliverectNotificationWorker: round failed: {0}", ex.Message);
                 }
+                catch (Exception) when (stoppingToken.IsCancellationRequested)
+                {
+                    // Stopped mid-round: the database call ends with its own exception, not a
+                    // cancellation, and the worker just stops.
+                    break;
+                }
 
                 // The interval is read every second while waiting, so a settings change applies to
                 // the wait under way, without a restart.

@@ -295,11 +295,12 @@ namespace JasmineLocalAPI.Helpers.Deliverect
         decimal driverTip = Math.Max(payload.DriverTip, 0) / factor;
 
         // The driver tip is added only when the restaurant handles the order itself (dine-in,
-        // pickup or direct delivery) and the order is already paid. For channel couriers (kind 6),
-        // only the customer tip is kept. Any other kind gets no tip.
+        // pickup or direct delivery) and the order is already paid; the customer tip is kept
+        // either way. For channel couriers (kind 6), only the customer tip is kept. Any other kind
+        // gets no tip.
         decimal tipAmount = orderKind switch
         {
-            1 or 2 or 3 => isPaid ? tip + driverTip : 0m,
+            1 or 2 or 3 => tip + (isPaid ? driverTip : 0m),
             6 => tip,
             _ => 0m
         };

@@ -421,23 +421,23 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                     ("DeliverectOperationsTracker", SQL_CREATE_DELIVERECT_OPERATIONS_TRACKER)
                 };
 
-                // The existence check means a table's batch, including the tracker's column and
-                // index steps, is only sent from here when the table is missing.
+                // A table's batch is sent only when the table is missing, except the tracker's:
+                // its column and index steps also bring an existing tracker table up to date.
                 foreach (var table in tables)
                 {
                     response.TablesChecked.Add(table.Name);
                     bool exists = CheckTableExists(table.Name);
-                    if (!exists)
+                    if (!exists || table.Name == "DeliverectOrdersTracker")
                     {
                         // A failed create is logged and the loop moves on. The table stays out of
                         // TablesCreated, but the run is not marked as failed.
                         var (result, error, _) = DatabaseHelper.ExecuteNonQuery(table.Sql);
-                        if (result == "OK")
+                        if (result == "OK" && !exists)
                         {
                             response.TablesCreated.Add(table.Name);
                             DebugHelper.Print("DeliverectSchemaHelper: Created table dbo.{0}", table.Name);
                         }
-                        else
+                        else if (result != "OK")
                         {
                             DebugHelper.Print("DeliverectSchemaHelper: Failed creating dbo.{0}: {1}", table.Name, error);
                         }

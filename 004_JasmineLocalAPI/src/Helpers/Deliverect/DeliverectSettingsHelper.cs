@@ -29,9 +29,12 @@ namespace JasmineLocalAPI.Helpers.Deliverect
         {
             // Fast path without the lock: a warm cache within the 60-second TTL is returned
             // directly, so most reads never contend on _syncLock.
-            if (!forceRefresh && _cachedSettings != null && (DateTime.UtcNow - _lastLoadedUtc) < CacheTtl)
+            // Read once, so a reset by another thread between the check and the return cannot
+            // turn the result into null.
+            var cached = _cachedSettings;
+            if (!forceRefresh && cached != null && (DateTime.UtcNow - _lastLoadedUtc) < CacheTtl)
             {
-                return _cachedSettings;
+                return cached;
             }
 
             lock (_syncLock)
@@ -69,12 +72,12 @@ namespace JasmineLocalAPI.Helpers.Deliverect
         /// </summary>
         public static DeliverectSettingsEntity ReloadSettings()
         {
-            // Clearing both fields inside the same lock keeps other readers from seeing the old
-            // settings after the token cache has been dropped.
+            // Expiring the cache inside the same lock sends other readers to the lock, where they
+            // wait for the reload instead of seeing the old settings after the token cache has been
+            // dropped. The old settings stay as the fallback when the reload fails.
             lock (_syncLock)
             {
                 _lastLoadedUtc = DateTime.MinValue;
-                _cachedSettings = null;
                 // OAuth tokens are cleared together with the settings, since new credentials must
                 // not reuse a token issued under the old ones.
                 DeliverectAuthHelper.ClearTokenCache();

@@ -213,8 +213,8 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                 }
             }
 
-            // Fallback: Name match
-            var nameMatch = active.FirstOrDefault(c =>
+            // Fallback: Name match (none without a channel name)
+            var nameMatch = string.IsNullOrEmpty(fallbackChannelName) ? null : active.FirstOrDefault(c =>
                 c.Company_Name.IndexOf(fallbackChannelName, StringComparison.OrdinalIgnoreCase) >= 0 ||
                 fallbackChannelName.IndexOf(c.Company_Name, StringComparison.OrdinalIgnoreCase) >= 0);
 
