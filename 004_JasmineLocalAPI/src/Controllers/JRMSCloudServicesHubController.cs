@@ -313,7 +313,7 @@ namespace JasmineLocalAPI.Controllers
                 await Request.Body.CopyToAsync(body);
                 string mediaType = Request.ContentType ?? "application/json";
                 content = new ByteArrayContent(body.ToArray());
-                content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(mediaType);
+                content.Headers.ContentType = MediaTypeHeaderValue.Parse(mediaType);
             }
 
             return await ForwardToCloudAsync(new HttpMethod(Request.Method), cleanTarget, content);
