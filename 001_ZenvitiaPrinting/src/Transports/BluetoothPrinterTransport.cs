@@ -45,14 +45,12 @@ public class BluetoothPrinterTransport : IPrinterTransport
     }
 
     /// <summary>
-    /// Always reports success and sets IsConnected without contacting the device; the stopwatch is
-    /// never read.
+    /// Always reports success and sets IsConnected without contacting the device.
     /// </summary>
     public async Task<bool> ConnectAsync(PrinterDeviceInfo device)
     {
         _currentDevice = device;
         LastError = string.Empty;
-        var sw = Stopwatch.StartNew();
         await Task.CompletedTask;
         IsConnected = true;
         return true;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using Zenvitia.Printing.Abstractions;
 
@@ -52,7 +51,6 @@ public class BuiltInPosPrinterTransport : IPrinterTransport
     /// </summary>
     public async Task<PrintJobResult> SendBytesAsync(byte[] data)
     {
-        var sw = Stopwatch.StartNew();
         if (!IsConnected) return PrintJobResult.Failed("Built-in POS printer is not connected.", 0);
         if (data == null || data.Length == 0) return PrintJobResult.Failed("No print data supplied.", 0);
 
