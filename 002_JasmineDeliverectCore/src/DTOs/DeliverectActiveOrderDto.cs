@@ -102,10 +102,10 @@ public class DeliverectActiveOrderDto
         try
         {
             using JsonDocument doc = JsonDocument.Parse(Extra_Fees_Json);
-            JsonElement fees = doc.RootElement;
+            JsonElement root = doc.RootElement;
             // The payload must be an object with a "fees" array; a bare array or any other shape
             // yields no lines.
-            if (!fees.TryGetProperty("fees", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array)
+            if (!root.TryGetProperty("fees", out JsonElement arr) || arr.ValueKind != JsonValueKind.Array)
                 return new List<DeliverectOrderExtraFeeLineDto>();
 
             List<DeliverectOrderExtraFeeLineDto> lines = new List<DeliverectOrderExtraFeeLineDto>();
