@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using Jasmine.Outlet.Core.DTOs;
 
 namespace Jasmine.Deliverect.Core.DTOs;
 
@@ -241,10 +242,10 @@ public class DeliverectActiveOrderDto
     {
         switch (Order_Kind)
         {
-            case 1: return isArabic ? "محلي" : "Dine In";
-            case 2: return isArabic ? "سفري" : "Takeaway";
-            case 3: return isArabic ? "توصيل مباشر" : "Direct Delivery";
-            case 6: return isArabic ? "توصيل المنصة" : "Platform Delivery";
+            case OrderKinds.DineIn: return isArabic ? "محلي" : "Dine In";
+            case OrderKinds.Takeaway: return isArabic ? "سفري" : "Takeaway";
+            case OrderKinds.DirectDelivery: return isArabic ? "توصيل مباشر" : "Direct Delivery";
+            case OrderKinds.DeliveryCompany: return isArabic ? "توصيل المنصة" : "Platform Delivery";
             default:
                 // For kinds outside 1, 2, 3 and 6, the stored descriptions are used. The
                 // secondary-language text is chosen only for Arabic and only when it is non-blank,
@@ -280,7 +281,7 @@ public class DeliverectActiveOrderDto
         {
             // Only Order_Kind 2 is labelled as pickup; every other kind, including unknown ones,
             // shows as delivery.
-            string typeLabel = (Order_Kind == 2)
+            string typeLabel = (Order_Kind == OrderKinds.Takeaway)
                 ? (isArabic ? "استلام" : "Pickup")
                 : (isArabic ? "توصيل" : "Delivery");
             return ($"🕒 {typeLabel}: {parsedTime.LocalDateTime:HH:mm}", false);
