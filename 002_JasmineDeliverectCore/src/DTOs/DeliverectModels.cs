@@ -50,7 +50,7 @@ public class DeliverectEnsureSchemaResult
 }
 
 // ==========================================
-// 2. DELIVERECT MAPPED MODELS
+// DELIVERECT MAPPED MODELS
 // ==========================================
 
 public class DeliverectSettingsModel
