@@ -443,7 +443,7 @@ public static class DeliverectApiClientExtensions
             var body = await resp.Content.ReadAsStringAsync();
             if (resp.IsSuccessStatusCode)
             {
-                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                using var doc = JsonDocument.Parse(body);
                 // The server answers the count as "upserted"; a missing one reads as 0. A
                 // non-numeric count makes GetInt32 throw, and the whole call is reported as failed
                 // even though the server answered 2xx.
@@ -470,7 +470,7 @@ public static class DeliverectApiClientExtensions
             var body = await resp.Content.ReadAsStringAsync();
             if (resp.IsSuccessStatusCode)
             {
-                var result = System.Text.Json.JsonSerializer.Deserialize<DeliverectTestConnectionResponse>(
+                var result = JsonSerializer.Deserialize<DeliverectTestConnectionResponse>(
                     body, JasmineLocalApiClient.DefaultJsonOptions);
 
                 // The property pattern fails both for a null result and for a null Success. A
@@ -562,7 +562,7 @@ public static class DeliverectApiClientExtensions
             {
                 // An empty or non-JSON 2xx body throws here and is reported as a failure, even
                 // though the delete may have run.
-                using var doc = System.Text.Json.JsonDocument.Parse(body);
+                using var doc = JsonDocument.Parse(body);
                 // A missing "message" yields "Purged". A present but null message yields "".
                 var message = doc.RootElement.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "Purged";
                 return (true, message);
@@ -874,7 +874,7 @@ public static class DeliverectApiClientExtensions
             if (resp.IsSuccessStatusCode)
             {
                 var body = await resp.Content.ReadAsStringAsync();
-                return System.Text.Json.JsonSerializer.Deserialize<List<DeliveryCompanyDto>>(
+                return JsonSerializer.Deserialize<List<DeliveryCompanyDto>>(
                     body, JasmineLocalApiClient.DefaultJsonOptions) ?? new();
             }
         }
@@ -900,7 +900,7 @@ public static class DeliverectApiClientExtensions
             if (!resp.IsSuccessStatusCode)
                 return (null, JasmineLocalApiClient.ExtractErrorMessage(body, (int)resp.StatusCode));
 
-            var parsed = System.Text.Json.JsonSerializer.Deserialize<RegisterOrderTipResponseDto>(
+            var parsed = JsonSerializer.Deserialize<RegisterOrderTipResponseDto>(
                 body, JasmineLocalApiClient.DefaultJsonOptions);
             // An empty error string means success. A null parsed body is turned into an explicit
             // error so result is never null when error is empty.
