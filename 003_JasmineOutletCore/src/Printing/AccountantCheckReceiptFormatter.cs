@@ -153,10 +153,8 @@ public static class AccountantCheckReceiptFormatter
         renderer.AddDivider(false, true);
 
         renderer.AddPair("Order Value:", order.Value_Grand.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), 1.0f);
-        var serviceCharge = order.Delivery_Charges;
-        renderer.AddPair("Delivery Charges:", serviceCharge.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), 1.0f);
-        var disc = order.Discount;
-        renderer.AddPair("Discount:", disc.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), 1.0f);
+        renderer.AddPair("Delivery Charges:", order.Delivery_Charges.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), 1.0f);
+        renderer.AddPair("Discount:", order.Discount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), 1.0f);
 
         var extraFeeLines = order.GetExtraFeeLines();
         // The fee section shows if either the total or any breakdown line is present, so a zero
@@ -175,7 +173,6 @@ public static class AccountantCheckReceiptFormatter
             }
         }
 
-        var vat = order.Tax_VAT;
         // The tip variant lets a third decimal through, e.g. 12.345 stays 12.345, while 12.3
         // prints 12.30.
         var fmt = options.ValueWithTips.HasValue ? "0.00#" : "0.00";
@@ -187,7 +184,7 @@ public static class AccountantCheckReceiptFormatter
             order.Value_Net.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture),
             1.15f,
             true);
-        renderer.AddPair("TAX / VAT:", vat.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture), 1.0f);
+        renderer.AddPair("TAX / VAT:", order.Tax_VAT.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture), 1.0f);
 
         if (showNetSplit)
         {

@@ -177,8 +177,7 @@ public static class CustomerCheckReceiptFormatter
         }
 
         renderer.AddPair("Order Value (قيمة الطلب):", order.Value_Grand.ToString("0.00"), 1.0f);
-        var svc = order.Delivery_Charges;
-        renderer.AddPair("Delivery Charges (التوصيل):", svc.ToString("0.00"), 1.0f);
+        renderer.AddPair("Delivery Charges (التوصيل):", order.Delivery_Charges.ToString("0.00"), 1.0f);
         // Discount falls back to Discount_Amount, then to Grand minus Net when there are no extra
         // fees; e.g. grand 50.00, net 45.00, no fees gives 5.00. With fees the gap is not a
         // discount, so 0 is shown.
@@ -204,8 +203,7 @@ public static class CustomerCheckReceiptFormatter
 
         // The boxed total is scaled down on 58mm to fit the narrower paper.
         renderer.AddBoxedTotal("Total (إجمالي):", order.Value_Net.ToString("0.00"), options.Is80mm ? 1.15f : 0.95f);
-        var vat = order.Tax_VAT;
-        renderer.AddPair("TAX / VAT (الضريبة):", vat.ToString("0.00"), 1.0f);
+        renderer.AddPair("TAX / VAT (الضريبة):", order.Tax_VAT.ToString("0.00"), 1.0f);
 
         if (options.ReceiptMode == CustomerReceiptMode.ProForma && !string.IsNullOrWhiteSpace(options.ProFormaPaymentNote))
         {
