@@ -64,8 +64,8 @@ public static class AccountantCheckReceiptFormatter
             ? order.Order_Kind_Desc_PL
             : order.Order_Kind switch
             {
-                2 => "Takeaway Order",
-                1 => "Dine-In Order",
+                OrderKinds.Takeaway => "Takeaway Order",
+                OrderKinds.DineIn => "Dine-In Order",
                 _ => "Direct Delivery Order"
             };
         renderer.AddText(orderLabel, ReceiptAlign.Center, 1.20f, bold: true);

@@ -294,7 +294,7 @@ public static class CustomerCheckReceiptFormatter
     public static string FormatAddressDetails(OrderMasterDto order)
     {
         // Only order kind 3 carries an address; every other kind returns an empty string.
-        if (order.Order_Kind != 3L) return string.Empty;
+        if (order.Order_Kind != OrderKinds.DirectDelivery) return string.Empty;
         var sb = new System.Text.StringBuilder();
         if (!string.IsNullOrWhiteSpace(order.Address_Area))
         {
