@@ -9,8 +9,8 @@ namespace Jasmine.Outlet.Core.Services;
 public class KdsWorkspaceService
 {
     private readonly JasmineLocalApiClient _apiClient;
-    private int _gridColumns = 4;
-    private int _gridRows = 1;
+    private int _gridColumns = KdsOrderHelper.DefaultKdsColumns;
+    private int _gridRows = KdsOrderHelper.DefaultKdsRows;
 
     public List<OrderMasterDto> CurrentMasters { get; private set; } = new();
     
