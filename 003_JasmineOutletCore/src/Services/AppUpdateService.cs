@@ -224,10 +224,10 @@ namespace Jasmine.Outlet.Core.Services
                 return false;
             }
 
-            string lower = UrlWithoutQuery(url);
-            return lower.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
-                || lower.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)
-                || lower.EndsWith(".apk", StringComparison.OrdinalIgnoreCase);
+            string clean = UrlWithoutQuery(url);
+            return clean.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+                || clean.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)
+                || clean.EndsWith(".apk", StringComparison.OrdinalIgnoreCase);
         }
 
         public static string GetInstallerFileName(string url, string defaultName)
