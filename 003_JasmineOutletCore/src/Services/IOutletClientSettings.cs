@@ -8,7 +8,6 @@ namespace Jasmine.Outlet.Core.Services
     /// </summary>
     public interface IOutletClientSettings
     {
-        // --- Remote Slice Properties ---
         bool IsFirstRun { get; set; }
         bool IsOnboardingV2Completed { get; set; }
         string ServerUrl { get; set; }
