@@ -274,7 +274,7 @@ namespace JasmineLocalAPI.Controllers
         }
 
         // ==========================================
-        // OMNICHANNEL ACTIVE ORDERS CONTROLLER (Phase 5 & 6)
+        // OMNICHANNEL ACTIVE ORDERS CONTROLLER
         // ==========================================
 
         [HttpPost("{masterId}/accept")]
