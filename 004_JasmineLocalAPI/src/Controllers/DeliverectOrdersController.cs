@@ -1420,8 +1420,8 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     return "FinancialReview";
                 }
 
-                var unsentLines = new List<(long DetailId, long ItemId, string Name, decimal Price, bool Sent, bool Printed, bool Served, bool HasRemarks, string Remarks)>();
-                using var unsentCommand = new SqlCommand(@"
+                var activeLines = new List<(long DetailId, long ItemId, string Name, decimal Price, bool Sent, bool Printed, bool Served, bool HasRemarks, string Remarks)>();
+                using var activeLinesCommand = new SqlCommand(@"
                 SELECT Detail_ID, Item_ID, ISNULL(Item_Name_PL, '') AS Item_Name_PL, Item_Price, isSent, isPrinted, isServed, withRemarks, ISNULL(Remarks, '') AS Remarks, Item_Name_SL, AddOns_Names_PL, AddOns_Names_SL
                 FROM OrdersDetails
                 WHERE Customer_ID = @Customer_ID 
@@ -1430,16 +1430,16 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                   AND Master_ID = @Master_ID 
                   AND isVoided = 0;", connection, transaction);
                 
-                unsentCommand.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
-                unsentCommand.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
-                unsentCommand.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
-                unsentCommand.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
+                activeLinesCommand.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
+                activeLinesCommand.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
+                activeLinesCommand.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
+                activeLinesCommand.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
 
-                using (SqlDataReader reader = await unsentCommand.ExecuteReaderAsync())
+                using (SqlDataReader reader = await activeLinesCommand.ExecuteReaderAsync())
                 {
                     while (await reader.ReadAsync())
                     {
-                        unsentLines.Add((
+                        activeLines.Add((
                             Convert.ToInt64(reader.GetValue(0)),
                             Convert.ToInt64(reader.GetValue(1)),
                             VoidHelper.BuildFullDisplayedName(
@@ -1457,7 +1457,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     }
                 }
 
-                bool hasKitchenLine = unsentLines.Any(l => l.Sent || l.Printed);
+                bool hasKitchenLine = activeLines.Any(l => l.Sent || l.Printed);
                 DateTime defaultDate = default;
 
                 if (hasKitchenLine)
@@ -1467,7 +1467,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     defaultDate = Convert.ToDateTime(fetchedDate);
                 }
 
-                foreach (var line in unsentLines)
+                foreach (var line in activeLines)
                 {
                     if (!line.Sent && !line.Printed)
                         continue;
