@@ -1458,13 +1458,13 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                 }
 
                 bool hasKitchenLine = activeLines.Any(l => l.Sent || l.Printed);
-                DateTime defaultDate = default;
+                DateTime voidDateTime = default;
 
                 if (hasKitchenLine)
                 {
                     using var getDateCommand = new SqlCommand("SELECT GETDATE()", connection, transaction);
                     object fetchedDate = await getDateCommand.ExecuteScalarAsync();
-                    defaultDate = Convert.ToDateTime(fetchedDate);
+                    voidDateTime = Convert.ToDateTime(fetchedDate);
                 }
 
                 foreach (var line in activeLines)
@@ -1492,7 +1492,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     voidCommand.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
                     voidCommand.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
                     voidCommand.Parameters.Add("@Void_WorkingDate", SqlDbType.DateTime).Value = workingDate;
-                    voidCommand.Parameters.Add("@Void_DateTime", SqlDbType.DateTime).Value = defaultDate;
+                    voidCommand.Parameters.Add("@Void_DateTime", SqlDbType.DateTime).Value = voidDateTime;
                     voidCommand.Parameters.Add("@Void_By", SqlDbType.NVarChar, 255).Value = "Deliverect";
                     voidCommand.Parameters.Add("@Void_Reason", SqlDbType.NVarChar, 255).Value = reason;
                     voidCommand.Parameters.Add("@Master_Seq", SqlDbType.Int).Value = (int)orderSeq;
@@ -1596,10 +1596,10 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
 SELECT @CancelledPayments;";
 
                 string cancelledPaymentsJson;
-                using (SqlCommand helpers = DeliverectSettlement.OrderCommand(cancelPaymentsAndSession,
+                using (SqlCommand cancelCommand = DeliverectSettlement.OrderCommand(cancelPaymentsAndSession,
                     connection, transaction, customerId, restaurantId, outletId, masterId))
                 {
-                    cancelledPaymentsJson = await helpers.ExecuteScalarAsync() as string;
+                    cancelledPaymentsJson = await cancelCommand.ExecuteScalarAsync() as string;
                 }
 
                 await DeliverectTrackerHelper.WriteTransitionAsync(
