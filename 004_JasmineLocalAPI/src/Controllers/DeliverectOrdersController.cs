@@ -1463,8 +1463,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                 if (hasKitchenLine)
                 {
                     using var getDateCommand = new SqlCommand("SELECT GETDATE()", connection, transaction);
-                    object fetchedDate = await getDateCommand.ExecuteScalarAsync();
-                    voidDateTime = Convert.ToDateTime(fetchedDate);
+                    voidDateTime = Convert.ToDateTime(await getDateCommand.ExecuteScalarAsync());
                 }
 
                 foreach (var line in activeLines)
@@ -1524,7 +1523,6 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     await voidCommand.ExecuteNonQueryAsync();
                 }
 
-                string cancellationReason = reason;
                 using (var updateOrderCommand = new SqlCommand(@"
                     UPDATE OrdersMaster
                     SET Financial_Status = 'Closed',
@@ -1560,7 +1558,7 @@ WHERE Customer_ID = @CustomerId AND Restaurant_ID = @RestaurantId AND Outlet_ID 
                     updateOrderCommand.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
                     updateOrderCommand.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
                     updateOrderCommand.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = masterId;
-                    updateOrderCommand.Parameters.Add("@Remarks", SqlDbType.NVarChar, 500).Value = cancellationReason;
+                    updateOrderCommand.Parameters.Add("@Remarks", SqlDbType.NVarChar, 500).Value = reason;
                     updateOrderCommand.Parameters.Add("@Actor", SqlDbType.NVarChar, 255).Value = actor;
                     await updateOrderCommand.ExecuteNonQueryAsync();
                 }
