@@ -610,7 +610,7 @@ namespace JasmineLocalAPI.Controllers
                             masterId,
                             HttpContext.RequestAborted);
                         master.Restaurant_Must_Collect = master.Order_Is_Already_Paid == false
-                            && master.Order_Kind is 1 or 2 or 3;
+                            && master.Order_Kind is OrderKinds.DineIn or OrderKinds.Takeaway or OrderKinds.DirectDelivery;
                         master.Collect_Amount = master.Restaurant_Must_Collect
                             ? Math.Max(0m, master.Value_With_Tips - master.Payments_Value)
                             : 0m;
