@@ -32,7 +32,7 @@ namespace JasmineLocalAPI.Controllers
                 // The tuple carries the build status, a description and the payload, along with
                 // the menu id actually used and two counts. Only "Success" with a non-null payload
                 // counts as a usable build.
-                var (status, description, payload, metaErrorJson, effectiveMenuId, pc, oc) = await DeliverectMenuBuilder.BuildMenuPayloadAsync(Menu_ID, SyncPromotionalPrices);
+                var (status, description, payload, _, effectiveMenuId, pc, oc) = await DeliverectMenuBuilder.BuildMenuPayloadAsync(Menu_ID, SyncPromotionalPrices);
 
                 if (status != "Success" || payload == null)
                 {
@@ -90,7 +90,7 @@ namespace JasmineLocalAPI.Controllers
                 DebugHelper.Print("================================================================================");
 
                 // Runtime outbound menu sync to all channels for outlet
-                var (status, description, jobId, metaErrorJson, effectiveMenuId, pc, oc) = await DeliverectApiClient.SyncOutletMenuAsync(menuId, syncPromo);
+                var (status, description, jobId, _, effectiveMenuId, pc, oc) = await DeliverectApiClient.SyncOutletMenuAsync(menuId, syncPromo);
 
                 // Log to tracker
                 try
@@ -114,7 +114,7 @@ namespace JasmineLocalAPI.Controllers
                         null,
                         AppConfig.Customer_ID,
                         AppConfig.Restaurant_ID,
-                        (long?)AppConfig.Outlet_ID
+                        AppConfig.Outlet_ID
                     );
                 }
                 catch (Exception logEx)
@@ -244,7 +244,7 @@ namespace JasmineLocalAPI.Controllers
             try
             {
                 // 1. Assemble the current Menu payload (POS/Outlet-scoped)
-                var (buildStatus, buildDesc, menuPayload, buildMetaErrorJson, buildEffectiveMenuId, buildPc, buildOc) = await DeliverectMenuBuilder.BuildMenuPayloadAsync(null, true);
+                var (buildStatus, buildDesc, menuPayload, _, _, _, _) = await DeliverectMenuBuilder.BuildMenuPayloadAsync(null, true);
                 
                 // A build failure here returns a server error rather than a bad request, because
                 // the caller supplied no menu choice that could be at fault. The background push
@@ -269,7 +269,7 @@ namespace JasmineLocalAPI.Controllers
                     {
                         // The push always uses the default menu with promotional prices on,
                         // whatever query parameters came in.
-                        var (pushStatus, pushDesc, pushJobId, pushMetaErrorJson, pushEffectiveMenuId, pushPc, pushOc) = await DeliverectApiClient.SyncOutletMenuAsync(null, true);
+                        var (pushStatus, pushDesc, pushJobId, _, _, _, _) = await DeliverectApiClient.SyncOutletMenuAsync(null, true);
                         DebugHelper.Print(">>> [DELIVERECT BACKGROUND PUSH]: Success={0}, Job={1}, Desc={2}", pushStatus == "Success", pushJobId, pushDesc);
                     }
                     catch (Exception pushEx)
