@@ -32,7 +32,7 @@ namespace JasmineLocalAPI.Controllers
                 // The tuple carries the build status, a description and the payload, along with
                 // the menu id actually used and two counts. Only "Success" with a non-null payload
                 // counts as a usable build.
-                var (status, description, payload, _, effectiveMenuId, pc, oc) = await DeliverectMenuBuilder.BuildMenuPayloadAsync(Menu_ID, SyncPromotionalPrices);
+                var (status, description, payload, _, effectiveMenuId, productCount, categoryCount) = await DeliverectMenuBuilder.BuildMenuPayloadAsync(Menu_ID, SyncPromotionalPrices);
 
                 if (status != "Success" || payload == null)
                 {
@@ -46,8 +46,8 @@ namespace JasmineLocalAPI.Controllers
                     Success = "Success",
                     Message = description,
                     Effective_Menu_ID = effectiveMenuId,
-                    Products_Count = pc,
-                    Categories_Count = oc,
+                    Products_Count = productCount,
+                    Categories_Count = categoryCount,
                     Payload = payload
                 });
             }
@@ -90,7 +90,7 @@ namespace JasmineLocalAPI.Controllers
                 DebugHelper.Print("================================================================================");
 
                 // Runtime outbound menu sync to all channels for outlet
-                var (status, description, jobId, _, effectiveMenuId, pc, oc) = await DeliverectApiClient.SyncOutletMenuAsync(menuId, syncPromo);
+                var (status, description, jobId, _, effectiveMenuId, productCount, categoryCount) = await DeliverectApiClient.SyncOutletMenuAsync(menuId, syncPromo);
 
                 // Log to tracker
                 try
@@ -109,8 +109,8 @@ namespace JasmineLocalAPI.Controllers
                         null,
                         "OmniChannel",
                         "Supervisor",
-                        $"Menu sync completed: {pc} products, {oc} categories. Job ID: {jobId}. {description}",
-                        System.Text.Json.JsonSerializer.Serialize(new { Menu_ID = menuId, SyncPromotionalPrices = syncPromo, JobId = jobId, Products = pc, Categories = oc }),
+                        $"Menu sync completed: {productCount} products, {categoryCount} categories. Job ID: {jobId}. {description}",
+                        System.Text.Json.JsonSerializer.Serialize(new { Menu_ID = menuId, SyncPromotionalPrices = syncPromo, JobId = jobId, Products = productCount, Categories = categoryCount }),
                         null,
                         AppConfig.Customer_ID,
                         AppConfig.Restaurant_ID,
@@ -136,20 +136,20 @@ namespace JasmineLocalAPI.Controllers
                         Success = false,
                         Message = description,
                         Effective_Menu_ID = effectiveMenuId,
-                        Products_Count = pc,
-                        Categories_Count = oc,
+                        Products_Count = productCount,
+                        Categories_Count = categoryCount,
                         Sync_Job_ID = jobId
                     });
                 }
 
-                DebugHelper.Print("DeliverectMenuController: SyncMenu completed successfully. Job ID: {0}, Products: {1}, Categories: {2}", jobId, pc, oc);
+                DebugHelper.Print("DeliverectMenuController: SyncMenu completed successfully. Job ID: {0}, Products: {1}, Categories: {2}", jobId, productCount, categoryCount);
                 return Ok(new DeliverectSyncMenuResponse
                 {
                     Success = true,
                     Message = description,
                     Effective_Menu_ID = effectiveMenuId,
-                    Products_Count = pc,
-                    Categories_Count = oc,
+                    Products_Count = productCount,
+                    Categories_Count = categoryCount,
                     Sync_Job_ID = jobId
                 });
             }
