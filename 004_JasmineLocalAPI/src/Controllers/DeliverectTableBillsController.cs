@@ -232,12 +232,12 @@ namespace JasmineLocalAPI.Controllers
                 // The bill is re-read after commit so the response shows the new payment and
                 // balance. If the re-read returns nothing, the pre-payment snapshot is returned
                 // instead.
-                var millisResult = await TableBillsHelper.GetBillsForDeliverectAsync(
+                var afterBills = await TableBillsHelper.GetBillsForDeliverectAsync(
                     AppConfig.Outlet_ID,
                     tableId: null,
                     billId: $"{AppConfig.Outlet_ID}-{masterId}");
 
-                return Ok(millisResult.Count > 0 ? millisResult[0] : billBefore);
+                return Ok(afterBills.Count > 0 ? afterBills[0] : billBefore);
             }
             catch (Exception ex)
             {
