@@ -897,7 +897,7 @@ namespace JasmineLocalAPI.Controllers
                         // { "operationReportId": "...", "products": { "warnings": N, "errors": N, "skipped": N, "successes": N }, "menus": { ... } }
                         if (string.IsNullOrWhiteSpace(operationType))
                         {
-                            if (root.TryGetProperty("operationReportId", out var repEl) || root.TryGetProperty("products", out var prodEl))
+                            if (root.TryGetProperty("operationReportId", out _) || root.TryGetProperty("products", out _))
                             {
                                 operationType = "Menu Push";
 
