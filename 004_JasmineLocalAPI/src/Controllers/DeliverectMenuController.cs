@@ -110,7 +110,7 @@ namespace JasmineLocalAPI.Controllers
                         "OmniChannel",
                         "Supervisor",
                         $"Menu sync completed: {productCount} products, {categoryCount} categories. Job ID: {jobId}. {description}",
-                        System.Text.Json.JsonSerializer.Serialize(new { Menu_ID = menuId, SyncPromotionalPrices = syncPromo, JobId = jobId, Products = productCount, Categories = categoryCount }),
+                        JsonSerializer.Serialize(new { Menu_ID = menuId, SyncPromotionalPrices = syncPromo, JobId = jobId, Products = productCount, Categories = categoryCount }),
                         null,
                         AppConfig.Customer_ID,
                         AppConfig.Restaurant_ID,

@@ -778,8 +778,8 @@ namespace JasmineLocalAPI.Controllers
                             if (response.IsSuccessStatusCode)
                             {
                                 var json = await response.Content.ReadAsStringAsync();
-                                using var doc = System.Text.Json.JsonDocument.Parse(json);
-                                if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Array)
+                                using var doc = JsonDocument.Parse(json);
+                                if (doc.RootElement.ValueKind == JsonValueKind.Array)
                                 {
                                     foreach (var item in doc.RootElement.EnumerateArray())
                                     {
@@ -794,7 +794,7 @@ namespace JasmineLocalAPI.Controllers
                                             : "";
 
                                         decimal? accBalance = null;
-                                        if (item.TryGetProperty("Balance", out var balProp) && balProp.ValueKind == System.Text.Json.JsonValueKind.Number)
+                                        if (item.TryGetProperty("Balance", out var balProp) && balProp.ValueKind == JsonValueKind.Number)
                                         {
                                             accBalance = balProp.GetDecimal();
                                         }
