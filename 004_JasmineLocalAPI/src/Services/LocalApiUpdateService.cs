@@ -151,7 +151,7 @@ public sealed class LocalApiUpdateService : BackgroundService
             }
 
             var availableVersion = ExtractVersion(description) ?? "new";
-            SetStatus(isForced ? "Downloading" : "Downloading", $"Downloading {(isForced ? "mandatory" : "optional")} update {availableVersion}...",
+            SetStatus("Downloading", $"Downloading {(isForced ? "mandatory" : "optional")} update {availableVersion}...",
                 availableVersion, isForced, null);
 
             // Ask cloud for the setup.exe download URL.
