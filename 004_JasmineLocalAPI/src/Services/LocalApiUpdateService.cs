@@ -88,11 +88,11 @@ public sealed class LocalApiUpdateService : BackgroundService
     private async Task CheckOnceAsync(CancellationToken stoppingToken)
     {
         // Cloud bridge can pause itself on auth failure; respect that.
-        var bs = _outletHubClient.GetBridgeState();
-        if (string.Equals(bs, "Stopped401", StringComparison.Ordinal) ||
-            string.Equals(bs, "Suspended403", StringComparison.Ordinal))
+        var bridgeState = _outletHubClient.GetBridgeState();
+        if (string.Equals(bridgeState, "Stopped401", StringComparison.Ordinal) ||
+            string.Equals(bridgeState, "Suspended403", StringComparison.Ordinal))
         {
-            SetStatus("Paused", $"Update check paused while Cloud Bridge is {bs}.");
+            SetStatus("Paused", $"Update check paused while Cloud Bridge is {bridgeState}.");
             return;
         }
 
