@@ -95,8 +95,8 @@ namespace JasmineLocalAPI.Middleware
                 // log stream. The fingerprint is the first 6 bytes of the SHA-256
                 // of the raw secret - this only proves "the same key" without
                 // exposing the key itself.
-                var sent = System.Security.Cryptography.SHA256.HashData(secretBytes);
-                keyDiagnostic += $" Staging key fingerprint (SHA-256): {Convert.ToHexString(sent.AsSpan(0, 6))}.";
+                var secretHash = System.Security.Cryptography.SHA256.HashData(secretBytes);
+                keyDiagnostic += $" Staging key fingerprint (SHA-256): {Convert.ToHexString(secretHash.AsSpan(0, 6))}.";
             }
 
             // Pick the first signature header present, in the validator's candidate order.
@@ -147,8 +147,8 @@ namespace JasmineLocalAPI.Middleware
                     case Jasmine.Deliverect.Core.Services.DeliverectHmacFailureReason.SignatureMismatch:
                     default:
                         var rx = rawSigHeader?.Length >= 12 ? rawSigHeader.Substring(0, 12) : (rawSigHeader ?? "<null>");
-                        var sent = System.Security.Cryptography.HMACSHA256.HashData(secretBytes, bodyBytes);
-                        var expected = Convert.ToHexString(sent.AsSpan(0, 6));
+                        var expectedHmac = System.Security.Cryptography.HMACSHA256.HashData(secretBytes, bodyBytes);
+                        var expected = Convert.ToHexString(expectedHmac.AsSpan(0, 6));
                         Helpers.DebugHelper.Print($"DeliverectHmacMiddleware: REJECTED {context.Request.Method} {normalizedPath} - Signature mismatch (Rx[0..12]={rx}, Expected[0..12]={expected}).{debugInbound}{keyDiagnostic}");
                         await context.Response.WriteAsync("{\"error\":\"Invalid HMAC signature.\"}");
                         break;
