@@ -976,9 +976,6 @@ public class JasmineMenuOrdersController : BaseApiController
             }
         }
 
-        var globalSectionName = sectionName ?? string.Empty;
-        var globalTableName = tableName;
-
         var createResult = await OrdersManagementHelper.CreateOrderWithDetailsAsync(new CreateOrderWithDetailsRequest
         {
             Customer_ID = customerId,
@@ -989,8 +986,8 @@ public class JasmineMenuOrdersController : BaseApiController
             Waiter_Name = "JasmineMenu QR",
             DT_ID = dtId.ToString(),
             Order_Covers = 1,
-            Order_Upper_Line = globalSectionName,
-            Order_Downer_Line = globalTableName,
+            Order_Upper_Line = sectionName ?? string.Empty,
+            Order_Downer_Line = tableName,
             Master_Remarks = masterRemarks,
             Order_Tips = orderTips > 0 ? orderTips : 0,
             Kitchen_Status = settings.Auto_Print ? "Sent" : "New",
