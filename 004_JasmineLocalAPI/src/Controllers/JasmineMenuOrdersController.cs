@@ -981,7 +981,7 @@ public class JasmineMenuOrdersController : BaseApiController
             Customer_ID = customerId,
             Restaurant_ID = restaurantId,
             Outlet_ID = outletId,
-            Order_Kind = 1,
+            Order_Kind = OrderKinds.DineIn,
             Order_Origin = 3,
             Waiter_Name = "JasmineMenu QR",
             DT_ID = dtId.ToString(),
