@@ -344,7 +344,7 @@ public class JasmineMenuOrdersController : BaseApiController
                 Items = resolvedItems
             });
 
-            using (var cmdDup = new SqlCommand(@"
+            using (var cmdInsert = new SqlCommand(@"
                         INSERT INTO dbo.JasmineMenu_ActiveOrders (
                             Customer_ID, Restaurant_ID, Outlet_ID, Order_Guid, Order_Number,
                             DT_ID, Table_Name, Section_Name, Table_Session_Token,
@@ -360,25 +360,25 @@ public class JasmineMenuOrdersController : BaseApiController
                             N'Pending', NULL, @Order_Payload_Json
                         );", conn))
             {
-                cmdDup.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
-                cmdDup.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
-                cmdDup.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
-                cmdDup.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = request.Order_Guid;
-                cmdDup.Parameters.Add("@Order_Number", SqlDbType.NVarChar, 60).Value = orderNo;
-                cmdDup.Parameters.Add("@DT_ID", SqlDbType.BigInt).Value = request.DT_ID;
-                cmdDup.Parameters.Add("@Table_Name", SqlDbType.NVarChar, 100).Value = tableName;
-                cmdDup.Parameters.Add("@Section_Name", SqlDbType.NVarChar, 100).Value = (object?)sectionName ?? DBNull.Value;
-                cmdDup.Parameters.Add("@Table_Session_Token", SqlDbType.NVarChar, 100).Value = request.Table_Session_Token.Trim();
-                cmdDup.Parameters.Add("@Customer_Name", SqlDbType.NVarChar, 200).Value = customerName;
-                cmdDup.Parameters.Add("@Customer_Phone", SqlDbType.NVarChar, 50).Value = customerPhone;
-                cmdDup.Parameters.Add("@Customer_Email", SqlDbType.NVarChar, 200).Value = customerEmail;
-                cmdDup.Parameters.Add("@Is_Paid", SqlDbType.Bit).Value = request.Is_Paid;
-                cmdDup.Parameters.Add("@Payment_Provider", SqlDbType.NVarChar, 30).Value = (object?)request.Payment_Provider ?? DBNull.Value;
-                cmdDup.Parameters.Add("@Payment_Reference", SqlDbType.NVarChar, 100).Value = (object?)request.Payment_Reference ?? DBNull.Value;
-                cmdDup.Parameters.Add("@Total_Amount", SqlDbType.Decimal).Value = totalTaxed;
-                cmdDup.Parameters.Add("@Order_Payload_Json", SqlDbType.NVarChar, -1).Value = payloadJson;
+                cmdInsert.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
+                cmdInsert.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
+                cmdInsert.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
+                cmdInsert.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = request.Order_Guid;
+                cmdInsert.Parameters.Add("@Order_Number", SqlDbType.NVarChar, 60).Value = orderNo;
+                cmdInsert.Parameters.Add("@DT_ID", SqlDbType.BigInt).Value = request.DT_ID;
+                cmdInsert.Parameters.Add("@Table_Name", SqlDbType.NVarChar, 100).Value = tableName;
+                cmdInsert.Parameters.Add("@Section_Name", SqlDbType.NVarChar, 100).Value = (object?)sectionName ?? DBNull.Value;
+                cmdInsert.Parameters.Add("@Table_Session_Token", SqlDbType.NVarChar, 100).Value = request.Table_Session_Token.Trim();
+                cmdInsert.Parameters.Add("@Customer_Name", SqlDbType.NVarChar, 200).Value = customerName;
+                cmdInsert.Parameters.Add("@Customer_Phone", SqlDbType.NVarChar, 50).Value = customerPhone;
+                cmdInsert.Parameters.Add("@Customer_Email", SqlDbType.NVarChar, 200).Value = customerEmail;
+                cmdInsert.Parameters.Add("@Is_Paid", SqlDbType.Bit).Value = request.Is_Paid;
+                cmdInsert.Parameters.Add("@Payment_Provider", SqlDbType.NVarChar, 30).Value = (object?)request.Payment_Provider ?? DBNull.Value;
+                cmdInsert.Parameters.Add("@Payment_Reference", SqlDbType.NVarChar, 100).Value = (object?)request.Payment_Reference ?? DBNull.Value;
+                cmdInsert.Parameters.Add("@Total_Amount", SqlDbType.Decimal).Value = totalTaxed;
+                cmdInsert.Parameters.Add("@Order_Payload_Json", SqlDbType.NVarChar, -1).Value = payloadJson;
 
-                await cmdDup.ExecuteNonQueryAsync();
+                await cmdInsert.ExecuteNonQueryAsync();
             }
 
             var shouldAutoAck = (request.Is_Paid && settings.Auto_Acknowledge_Paid)
@@ -887,16 +887,16 @@ public class JasmineMenuOrdersController : BaseApiController
                       AND Outlet_ID = @Outlet_ID
                       AND Order_Guid = @Order_Guid;";
 
-            using (var cmdCheck = new SqlCommand(rejectSql, conn))
+            using (var cmdReject = new SqlCommand(rejectSql, conn))
             {
-                cmdCheck.Parameters.Add("@Reject_Reason", SqlDbType.NVarChar, 300).Value = reason;
-                cmdCheck.Parameters.Add("@User_Name", SqlDbType.NVarChar, 100).Value = userName;
-                cmdCheck.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
-                cmdCheck.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
-                cmdCheck.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
-                cmdCheck.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = request.Order_Guid;
+                cmdReject.Parameters.Add("@Reject_Reason", SqlDbType.NVarChar, 300).Value = reason;
+                cmdReject.Parameters.Add("@User_Name", SqlDbType.NVarChar, 100).Value = userName;
+                cmdReject.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
+                cmdReject.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
+                cmdReject.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
+                cmdReject.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = request.Order_Guid;
 
-                await cmdCheck.ExecuteNonQueryAsync();
+                await cmdReject.ExecuteNonQueryAsync();
             }
 
             NotifyGuestAsync(customerEmail, orderNo, "Rejected", 0, reason);
@@ -1075,7 +1075,7 @@ public class JasmineMenuOrdersController : BaseApiController
                             await cmdBefore.ExecuteNonQueryAsync();
                         }
 
-                        using (var cmdBefore = new SqlCommand(
+                        using (var cmdClose = new SqlCommand(
                             @"UPDATE dbo.OrdersMaster
                             SET Financial_Status = N'Closed'
                             WHERE Customer_ID = @Customer_ID
@@ -1083,11 +1083,11 @@ public class JasmineMenuOrdersController : BaseApiController
                               AND Outlet_ID = @Outlet_ID
                               AND Master_ID = @Master_ID;", conn, closeTx))
                         {
-                            cmdBefore.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
-                            cmdBefore.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
-                            cmdBefore.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
-                            cmdBefore.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = createResult.Master_ID;
-                            await cmdBefore.ExecuteNonQueryAsync();
+                            cmdClose.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
+                            cmdClose.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
+                            cmdClose.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
+                            cmdClose.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = createResult.Master_ID;
+                            await cmdClose.ExecuteNonQueryAsync();
                         }
 
                         await closeTx.CommitAsync();
@@ -1121,15 +1121,15 @@ public class JasmineMenuOrdersController : BaseApiController
                   AND Outlet_ID = @Outlet_ID
                   AND Order_Guid = @Order_Guid;";
 
-        using (var cmdPay = new SqlCommand(updateSql, claimConn, claimTx))
+        using (var cmdAccept = new SqlCommand(updateSql, claimConn, claimTx))
         {
-            cmdPay.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = createResult.Master_ID;
-            cmdPay.Parameters.Add("@User_Name", SqlDbType.NVarChar, 100).Value = userName;
-            cmdPay.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
-            cmdPay.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
-            cmdPay.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
-            cmdPay.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = orderGuid;
-            await cmdPay.ExecuteNonQueryAsync();
+            cmdAccept.Parameters.Add("@Master_ID", SqlDbType.BigInt).Value = createResult.Master_ID;
+            cmdAccept.Parameters.Add("@User_Name", SqlDbType.NVarChar, 100).Value = userName;
+            cmdAccept.Parameters.Add("@Customer_ID", SqlDbType.BigInt).Value = customerId;
+            cmdAccept.Parameters.Add("@Restaurant_ID", SqlDbType.BigInt).Value = restaurantId;
+            cmdAccept.Parameters.Add("@Outlet_ID", SqlDbType.BigInt).Value = outletId;
+            cmdAccept.Parameters.Add("@Order_Guid", SqlDbType.UniqueIdentifier).Value = orderGuid;
+            await cmdAccept.ExecuteNonQueryAsync();
         }
         await claimTx.CommitAsync();
 
