@@ -240,7 +240,7 @@ namespace JasmineLocalAPI.Helpers
                 }
 
                 // 3. Occupy Table if applicable
-                if (req.Order_Kind == 1 && !string.IsNullOrWhiteSpace(req.DT_ID) && long.TryParse(req.DT_ID, out long dtId) && dtId > 0)
+                if (req.Order_Kind == OrderKinds.DineIn && !string.IsNullOrWhiteSpace(req.DT_ID) && long.TryParse(req.DT_ID, out long dtId) && dtId > 0)
                 {
                     await UpdateTableOccupancyInternalAsync(connection, transaction, customerId, restaurantId, outletId, dtId, true);
                 }
@@ -355,7 +355,7 @@ namespace JasmineLocalAPI.Helpers
             // Only dine-in orders (Order_Kind 1) with a positive numeric DT_ID touch a table.
             // tableId is still passed to beforeMasterInsert when this is false, and may then be 0
             // or any other unused value.
-            bool hasDiningTable = long.TryParse(req.DT_ID, out long tableId) && tableId > 0 && req.Order_Kind == 1;
+            bool hasDiningTable = long.TryParse(req.DT_ID, out long tableId) && tableId > 0 && req.Order_Kind == OrderKinds.DineIn;
 
             var now = DateTime.Now;
 
