@@ -1046,8 +1046,8 @@ namespace JasmineLocalAPI.Helpers
             // Example: items 20.000 plus delivery 2.500 give 22.500; with a discount of 1.000,
             // Value_After_Discount is 21.500. VAT and the net come from the calculator, not from
             // these two sums.
-            decimal grandValue = valueGrand + deliveryCharges;
-            decimal valAfterDiscount = grandValue - discount;
+            decimal valueWithDeliveryCharges = valueGrand + deliveryCharges;
+            decimal valAfterDiscount = valueWithDeliveryCharges - discount;
 
             using var updCmd = new SqlCommand(@"
                 UPDATE OrdersMaster
@@ -1070,7 +1070,7 @@ namespace JasmineLocalAPI.Helpers
             AddDecimalParam(updCmd, "@Value_Grand", 12, 3, valueGrand);
             // Precisions differ per column (10 or 12 or 18, scale 3); a value with more integer
             // digits than the precision allows fails when the command runs.
-            AddDecimalParam(updCmd, "@Value_With_Delivery_Charges", 10, 3, grandValue);
+            AddDecimalParam(updCmd, "@Value_With_Delivery_Charges", 10, 3, valueWithDeliveryCharges);
             AddDecimalParam(updCmd, "@Value_After_Discount", 10, 3, valAfterDiscount);
             AddDecimalParam(updCmd, "@Tax_VAT", 12, 3, taxSummary.VATTax);
             AddDecimalParam(updCmd, "@Value_Net", 12, 3, taxSummary.TotalNetInclusive);
