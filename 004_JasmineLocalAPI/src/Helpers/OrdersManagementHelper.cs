@@ -224,7 +224,7 @@ namespace JasmineLocalAPI.Helpers
             await connection.OpenAsync();
 
             // 1. Fetch System Settings
-            var (printingOptions, workingDate) = await GetGeneralSettingsInternalAsync(connection, null, customerId, restaurantId, outletId);
+            var (_, workingDate) = await GetGeneralSettingsInternalAsync(connection, null, customerId, restaurantId, outletId);
 
             using var transaction = connection.BeginTransaction();
 
