@@ -51,8 +51,7 @@ namespace JasmineLocalAPI.Helpers
                 if (long.TryParse(StaticConfig.Configuration?["Customer_ID"], out var appCid) && appCid > 0)
                     return appCid;
 
-                var db = GetOutletIdentityFromPosSettings();
-                return db.customerId;
+                return GetOutletIdentityFromPosSettings().customerId;
             }
         }
 
@@ -67,8 +66,7 @@ namespace JasmineLocalAPI.Helpers
                 if (long.TryParse(StaticConfig.Configuration?["Restaurant_ID"], out var appRid) && appRid > 0)
                     return appRid;
 
-                var db = GetOutletIdentityFromPosSettings();
-                return db.restaurantId;
+                return GetOutletIdentityFromPosSettings().restaurantId;
             }
         }
 
@@ -83,8 +81,7 @@ namespace JasmineLocalAPI.Helpers
                 if (long.TryParse(StaticConfig.Configuration?["Outlet_ID"], out var appOid) && appOid > 0)
                     return appOid;
 
-                var db = GetOutletIdentityFromPosSettings();
-                return db.outletId;
+                return GetOutletIdentityFromPosSettings().outletId;
             }
 
 
@@ -228,7 +225,7 @@ namespace JasmineLocalAPI.Helpers
         /// back to appsettings.json. Returns (secret, fromOutlet).
         /// </summary>
         internal static (string secret, bool fromOutlet) GetDeliverectWebhookSecret(
-            JasmineLocalAPI.Helpers.Deliverect.DeliverectSettingsEntity settings)
+            DeliverectSettingsEntity settings)
         {
             var dbSecret = settings.WebhookSecret;
             if (!string.IsNullOrWhiteSpace(dbSecret))

@@ -77,8 +77,7 @@ namespace JasmineLocalAPI.Helpers
                     // Blocks on the async fetch while holding the lock, so callers wait up to the
                     // HTTP timeout; the request itself contains no await that depends on this
                     // thread.
-                    var task = FetchFromCloudAsync();
-                    var fetched = task.GetAwaiter().GetResult();
+                    var fetched = FetchFromCloudAsync().GetAwaiter().GetResult();
                     // On a null result or a failure, an older cached value is kept and the
                     // timestamp is not moved, so the next call tries the cloud again.
                     if (fetched != null)
