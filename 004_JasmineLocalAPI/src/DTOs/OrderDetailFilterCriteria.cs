@@ -19,16 +19,15 @@ namespace JasmineLocalAPI.DTOs
         public long? Outlet_ID { get; set; }
         public long? Master_ID { get; set; }
 
-        // Added 28-Jun-06-Jul-2026
         public List<long>? Master_IDs { get; set; }
 
         public long? Detail_ID { get; set; }
         public bool? OnlyActive { get; set; } = true;
 
-        // Added 28-Jun-2026: station filter (only one filter - no combined filters allowed)
+        // Station filter (only one filter - no combined filters allowed)
         public long? Station_ID { get; set; }
 
-        // Added 05-Jul-2026: kitchen-workbench sub-page status filters (only one filter allowed)
+        // Kitchen-workbench sub-page status filters (only one filter allowed)
         public bool? OnlySent { get; set; }
         /// <summary>
         /// OnlyUnserved is a nullable bool, while OnlyMastersWithUnservedItems is a plain bool
@@ -36,7 +35,7 @@ namespace JasmineLocalAPI.DTOs
         /// </summary>
         public bool? OnlyUnserved { get; set; }
         
-        // Added 06-Jul-2026: folds 'mark as delivered' into the dine-out
+        // Folds 'mark as delivered' into the dine-out
         // control panel's existing detail SP (no new endpoint/SP/shape).
         // When the Serving Station is the active filter, detail rows are
         // narrowed to this master's qualifying 'partial' rows

@@ -32,7 +32,7 @@ namespace JasmineLocalAPI.DTOs
 
         public string? DT_ID { get; set; }
 
-        // Added 28-Jun-2026: inbuilt POS business (vs 'Non_Inbuilt' = aggregator orders)
+        // Inbuilt POS business (vs 'Non_Inbuilt' = aggregator orders)
         public string? Order_Origin { get; set; } = string.Empty;
 
         public string? Waiter_Name { get; set; } = string.Empty;
@@ -87,7 +87,7 @@ namespace JasmineLocalAPI.DTOs
         /// </summary>
         public bool Channel_Update_Pending { get; set; }
 
-        // 22-Jul-2026: orders sent to the printer by this store only (Print_Button_Clicked
+        // Orders sent to the printer by this store only (Print_Button_Clicked
         // = 1) that still carry Is_Company_Selected = 0 — i.e. printed before a legal
         // business was ever chosen for them. Only moves off 0 when someone picks a company
         // from History's 'Company not yet recorded' tab (UpdateOrderCompanySelected-

@@ -26,13 +26,13 @@ namespace JasmineLocalAPI.DTOs
         /// </summary>
         public string? Working_Date { get; set; }
 
-        // Added 28-Jun-2026: inbuilt POS business (vs 'Non_Inbuilt' = aggregator orders)
+        // Inbuilt POS business (vs 'Non_Inbuilt' = aggregator orders)
         public int? Order_Origin { get; set; }
 
-        // Added 2026-06-28 (station filter): only masters with at least one detail routed to this station.
+        // Station filter: only masters with at least one detail routed to this station.
         public long? Station_ID { get; set; }
 
-        // Added 06-Jul-2026: only masters that have at least one detail still
+        // Only masters that have at least one detail still
         // qualifying as 'partial' (started > 0, still waiting) - for the
         // serving-counter 'mark as delivered' button press. Folded into the
         // existing masters query/shape via a cheap WHERE EXISTS, no separate
