@@ -46,7 +46,7 @@ namespace JasmineLocalAPI.DTOs
         /// <summary>
         /// Defaults to 1 when the caller omits it, so an order kind is always present.
         /// </summary>
-        public long Order_Kind { get; set; } = 1;
+        public long Order_Kind { get; set; } = OrderKinds.DineIn;
         public int Order_Origin { get; set; } = 2;
         public string? Order_Upper_Line { get; set; }
         public string? Order_Downer_Line { get; set; }
