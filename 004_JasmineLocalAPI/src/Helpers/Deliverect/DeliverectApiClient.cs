@@ -60,14 +60,14 @@ public static class DeliverectApiClient
         // The value is trimmed and lower-cased before sending, so " Online " is sent as "online".
         // The log and the return message still show the caller's original text.
         var payloadObj = new { status = status.ToLowerInvariant().Trim() };
-        string bodyBase = JsonSerializer.Serialize(payloadObj);
+        string jsonBody = JsonSerializer.Serialize(payloadObj);
 
         try
         {
             var credentials = DeliverectAuthHelper.BuildCredentials();
             // The readiness path uses "locations" in the plural, while the opening-hours and
             // holidays reads use "location".
-            var response = await SendAsync(credentials, HttpMethod.Put, $"/locations/{locationId}/readiness/pos", bodyBase);
+            var response = await SendAsync(credentials, HttpMethod.Put, $"/locations/{locationId}/readiness/pos", jsonBody);
 
             if (!response.IsSuccess)
             {
@@ -462,8 +462,7 @@ public static class DeliverectApiClient
                 // error, even if the HTTP status looks otherwise normal.
                 var response = await SendAsync(credentials, HttpMethod.Post, $"/orderStatus/{deliverectOrderId}", jsonBody, (httpStatus, body) =>
                 {
-                    var (ackOk, tokenRejected, _) = ReadOrderStatusReply(httpStatus, body);
-                    return tokenRejected;
+                    return ReadOrderStatusReply(httpStatus, body).TokenRejected;
                 }, deadline.Token);
 
                 if (response.AuthFailed)
