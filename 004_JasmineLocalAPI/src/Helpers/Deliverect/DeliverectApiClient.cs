@@ -514,8 +514,8 @@ public static class DeliverectApiClient
             {
                 // The body is parsed only when it is non-blank. A non-object root leaves every
                 // field null, so the status code alone decides the outcome.
-                using var json = System.Text.Json.JsonDocument.Parse(body);
-                if (json.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object)
+                using var json = JsonDocument.Parse(body);
+                if (json.RootElement.ValueKind == JsonValueKind.Object)
                 {
                     result = ReadReplyString(json.RootElement, "result");
                     error = ReadReplyString(json.RootElement, "error");
@@ -524,7 +524,7 @@ public static class DeliverectApiClient
                              ?? ReadReplyString(json.RootElement, "error_description");
                 }
             }
-            catch (System.Text.Json.JsonException) { /* non-JSON error page; status code decides */ }
+            catch (JsonException) { /* non-JSON error page; status code decides */ }
         }
 
         // A token counts as rejected on HTTP 401 or when the body says error "invalid_token",
@@ -539,11 +539,11 @@ public static class DeliverectApiClient
         return (ok, tokenRejected, detail ?? error ?? (result != "OK" ? result : null) ?? fallback);
     }
 
-    private static string? ReadReplyString(System.Text.Json.JsonElement json, string name)
+    private static string? ReadReplyString(JsonElement json, string name)
     {
         // Missing, non-string and whitespace-only values all count as absent. This lets the null
         // checks in ReadOrderStatusReply treat "error": "" the same as "error": null.
-        if (!json.TryGetProperty(name, out var value) || value.ValueKind != System.Text.Json.JsonValueKind.String || string.IsNullOrWhiteSpace(value.GetString()))
+        if (!json.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(value.GetString()))
             return null;
         return value.GetString();
     }
@@ -714,7 +714,7 @@ public static class DeliverectApiClient
             }
 
             var jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var model = JsonSerializer.Deserialize<JasmineLocalAPI.DTOs.DeliverectHolidaysResponseDto>(response.Body, jsonOptions);
+            var model = JsonSerializer.Deserialize<DeliverectHolidaysResponseDto>(response.Body, jsonOptions);
             // On success a missing holidays list becomes an empty list. Null is returned only on
             // failure.
             return ("Success", "Holidays retrieved successfully.", model?.Holidays ?? new List<DeliverectHolidayDto>());

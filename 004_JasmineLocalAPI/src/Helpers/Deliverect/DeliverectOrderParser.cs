@@ -689,7 +689,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
         int decimals = CloudRestaurantSettingsHelper.Currency_Minor_Unit;
         decimal outletVatPct = CloudRestaurantSettingsHelper.Sales_VAT_Percentage;
 
-        var feeObjects = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object?>>();
+        var feeObjects = new List<Dictionary<string, object?>>();
         decimal totalExtraFees = 0m;
 
         foreach (var (feeKey, rawAmount) in feesToProcess)
@@ -761,11 +761,11 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                         // Only the "Standard Rated" category produces a non-zero rate. Any other
                         // category, such as exempt or zero rated, falls through with 0 and the fee
                         // is booked without VAT. Negative rates are clamped to 0.
-                        if (string.Equals(taxCat.Trim(), "Standard Rated", System.StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(taxCat.Trim(), "Standard Rated", StringComparison.OrdinalIgnoreCase))
                         {
-                            resolvedTaxRate = string.Equals(taxRateSrc.Trim(), "Outlet", System.StringComparison.OrdinalIgnoreCase)
-                                ? System.Math.Max(0m, outletVatPct)
-                                : System.Math.Max(0m, taxPctVal ?? 0m);
+                            resolvedTaxRate = string.Equals(taxRateSrc.Trim(), "Outlet", StringComparison.OrdinalIgnoreCase)
+                                ? Math.Max(0m, outletVatPct)
+                                : Math.Max(0m, taxPctVal ?? 0m);
                         }
 
                         decimal amountExcl, vatAmt, amountIncl;
@@ -797,7 +797,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
 
                         totalExtraFees += amountIncl;
 
-                        feeObjects.Add(new System.Collections.Generic.Dictionary<string, object?>
+                        feeObjects.Add(new Dictionary<string, object?>
                         {
                             ["feeId"] = id,
                             ["feeNamePL"] = namePl,
@@ -821,13 +821,13 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                         });
                         
                         string mappedLog = $"[DeliverectOrderParser] Fee mapped -> Extra_Fees_Json: {feeKey} -> Fee_ID={id} ('{namePl}'), Account_ID={accId}, Excl={amountExcl:F3}, VAT={vatAmt:F3}, Incl={amountIncl:F3}";
-                        System.Console.WriteLine(mappedLog);
+                        Console.WriteLine(mappedLog);
                         DebugHelper.Print(mappedLog);
                     }
                     else
                     {
                         string skipLog = $"[DeliverectOrderParser] Fee unmapped or inactive: {feeKey}, Amount={feeAmount:F3} (skipped)";
-                        System.Console.WriteLine(skipLog);
+                        Console.WriteLine(skipLog);
                         DebugHelper.Print(skipLog);
                     }
                 }
@@ -847,7 +847,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
             fees = feeObjects
         };
 
-        string json = System.Text.Json.JsonSerializer.Serialize(wrapper);
+        string json = JsonSerializer.Serialize(wrapper);
         return (json, totalExtraFees);
     }
 
