@@ -273,12 +273,12 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                 if (string.Equals(deliveryBy, "restaurant", StringComparison.OrdinalIgnoreCase))
                 {
                     orderKind = 3; // Direct_Delivery
-                    var (fName, fMobile, fAddrId) = await AddressIDResolver.ResolveAddressIdAsync(
+                    var (_, fMobile, fAddrId) = await AddressIDResolver.ResolveAddressIdAsync(
                             customerId, restaurantId, 
                             payload.Customer?.Name, payload.Customer?.PhoneNumber,
-                            payload.DeliveryAddress?.City ?? null, payload.DeliveryAddress?.Area ?? null,
-                            payload.DeliveryAddress?.Street ?? null, null, null, null,
-                            payload.DeliveryAddress?.ExtraAddressInfo ?? null);
+                            payload.DeliveryAddress?.City, payload.DeliveryAddress?.Area,
+                            payload.DeliveryAddress?.Street, null, null, null,
+                            payload.DeliveryAddress?.ExtraAddressInfo);
                     // Address_ID stays 0 unless the resolver returns a positive ID.
                     if (fAddrId > 0) addressId = fAddrId;
                     DebugHelper.Print($"STAGE 5 (Direct Delivery): Resolved Address_ID = {addressId} ({fMobile})");
@@ -469,7 +469,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
         {
             // A PLU that is not numeric maps to item ID 0, and the names then come from the
             // payload.
-            long itemPlu = long.TryParse(deliverectItem.Plu, out long tpl) ? tpl : 0;
+            long itemPlu = long.TryParse(deliverectItem.Plu, out long parsedPlu) ? parsedPlu : 0;
 
             itemsMetadata.TryGetValue(itemPlu, out ItemMetadata? itemMeta);
 
@@ -491,7 +491,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                         ? sub.Plu.Substring(4)
                         : sub.Plu;
 
-                    long subPluLong = long.TryParse(subPluStr, out long sSl) ? sSl : 0;
+                    long subPluLong = long.TryParse(subPluStr, out long parsedSubPlu) ? parsedSubPlu : 0;
 
                     addonsMetadata.TryGetValue(subPluLong, out AddOnMetadata? addonMeta);
 
@@ -596,8 +596,6 @@ namespace JasmineLocalAPI.Helpers.Deliverect
         DebugHelper.Print($"STAGE 11 OK: State Machine -> Kitchen_Status: '{kitchenStatus}' (AutoAccept={isAutoAccept}, AutoPrint={isAutoPrint}, SendToKitchen={sendToKitchen})");
 
         // 16. Assemble CreateOrderWithDetailsRequest DTO structure
-        string formattedAddress = FormatAddress(payload.DeliveryAddress);
-
         var createOrderRequest = new CreateOrderWithDetailsRequest
         {
             Customer_ID = customerId,
@@ -745,7 +743,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                         long id = reader.GetInt64(0);
                         string namePl = reader.GetString(1);
                         string nameSl = reader.GetString(2);
-                        string precalcMethod = reader.GetString(3);
+                        string calculationMethod = reader.GetString(3);
                         decimal fixedAmt = reader.GetDecimal(4);
                         decimal percentageVal = reader.GetDecimal(5);
                         bool priceIncludesVat = reader.GetBoolean(6);
@@ -803,7 +801,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                             ["feeNamePL"] = namePl,
                             ["feeNameSL"] = nameSl,
                             ["deliverectFeeKey"] = feeKey,
-                            ["calculationMethod"] = precalcMethod,
+                            ["calculationMethod"] = calculationMethod,
                             ["amount"] = fixedAmt,
                             ["percentage"] = percentageVal,
                             ["priceIncludesVat"] = priceIncludesVat,
