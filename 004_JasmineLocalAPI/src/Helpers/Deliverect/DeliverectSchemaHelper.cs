@@ -653,7 +653,7 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                 {
                     foreach (var ch in channelList)
                     {
-                        channelsToUpsert.Add((Id: ch.Item1, Name: ch.Item2));
+                        channelsToUpsert.Add((Id: ch.ChannelId, Name: ch.Name));
                     }
                     DebugHelper.Print("DeliverectSchemaHelper: Loaded {0} channels live from Deliverect API.", channelsToUpsert.Count);
                 }
@@ -758,15 +758,14 @@ namespace JasmineLocalAPI.Helpers.Deliverect
             // Attempt to sync current channel routing links dynamically from Deliverect
             try
             {
-                // From the usage here, Item1 is the link ID, Item2 the channel ID and Item3 the
-                // link name. Items with no matching delivery company are skipped.
+                // Items with no matching delivery company are skipped.
                 var (status, message, linkItems) = await DeliverectApiClient.GetChannelLinksForLocationAsync(settings.Location_ID);
                 if (status == "Success" && linkItems != null && linkItems.Count > 0)
                 {
                     foreach (var item in linkItems)
                     {
                         // Try to find matching local DeliveryCompany
-                        long mappedCompanyId = FindMatchingDeliveryCompanyId(settings.Customer_ID, settings.Restaurant_ID, item.Item2, item.Item3);
+                        long mappedCompanyId = FindMatchingDeliveryCompanyId(settings.Customer_ID, settings.Restaurant_ID, item.ChannelId, item.Name);
                         if (mappedCompanyId > 0)
                         {
                             bool upserted = UpsertOutletChannelLink(
@@ -774,9 +773,9 @@ namespace JasmineLocalAPI.Helpers.Deliverect
                                 settings.Restaurant_ID,
                                 settings.Outlet_ID,
                                 mappedCompanyId,
-                                item.Item2,
-                                item.Item1,
-                                item.Item3
+                                item.ChannelId,
+                                item.Id,
+                                item.Name
                             );
                             if (upserted) seeded++;
                         }
